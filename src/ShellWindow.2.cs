@@ -115,7 +115,7 @@ namespace TinyShell
                     snapshot: () => _downloads.ToList(),
                     downloadDir: () => DownloadDir(),
                     openFile: ShellOpenPath,
-                    openDir: ShellOpenFolder,
+                    openFolder: ShellOpenFolder,
                     cancel: id =>
                     {
                         // An unknown id gives null, and the null-conditional call then skips the
@@ -124,7 +124,7 @@ namespace TinyShell
                         try { d?.Operation?.Cancel(); } catch (Exception ex) { Log.Write("cancel download: " + ex.Message); }
                         RefreshDownloads();
                     },
-                    clearCompleted: () =>
+                    clear: () =>
                     {
                         // Removes every entry that is not in progress, including entries without
                         // an operation and entries whose state can't be read. Running downloads

@@ -677,15 +677,15 @@ namespace TinyShell
                 if (manual) MessageBox.Show(this, "未配置更新源。放一个 update.url 文件到 EXE 同目录皆可。", _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            var local = Updater.ReadVersion(ShellPaths.ExeDir);
+            var local = Program.VersionText();
             try
             {
-                var info = await Updater.CheckAsync(urls.ToList());
+                var info = (await UpdateChecker.CheckAsync(urls, local)).Info;
                 // defined is true only when the remote version is newer than the local one.
-                var defined = UpdateInfo.IsNewer(info.Version, local);
+                var defined = UpdateChecker.IsNewer(info.Version, local);
                 // A package is downloaded only with AutoUpdate on and a package named in the
                 // update info; otherwise the user is sent to the download page.
-                var hasPackage = _config.AutoUpdate && !string.IsNullOrWhiteSpace(info.Package);
+                var hasPackage = _config.AutoUpdate && !string.IsNullOrWhiteSpace(info.Sha256);
                 _lab.RaiseEvent("update", "检查更新", "", "本次 " + Program.VersionText() + " / 云端 " + (info.Version ?? "-") + (defined ? "（发现新版本）" : "（已是最新）"));
                 if (!defined)
                 {
@@ -700,26 +700,26 @@ namespace TinyShell
                     if (!string.IsNullOrWhiteSpace(info.Notes)) lines.Add(info.Notes);
                     lines.Add("打开更新页面？");
                     if (MessageBox.Show(this, string.Join("\n\n", lines), _config.DisplayTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                        Process.Start(new ProcessStartInfo(info.DownloadPage) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(info.Url) { UseShellExecute = true });
                     return;
                 }
                 // The tab snapshot is captured before the download awaits, and is used later to
                 // decide whether the split layout needs saving.
-                var snapshot = _tabs.Select(t => new SavedTab(t.Kind.ToString().ToLowerInvariant(), t.Tool?.Id, t.Url, t.Title, t.ProfileName)).ToList();
+                var snapshot = _tabs.Select(t => new SavedTab(t.Kind.ToString().ToLowerInvariant(), t.Tool?.Id, t.View?.CoreWebView2?.Source, t.Title, t.Profile)).ToList();
                 var tempBase = Path.Combine(Path.GetTempPath(), "TinyShell-update-" + DateTime.Now.ToString("yyyyMMddHHmmss"));
-                var downloaded = await Updater.DownloadAsync(info, urls, tempBase, Log.Write);
+                var downloaded = await UpdateService.DownloadAsync(info, tempBase);
                 // In no-restart mode, under a debugger, or when the command line has an argument
                 // ending in TinyShell.dll, the update is downloaded but never applied.
                 if (_options.NoRestart || Debugger.IsAttached || Environment.GetCommandLineArgs().Any(a => a.EndsWith("TinyShell.dll", StringComparison.OrdinalIgnoreCase)))
                 {
-                    MessageBox.Show(this, "已下载更新 " + downloaded.Asset.FileName + "，当前为调试/无重启模式。\n临时EXE：" + (downloaded.DownloadedExe ?? downloaded.PendingExe), _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(this, "已下载更新 " + Path.GetFileName(downloaded) + "，当前为调试/无重启模式。\n临时EXE：" + downloaded, _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
                 // The apply script receives this process id and the relaunch arguments, so it can
                 // continue after this process exits and start the app again with the same --app,
                 // --config and --tools.
-                var applier = Updater.StartApplyScript(downloaded, ShellPaths.ExeDir, Process.GetCurrentProcess().Id, RelaunchArguments(), _appId);
-                Log.Write("updating now: " + info.Version + " new=" + (downloaded.DownloadedExe ?? downloaded.PendingExe) + " bat=" + downloaded.BatPath);
+                UpdateService.ApplyAndRestart(downloaded, RelaunchArguments(), _dataDir);
+                Log.Write("updating now: " + info.Version + " new=" + downloaded + " data=" + _dataDir);
                 var result = MessageBox.Show(this,
                     "新版 " + (info.Version ?? "?") + " 已下载。\n\n点“是”立即重启并应用。\n点“否”保持当前窗口不重启；若更新脚本已经启动，下一次退出小壳时会应用。",
                     _config.DisplayTitle,
@@ -727,7 +727,7 @@ namespace TinyShell
                     MessageBoxIcon.Question);
                 if (result != DialogResult.Yes)
                 {
-                    Log.Write("update restart declined after download: " + downloaded.Asset.FileName + "; flushing pending bat=" + applier);
+                    Log.Write("update restart declined after download: " + Path.GetFileName(downloaded) + "; flushing pending update in " + _dataDir);
                     return;
                 }
                 // The split name is saved when a split tab existed at check time or is open now,

@@ -291,7 +291,7 @@ namespace TinyShell
                         result = ResetTools();
                         break;
                     case "checkUpdate":
-                        CheckForUpdatesAsync(true);
+                        _ = CheckUpdatesAsync(true);
                         result = new Dictionary<string, object> { ["started"] = true };
                         break;
                     case "setPinned":
@@ -433,7 +433,7 @@ namespace TinyShell
                         {
                             var url = ArgString(args, 0);
                             if (string.IsNullOrWhiteSpace(url)) throw new InvalidOperationException("请填写工具包地址");
-                            var imported = await _packages.ImportUrlAsync(url);
+                            var imported = await _packages.ImportUrlAsync(url, false);
                             result = MergeImported(imported.Item1, imported.Item2, "网络工具包");
                         }
                         break;

@@ -709,7 +709,7 @@ namespace TinyShell
                 core.Settings.UserAgent = _config.UserAgent;
             }
 
-            core.WebMessageReceived += (_, e) => OnWebMessage(tab, e);
+            core.WebMessageReceived += (_, e) => OnWebMessageReceived(e, tab);
             core.NavigationStarting += (_, e) => OnNavigationStarting(tab, e);
             core.NavigationCompleted += async (_, e) =>
             {
@@ -727,7 +727,7 @@ namespace TinyShell
                 // without awaiting it.
                 if (tab.Kind == TabKind.Online && tab.Tool != null)
                 {
-                    _ = CacheOnlineToolAsync(tab);
+                    _ = TryScheduleOfflineCache(tab);
                 }
             };
             core.NewWindowRequested += (_, e) => OnNewWindowRequested(tab, e);
