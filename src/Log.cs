@@ -31,7 +31,7 @@ namespace TinyShell
                 {
                     string path = FilePath;
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.AppendAllText(path, DateTime.Now.ToString("HH:mm:ss.fff") + " " + message + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(path, DateTime.Now.ToString("HH:mm:ss.fff") + " " + message + Environment.NewLine, new UTF8Encoding(false));
                 }
             }
             catch { }
