@@ -12,6 +12,8 @@ fi
 [ -f node_modules/@mozilla/readability/Readability.js ] || npm ci --no-audit --no-fund || exit 1
 dotnet build tests/TinyShell.Tests/TinyShell.Tests.csproj -v q -nologo || exit 1
 export MONO_IOMAP=all
+# Each run keeps its data roots (ShellPaths.DataRoot) in a fresh folder.
+export XDG_DATA_HOME=$(mktemp -d)
 log=$(mktemp)
 xvfb-run -a dotnet test tests/TinyShell.Tests/TinyShell.Tests.csproj --no-build -nologo -v q "$@" 2>&1 | tee "$log"
 code=${PIPESTATUS[0]}
