@@ -29,19 +29,6 @@ namespace TinyShell
         // ===== 离线副本 =========================================================
         string OfflineCacheRoot => Path.Combine(_dataDir, "offline");
 
-        // Same page script as TryScheduleOfflineCache: Readability parses a clone of the document.
-        const string OfflineReadableScript = @"
-(function () {
-  try {
-    if (!window.Readability) return { ok: false, error: ""Readability 没有加载"" };
-    var article = new window.Readability(document.cloneNode(true), { charThreshold: 0, keepClasses: false }).parse();
-    if (!article || !article.content) return { ok: false, error: ""这个页面没有可读正文"" };
-    return { ok: true, title: article.title || document.title || """", byline: article.byline || """", content: article.content, url: location.href };
-  } catch (e) {
-    return { ok: false, error: String((e && e.message) || e) };
-  }
-})()";
-
         static JObject ParseScriptObject(string raw)
         {
             // ExecuteScriptAsync answers JSON: an object, "null", or a string holding the object's
@@ -137,34 +124,15 @@ namespace TinyShell
 
         async Task<JObject> SaveOfflineAsync(Tab tab)
         {
-            // The TryScheduleOfflineCache work done now for this tab, with its errors reported.
-            var tool = tab.Tool;
-            if (tab.Kind != TabKind.Online || tool == null) throw new InvalidOperationException("只有在线工具的标签可以保存离线副本");
-            var core = tab.View?.CoreWebView2 ?? throw new InvalidOperationException("当前标签还没有准备好");
-            var currentUrl = core.Source ?? "";
-            if (!currentUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("当前页面不是网页地址，不能保存离线副本");
-
-            var obj = ParseScriptObject(await core.ExecuteScriptAsync(LoadReadabilityScript() + OfflineReadableScript));
-            if (obj == null) throw new InvalidOperationException("页面没有返回可读正文，请刷新页面后重试");
-            if (obj["ok"]?.ToObject<bool>() != true) throw new InvalidOperationException(obj["error"]?.ToString() ?? "这个页面没有可读正文");
-            var html = obj["content"]?.ToString() ?? "";
-            if (html.Trim().Length == 0) throw new InvalidOperationException("这个页面没有可读正文");
-
-            // Same folder and files as the automatic copy, so this save replaces the previous one.
-            var dir = Path.Combine(OfflineCacheRoot, SafeFileName(tool.Id));
-            Directory.CreateDirectory(dir);
-            var title = (obj["title"]?.ToString() ?? tab.Title).Trim();
-            var sourceUrl = obj["url"]?.ToString() ?? currentUrl;
-            var page = Path.Combine(dir, "index.html");
-            File.WriteAllText(page, BuildOfflineHtml(title, sourceUrl, obj["byline"]?.ToString() ?? "", html), new UTF8Encoding(false));
-            var meta = new JObject
-            {
-                ["id"] = tool.Id, ["name"] = tool.Name, ["title"] = title, ["url"] = sourceUrl,
-                ["at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), ["bytes"] = new FileInfo(page).Length
-            };
-            File.WriteAllText(Path.Combine(dir, "meta.json"), meta.ToString(Formatting.None), new UTF8Encoding(false));
-            Log.Write("offline saved: " + tool.Id);
-            return meta;
+            // The TryScheduleOfflineCache work done now for this tab; a fresh meta.json is its result.
+            if (tab.Kind != TabKind.Online || tab.Tool == null) throw new InvalidOperationException("只有在线工具的标签可以保存离线副本");
+            if (tab.View?.CoreWebView2 == null) throw new InvalidOperationException("当前标签还没有准备好");
+            var meta = Path.Combine(OfflineCacheRoot, SafeFileName(tab.Tool.Id), "meta.json");
+            var before = File.Exists(meta) ? File.GetLastWriteTimeUtc(meta) : DateTime.MinValue;
+            await TryScheduleOfflineCache(tab);
+            if (!File.Exists(meta) || File.GetLastWriteTimeUtc(meta) == before)
+                throw new InvalidOperationException("页面没有返回可读正文，请刷新页面后重试");
+            return JObject.Parse(File.ReadAllText(meta));
         }
 
         // ===== 工作区 ===========================================================
