@@ -14,6 +14,8 @@ using Newtonsoft.Json.Linq;
 
 public static class PageSide
 {
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+    private static Thread _ui;
     private static int _nextId;
 
     /// <summary>Runs TinyShell's Main with these arguments on a new UI thread; answers the Home page once it has loaded.</summary>
@@ -27,13 +29,22 @@ public static class PageSide
         }
         CoreWebView2.Created += OnCreated;
         var done = new TaskCompletionSource<int>();
-        var ui = new Thread(() =>
+        // Every shell of the process runs on one UI thread: Mono's WinForms posts await continuations
+        // to the thread that first used it.
+        lock (Work)
+        {
+            if (_ui == null)
+            {
+                _ui = new Thread(() => { foreach (Action work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+                _ui.SetApartmentState(ApartmentState.STA);
+                _ui.Start();
+            }
+        }
+        Work.Add(() =>
         {
             try { done.SetResult((int)Assembly.Load("TinyShell").EntryPoint.Invoke(null, new object[] { args })); }
             catch (Exception e) { done.SetException(e); }
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
         exited = done.Task;
         int winner = Task.WaitAny(new Task[] { home.Task, done.Task }, 60000);
         CoreWebView2.Created -= OnCreated;

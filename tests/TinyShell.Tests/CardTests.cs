@@ -1,0 +1,549 @@
+/*
+ * The card, space, workspace, package, discovery, offline, unread, permission, download and file
+ * hand-off jobs (issue 4), driven from the Home page through the bridge as home.html drives them,
+ * and from a tool tab's page where the job belongs to that tab. Pages on 127.0.0.1 come from
+ * LocalServer. The default cards: excalidraw, translator, regex (online), notes, lab (local).
+ */
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Newtonsoft.Json.Linq;
+using TinyShell;
+using Xunit;
+
+public class CardTests
+{
+    [Fact]
+    public async Task CardsAreCreatedEditedAndReset()
+    {
+        using var shell = TestShell.Start();
+        var ids = (await shell.Ok("listTools")).Select(t => (string)t["id"]).ToList();
+        Assert.Equal(new[] { "excalidraw", "translator", "regex", "notes", "lab" }, ids);
+
+        var made = await shell.Ok("saveTool", new JObject { ["name"] = "Wiki", ["kind"] = "online", ["location"] = "https://wiki.example/start",
+            ["color"] = "#112233", ["zoom"] = "1.234", ["space"] = "资料", ["description"] = "百科" });
+        Assert.True((bool)made["created"]);
+        JToken card = made["tools"].Single(t => (string)t["id"] == "Wiki");
+        Assert.Equal(("https://wiki.example/start", "#112233", 1.23, "资料"), ((string)card["location"], (string)card["colorValue"], (double)card["zoom"], (string)card["group"]));
+        Assert.Contains("资料", (await shell.Ok("listSpaces"))["spaces"].Select(s => (string)s["name"]));
+
+        var edited = await shell.Ok("saveTool", new JObject { ["id"] = "Wiki", ["name"] = "维基", ["kind"] = "local", ["location"] = "notes.html" });
+        Assert.False((bool)edited["created"]);
+        card = edited["tools"].Single(t => (string)t["id"] == "Wiki");
+        Assert.Equal(("维基", "local", "notes.html", "资料"), ((string)card["name"], (string)card["kind"], (string)card["location"], (string)card["group"]));
+        Assert.Contains("\"维基\"", File.ReadAllText(Path.Combine(shell.DataDir, "tools.json")));
+
+        await shell.Ok("resetTools");
+        Assert.False(File.Exists(Path.Combine(shell.DataDir, "tools.json")));
+        Assert.DoesNotContain("Wiki", (await shell.Ok("listTools")).Select(t => (string)t["id"]));
+    }
+
+    [Fact]
+    public async Task BadCardsAreRefusedAndNothingIsSaved()
+    {
+        using var shell = TestShell.Start();
+        JObject Card(string name, string kind, string location, string color = "", string zoom = "") =>
+            new JObject { ["name"] = name, ["kind"] = kind, ["location"] = location, ["color"] = color, ["zoom"] = zoom };
+        Assert.Equal("卡片名称不能为空", await shell.Error("saveTool", Card("  ", "online", "https://a.example/")));
+        Assert.Equal("颜色必须是 #RRGGBB 格式", await shell.Error("saveTool", Card("A", "online", "https://a.example/", "#fff")));
+        Assert.Equal("缩放范围是 0.5 到 2.0", await shell.Error("saveTool", Card("A", "online", "https://a.example/", zoom: "2.01")));
+        Assert.Equal("在线网站必须填 http:// 或 https:// 地址", await shell.Error("saveTool", Card("A", "online", "ftp://a.example/")));
+        Assert.Equal("本地页面必须使用网页目录内的相对路径", await shell.Error("saveTool", Card("A", "local", "../secret.html")));
+        Assert.Equal("本地页面必须使用网页目录内的相对路径", await shell.Error("saveTool", Card("A", "local", "/etc/hosts")));
+        Assert.Equal("本地页面不存在：missing.html", await shell.Error("saveTool", Card("A", "local", "missing.html")));
+        Assert.Equal("要编辑的卡片不存在，可能已被删除", await shell.Error("saveTool", new JObject(Card("A", "online", "https://a.example/")) { ["id"] = "nope" }));
+        Assert.False(File.Exists(Path.Combine(shell.DataDir, "tools.json")));
+        Assert.Equal(5, (await shell.Ok("listTools")).Count());
+    }
+
+    [Fact]
+    public async Task DeletingACardClosesItsTabs()
+    {
+        using var shell = TestShell.Start();
+        CoreWebView2 core = await Open(shell, "notes");
+        var result = await shell.Ok("deleteTool", "notes");
+        Assert.DoesNotContain("notes", result["tools"].Select(t => (string)t["id"]));
+        Assert.Equal(new[] { "home" }, shell.Tabs().Select(t => t.Id));
+        Assert.DoesNotContain(core, CoreWebView2.Instances);
+        Assert.Equal("要删除的卡片不存在", await shell.Error("deleteTool", "notes"));
+    }
+
+    [Fact]
+    public async Task AToolsFileFromTheCommandLineIsEditedInPlaceAndCannotBeReset()
+    {
+        string tools = Path.Combine(TestShell.Temp("tools"), "tools.json");
+        File.WriteAllText(tools, "{\"tools\":[{\"id\":\"one\",\"name\":\"One\",\"url\":\"https://one.example/\"}]}");
+        using var shell = TestShell.Start(null, "--tools", tools);
+        Assert.Equal("当前使用 --tools 指定的外部工具列表，不能在这里恢复默认", await shell.Error("resetTools"));
+        await shell.Ok("setPinned", "one", true);
+        Assert.Contains("\"pinned\": true", File.ReadAllText(tools));
+        Assert.False(File.Exists(Path.Combine(shell.DataDir, "tools.json")));
+        // The tray's 重新加载工具 picks up a file edited by hand.
+        File.WriteAllText(tools, "{\"tools\":[{\"id\":\"two\",\"name\":\"Two\",\"url\":\"https://two.example/\"}]}");
+        shell.Invoke("ReloadTools");
+        Assert.Equal(new[] { "two" }, (await shell.Ok("listTools")).Select(t => (string)t["id"]));
+    }
+
+    [Fact]
+    public async Task CardsArePinnedGroupedAndReordered()
+    {
+        using var shell = TestShell.Start();
+        await shell.Ok("setPinned", "regex", true);
+        await shell.Ok("setToolGroup", "regex", "  Work   Tools ");
+        // Only the slots of the listed cards change: excalidraw and translator swap places.
+        var tools = await shell.Ok("reorderTools", (object)new[] { "translator", "excalidraw" });
+        Assert.Equal(new[] { "regex", "translator", "excalidraw", "notes", "lab" }, tools["tools"].Select(t => (string)t["id"]));
+        JToken regex = tools["tools"][0];
+        Assert.Equal((true, "Work Tools"), ((bool)regex["pinned"], (string)regex["group"]));
+        Assert.Equal("分组名称不能超过 20 个字符", await shell.Error("setToolGroup", "regex", new string('x', 21)));
+        await shell.Ok("setPinned", "regex", false);
+        Assert.Equal("translator", (string)(await shell.Ok("listTools"))[0]["id"]);
+    }
+
+    [Fact]
+    public async Task SpacesAreRenamedWithTheirCardsReorderedAndDeleted()
+    {
+        using var shell = TestShell.Start();
+        var spaces = await shell.Ok("listSpaces");
+        Assert.Equal(new[] { "常用:3", "开发:2" }, spaces["spaces"].Select(s => s["name"] + ":" + s["count"]));
+        Assert.Equal(0, (int)spaces["loose"]);
+
+        var renamed = await shell.Ok("saveSpace", new JObject { ["oldName"] = "开发", ["name"] = "编程", ["color"] = "#123456" });
+        Assert.Equal(new[] { "常用:3", "编程:2" }, renamed["spaces"].Select(s => s["name"] + ":" + s["count"]));
+        Assert.Equal("编程", (string)renamed["tools"].Single(t => (string)t["id"] == "lab")["group"]);
+        Assert.Equal("已经有同名空间", await shell.Error("saveSpace", new JObject { ["oldName"] = "编程", ["name"] = "常用" }));
+
+        var ordered = await shell.Ok("reorderSpaces", (object)new[] { "编程", "nope" });
+        Assert.Equal(new[] { "编程", "常用" }, ordered["spaces"].Select(s => (string)s["name"]));
+
+        var deleted = await shell.Ok("deleteSpace", "常用");
+        Assert.Equal(new[] { "编程" }, deleted["spaces"].Select(s => (string)s["name"]));
+        Assert.Equal(3, (int)deleted["loose"]);
+        Assert.Equal("空间不存在，可能已被删除", await shell.Error("deleteSpace", "常用"));
+    }
+
+    [Fact]
+    public async Task ProbeUrlReadsTitleDescriptionAndIcon()
+    {
+        using var server = new LocalServer();
+        server.Routes["/page"] = (200, "<html><head><title> Demo &amp; Page </title><meta property='og:description' content='A  demo'>" +
+                                       "<link href=\"/static/i.png\" rel=\"shortcut icon\"></head><body></body></html>");
+        server.Routes["/bare"] = (200, "<title>Bare</title>");
+        using var shell = TestShell.Start();
+        var page = await shell.Ok("probeUrl", server.Url + "page");
+        Assert.Equal(("Demo & Page", "A demo", server.Url + "static/i.png"), ((string)page["title"], (string)page["description"], (string)page["icon"]));
+        var bare = await shell.Ok("probeUrl", server.Url + "bare");
+        Assert.Equal(("Bare", "", server.Url + "favicon.ico"), ((string)bare["title"], (string)bare["description"], (string)bare["icon"]));
+        Assert.Equal("网页返回 404 Not Found", await shell.Error("probeUrl", server.Url + "missing"));
+        Assert.Equal("只支持 http:// 或 https:// 地址", await shell.Error("probeUrl", "ftp://a.example/"));
+    }
+
+    [Fact]
+    public async Task QrImagesDecodeToTheAddressAndTheCard()
+    {
+        using var shell = TestShell.Start();
+        Assert.Equal("https://excalidraw.com/", Decode((await shell.Ok("toolQr", "excalidraw"))["image"]));
+        var card = JObject.Parse(Decode((await shell.Ok("shareQr", "notes"))["image"]));
+        Assert.Equal(("便签", "notes", "notes.html"), ((string)card["name"], (string)card["tools"][0]["id"], (string)card["tools"][0]["path"]));
+        Assert.Equal("本地页面没有可以分享的网址", await shell.Error("toolQr", "notes"));
+    }
+
+    [Fact]
+    public async Task CheckToolsReportsOkAuthAndDown()
+    {
+        using var server = new LocalServer();
+        server.Routes["/ok"] = (200, "fine");
+        server.Routes["/login"] = (401, "who");
+        server.Routes["/forbid"] = (403, "no");
+        using var shell = TestShell.Start();
+        var targets = new Dictionary<string, string>
+        {
+            ["ok"] = server.Url + "ok", ["login"] = server.Url + "login", ["forbid"] = server.Url + "forbid",
+            ["gone"] = server.Url + "gone", ["closed"] = "http://127.0.0.1:" + LocalServer.FreePort() + "/"
+        };
+        foreach (var t in targets)
+            await shell.Ok("saveTool", new JObject { ["name"] = t.Key, ["kind"] = "online", ["location"] = t.Value });
+        var report = (await shell.Ok("checkTools", (object)targets.Keys.ToArray())).ToDictionary(r => (string)r["id"]);
+        Assert.Equal(5, report.Count);
+        Assert.Equal(("ok", 200), ((string)report["ok"]["status"], (int)report["ok"]["code"]));
+        Assert.Equal(("auth", 401), ((string)report["login"]["status"], (int)report["login"]["code"]));
+        Assert.Equal(("auth", 403), ((string)report["forbid"]["status"], (int)report["forbid"]["code"]));
+        Assert.Equal(("down", 404), ((string)report["gone"]["status"], (int)report["gone"]["code"]));
+        Assert.Equal(("down", 0), ((string)report["closed"]["status"], (int)report["closed"]["code"]));
+        Assert.NotEqual("", (string)report["closed"]["error"]);
+    }
+
+    [Fact]
+    public async Task AStoreItemBecomesAnInstalledOnlineCard()
+    {
+        using var shell = TestShell.Start();
+        var store = await shell.Ok("listStore");
+        Assert.False((bool)store["items"].Single(i => (string)i["id"] == "photopea")["installed"]);
+        var result = await shell.Ok("installStoreItem", "photopea");
+        Assert.Equal("photopea", (string)result["id"]);
+        Assert.True((bool)result["store"]["items"].Single(i => (string)i["id"] == "photopea")["installed"]);
+        JToken card = (await shell.Ok("listTools")).Single(t => (string)t["id"] == "photopea");
+        Assert.Equal(("Photopea", "online", "https://www.photopea.com/"), ((string)card["name"], (string)card["kind"], (string)card["location"]));
+        Assert.Equal("没有这个精选项目：nope", await shell.Error("installStoreItem", "nope"));
+    }
+
+    [Fact]
+    public async Task AScenesToolsOpenAsTabsAndMissingOnesAreReported()
+    {
+        using var shell = TestShell.Start();
+        JToken writing = (await shell.Ok("listScenes")).Single(s => (string)s["id"] == "writing");
+        Assert.Equal(new[] { "notes", "translator" }, writing["tools"].Select(t => (string)t["id"]));
+        var opened = await shell.Ok("openScene", "writing");
+        Assert.Equal(new[] { "notes", "translator" }, opened["opened"].Select(t => (string)t));
+        await shell.Until(() => shell.Tabs().Count == 3, "the scene's tabs");
+        Assert.Equal(new[] { "home", "tool-notes", "tool-translator" }, shell.Tabs().Select(t => t.Id));
+
+        await shell.Ok("deleteTool", "regex");
+        Assert.Equal(new[] { "regex" }, (await shell.Ok("listScenes")).Single(s => (string)s["id"] == "debug")["missing"].Select(t => (string)t));
+        var debug = await shell.Ok("openScene", "debug");
+        Assert.Equal(new[] { "lab" }, debug["opened"].Select(t => (string)t));
+        Assert.Equal(new[] { "regex" }, debug["missing"].Select(t => (string)t));
+        Assert.Equal("没有这个场景：nope", await shell.Error("openScene", "nope"));
+    }
+
+    [Fact]
+    public async Task AWorkspaceKeepsTheOpenTabsAndBringsThemBack()
+    {
+        using var shell = TestShell.Start();
+        Assert.Equal("没有打开的工具标签，不能保存工作区", await shell.Error("saveWorkspace", "空"));
+        CoreWebView2 notes = await Open(shell, "notes"), board = await Open(shell, "excalidraw");
+        var saved = await shell.Ok("saveWorkspace", " 上午 ");
+        JToken ws = saved.Single();
+        Assert.Equal(("上午", 2), ((string)ws["name"], (int)ws["tabCount"]));
+        await PageSide.CallAsync(notes, "closeTab");
+        await PageSide.CallAsync(board, "closeTab");
+        Assert.Single(shell.Tabs());
+
+        var opened = await shell.Ok("openWorkspace", (string)ws["id"]);
+        Assert.Equal((2, 0), ((int)opened["opened"], (int)opened["missing"]));
+        Assert.Equal(new[] { "home", "tool-notes", "tool-excalidraw" }, shell.Tabs().Select(t => t.Id));
+        Assert.Equal((string)ws["id"], (string)(await shell.Ok("listWorkspaces")).Single()["id"]);
+
+        Assert.Empty(await shell.Ok("deleteWorkspace", (string)ws["id"]));
+        Assert.Equal("工作区不存在，可能已被删除", await shell.Error("openWorkspace", (string)ws["id"]));
+    }
+
+    [Fact]
+    public async Task AToolPackageFileCarriesCardsAndIconsBack()
+    {
+        using var shell = TestShell.Start();
+        string dir = TestShell.Temp("pkg"), icon = Path.Combine(dir, "wiki.png"), package = Path.Combine(dir, "wiki.tinytools");
+        using (var bitmap = new Bitmap(8, 8)) bitmap.Save(icon, System.Drawing.Imaging.ImageFormat.Png);
+        JObject Wiki(string url) => new JObject { ["name"] = "Wiki", ["kind"] = "online", ["location"] = url, ["icon"] = icon };
+        await shell.Ok("saveTool", Wiki("https://wiki.example/"));
+
+        JToken exported;
+        using (Dialogs.Answer(shell, package)) exported = await shell.Ok("exportToolPackage", "Wiki");
+        Assert.Equal((package, 1), ((string)exported["path"], (int)exported["count"]));
+        using (var zip = ZipFile.OpenRead(package))
+            Assert.Equal(new[] { "icons/Wiki.png", "package.json" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+
+        // The same id at the same address is updated in place; at another address it comes in renamed.
+        JToken same;
+        using (Dialogs.Answer(shell, package)) same = await shell.Ok("importToolPackage");
+        Assert.Equal((false, 0, 1), ((bool)same["canceled"], (int)same["added"], (int)same["updated"]));
+        await shell.Ok("saveTool", new JObject(Wiki("https://other.example/")) { ["id"] = "Wiki" });
+        JToken renamed;
+        using (Dialogs.Answer(shell, package)) renamed = await shell.Ok("importToolPackage");
+        Assert.Equal((1, 0), ((int)renamed["added"], (int)renamed["updated"]));
+        JToken card = renamed["tools"].Single(t => (string)t["id"] == "Wiki2");
+        Assert.Equal("https://wiki.example/", (string)card["location"]);
+        Assert.StartsWith(Path.Combine(shell.DataDir, "toolpackages"), (string)card["iconRaw"]);
+        Assert.True(File.Exists((string)card["iconRaw"]));
+        Assert.StartsWith("data:image/png;base64,", (string)card["icon"]);
+    }
+
+    [Fact]
+    public async Task APackageFromAnAddressIsRememberedAndSyncedAgain()
+    {
+        using var server = new LocalServer();
+        string Pack(string name) => new JObject { ["name"] = "订阅包", ["tools"] = new JArray(new JObject { ["id"] = "ping", ["name"] = name, ["url"] = server.Url + "ping" }) }.ToString();
+        server.Routes["/pack.json"] = (200, Pack("Ping"));
+        using var shell = TestShell.Start();
+        var imported = await shell.Ok("importToolPackageUrl", server.Url + "pack.json");
+        Assert.Equal(("订阅包", 1), ((string)imported["name"], (int)imported["added"]));
+        var source = (JObject)(await shell.Ok("listToolPackageSources")).Single();
+        Assert.Equal((server.Url + "pack.json", 1), ((string)Prop(source, "url"), (int)Prop(source, "lastCount")));
+
+        server.Routes["/pack.json"] = (200, Pack("Ping 2"));
+        var synced = await shell.Ok("syncToolPackages");
+        Assert.Equal((1, 0), ((int)synced["merged"], (int)synced["failed"]));
+        Assert.Equal("Ping 2", (string)synced["tools"].Single(t => (string)t["id"] == "ping")["name"]);
+
+        server.Routes["/pack.json"] = (500, "broken");
+        var failed = await shell.Ok("syncToolPackages");
+        Assert.Equal((0, 1), ((int)failed["merged"], (int)failed["failed"]));
+        Assert.Contains("500", (string)Prop((JObject)failed["sources"].Single(), "lastError"));
+        Assert.Contains("ping", (await shell.Ok("listTools")).Select(t => (string)t["id"]));
+    }
+
+    [Fact]
+    public async Task WithoutAPageScriptEngineOfflineCopiesEndInTheirErrorPath()
+    {
+        using var shell = TestShell.Start();
+        CoreWebView2 board = await Open(shell, "excalidraw");
+        // The automatic copy after navigation runs Readability in the page; "null" comes back, so nothing is written.
+        await shell.Until(() => board.ExecutedScripts.Any(s => s.Contains("charThreshold") && s.Contains("function Readability")), "the automatic offline copy");
+        Assert.Equal("页面没有返回可读正文，请刷新页面后重试", (string)(await PageSide.CallAsync(board, "saveOffline"))["error"]);
+        Assert.False(Directory.Exists(Path.Combine(shell.DataDir, "offline", "excalidraw")));
+        Assert.Equal("只有在线工具的标签可以保存离线副本", await shell.Error("saveOffline"));
+    }
+
+    [Fact]
+    public async Task SavedOfflineCopiesAreListedAndOpened()
+    {
+        using var shell = TestShell.Start();
+        string root = Path.Combine(shell.DataDir, "offline");
+        Directory.CreateDirectory(Path.Combine(root, "notes"));
+        File.WriteAllText(Path.Combine(root, "notes", "index.html"), "<html><head><title>便签 离线</title></head><body>x</body></html>");
+        File.WriteAllText(Path.Combine(root, "notes", "meta.json"), new JObject { ["id"] = "notes", ["name"] = "便签", ["url"] = "https://n.example/" }.ToString());
+        Directory.CreateDirectory(Path.Combine(root, "broken"));
+        File.WriteAllText(Path.Combine(root, "broken", "meta.json"), "{");
+        Assert.Equal(new[] { "notes" }, (await shell.Ok("listOfflineCache")).Select(m => (string)m["id"]));
+
+        var opened = await shell.Ok("openOfflineCache", "notes");
+        string tabId = (string)opened["tab"];
+        var tab = shell.Tabs().Single(t => t.Id == tabId);
+        Assert.Equal(("Local", (string)null), (tab.Kind, tab.ToolId));
+        await shell.Until(() => shell.Core(tabId)?.DocumentTitle == "便签 离线", "the offline page");
+        Assert.Equal("这个工具还没有离线副本", await shell.Error("openOfflineCache", "regex"));
+    }
+
+    [Fact]
+    public void OfflinePagesAreBuiltFromTheScriptResult()
+    {
+        object Call(string name, params object[] args) => typeof(ShellWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        Assert.Equal("t", (string)((JObject)Call("ParseScriptObject", "{\"title\":\"t\"}"))["title"]);
+        Assert.Equal("t", (string)((JObject)Call("ParseScriptObject", "\"{\\\"title\\\":\\\"t\\\"}\""))["title"]);
+        foreach (string raw in new[] { "null", "42", "\"text\"", "{broken", "" }) Assert.Null(Call("ParseScriptObject", raw));
+
+        string html = (string)Call("BuildOfflineHtml", "<T&>", "https://a.example/?x=1&y=2", "by <me>", "<p>body</p>");
+        Assert.Contains("<title>&lt;T&amp;&gt;</title>", html);
+        Assert.Contains("<div class=\"meta\">by &lt;me&gt;</div>", html);
+        Assert.Contains("<a href=\"https://a.example/?x=1&amp;y=2\">", html);
+        Assert.Contains("<article><p>body</p></article>", html);
+        Assert.Contains("<title>离线副本</title>", (string)Call("BuildOfflineHtml", " ", "u", "", ""));
+    }
+
+    [Fact]
+    public async Task UnreadCountsComeFromTheTitlesOfBackgroundTabs()
+    {
+        using var shell = TestShell.Start();
+        CoreWebView2 board = await Open(shell, "excalidraw"), translator = await Open(shell, "translator"), regex = await Open(shell, "regex");
+        board.SetTitleFromPage("Mail (5)");
+        translator.SetTitleFromPage("[99+] Inbox");
+        regex.SetTitleFromPage("(3) Chat");
+        var unread = await shell.Ok("getUnread");
+        Assert.Equal(new[] { "tool-excalidraw:5", "tool-translator:99", "tool-regex:0" }, unread["tabs"].Select(t => t["id"] + ":" + t["unread"]));
+        Assert.Equal(104, (int)unread["total"]);
+        await PageSide.CallAsync(board, "homeShortcut");
+        board.SetTitleFromPage("Mail");
+        Assert.Equal(99, (int)(await shell.Ok("getUnread"))["total"]);
+    }
+
+    [Fact]
+    public async Task PermissionsFollowSiteRulesThenGlobalRulesAndAreAudited()
+    {
+        using var shell = TestShell.Start();
+        var rules = new JObject
+        {
+            ["camera"] = "deny", ["microphone"] = " Allow ",
+            ["sites"] = new JArray(new JObject { ["host"] = "*.example.com", ["key"] = "camera", ["policy"] = "allow" },
+                                   new JObject { ["host"] = "https://bad.org/x", ["key"] = "microphone", ["policy"] = "deny" })
+        };
+        var view = await shell.Ok("setPermissions", rules);
+        Assert.Equal(("deny", "allow"), ((string)view["camera"], (string)view["microphone"]));
+        Assert.Equal(new[] { "*.example.com:camera:allow", "bad.org:microphone:deny" }, view["sites"].Select(s => s["host"] + ":" + s["key"] + ":" + s["policy"]));
+
+        CoreWebView2PermissionState Ask(CoreWebView2PermissionKind kind, string uri) => shell.Home.RequestPermissionFromPage(kind, uri).State;
+        Assert.Equal(CoreWebView2PermissionState.Allow, Ask(CoreWebView2PermissionKind.Camera, "https://meet.example.com/room"));
+        Assert.Equal(CoreWebView2PermissionState.Deny, Ask(CoreWebView2PermissionKind.Camera, "https://example.com/"));
+        Assert.Equal(CoreWebView2PermissionState.Deny, Ask(CoreWebView2PermissionKind.Microphone, "https://bad.org/"));
+        Assert.Equal(CoreWebView2PermissionState.Allow, Ask(CoreWebView2PermissionKind.Microphone, "https://good.org/"));
+        using (var dialogs = Dialogs.Answer(shell, "Yes"))
+        {
+            Assert.Equal(CoreWebView2PermissionState.Allow, Ask(CoreWebView2PermissionKind.Geolocation, "https://map.org/"));
+            Assert.Contains("定位", dialogs.Texts.Single());
+        }
+
+        var audit = (await shell.Ok("getPermissions"))["audit"].Select(a => a["host"] + ":" + a["key"] + ":" + a["policy"] + ":" + a["result"] + ":" + a["source"]);
+        Assert.Equal(new[]
+        {
+            "map.org:geolocation:ask:allow:global", "good.org:microphone:allow:allow:global", "bad.org:microphone:deny:deny:site:bad.org",
+            "example.com:camera:deny:deny:global", "meet.example.com:camera:allow:allow:site:meet.example.com"
+        }, audit);
+
+        Assert.Equal("权限策略只能是 ask、allow 或 deny", await shell.Error("setPermissions", new JObject { ["camera"] = "maybe" }));
+        var cleared = await shell.Ok("setPermissions", new JObject { ["clearAudit"] = true });
+        Assert.Empty(cleared["audit"]);
+        Assert.Equal("deny", (string)cleared["camera"]);
+    }
+
+    [Fact]
+    public async Task DownloadsLandUnderAUniqueNameAndAreListedCancelledAndCleared()
+    {
+        using var shell = TestShell.Start();
+        string folder = Path.Combine(shell.DataDir, "downloads"), source = Path.Combine(TestShell.Temp("dl"), "src.pdf");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "report.pdf"), "old");
+        File.WriteAllText(source, "new report");
+
+        var done = shell.Home.StartDownloadFromPage("http://127.0.0.1:9/files/report.pdf", source);
+        Assert.Equal(Path.Combine(folder, "report (2).pdf"), done.ResultFilePath);
+        Assert.Equal("new report", File.ReadAllText(done.ResultFilePath));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "report.pdf")));
+        var paused = shell.Home.StartDownloadFromPage("http://127.0.0.1:9/files/big.zip", source, startPaused: true);
+
+        await shell.Ok("openDownloadCenter");
+        var form = shell.Field<DownloadCenterForm>("_downloadForm");
+        var list = shell.OnUi(() => (ListView)typeof(DownloadCenterForm).GetField("_list", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
+        List<string> Rows() => shell.OnUi(() => list.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text).ToList());
+        Assert.Equal(new[] { "big.zip|下载中 0%", "report (2).pdf|已完成" }, Rows());
+
+        shell.OnUi(() => { list.Items[0].Selected = true; Click(form, "取消下载"); });
+        Assert.Equal(CoreWebView2DownloadState.Interrupted, paused.State);
+        await shell.Until(() => Rows()[0] == "big.zip|已中断：UserCanceled", "the cancelled row");
+        shell.OnUi(() => Click(form, "清除已完成"));
+        Assert.Empty(Rows());
+        Assert.True(File.Exists(done.ResultFilePath));
+    }
+
+    [Fact]
+    public async Task AFileReachesTheToolsTabByDropPickerAndIpc()
+    {
+        using var shell = TestShell.Start(new { singleInstance = true });
+        string file = Path.Combine(TestShell.Temp("file"), "a b.txt");
+        File.WriteAllText(file, "hello");
+        bool Handed(CoreWebView2 core) => core.ExecutedScripts.Any(s => s.Contains("tinyshell-file") && s.Contains(file));
+
+        // openfile over the single-instance pipe: a new tab for the tool, which gets the file once loaded.
+        using (var second = new SingleInstance(ShellPaths.Sanitize(shell.Name))) second.NotifyRunning("notes", file);
+        await shell.Until(() => shell.Tabs().Any(t => t.Id == "tool-notes") && shell.Core("tool-notes") != null && Handed(shell.Core("tool-notes")), "the IPC file to reach notes");
+        Assert.Contains("pending file for notes: " + file, shell.LogText());
+
+        // Dropped on the active tool tab.
+        CoreWebView2 regex = await Open(shell, "regex");
+        DragEventArgs Drop() => new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+        shell.Invoke("OnFileDrop", shell.Window, Drop());
+        await shell.Until(() => Handed(regex), "the dropped file to reach regex");
+
+        // Dropped on the home page away from any card: the chooser offers the tools, the first is taken.
+        await shell.Ok("homeShortcut");
+        using (Dialogs.Answer(shell, "OK")) shell.Invoke("OnFileDrop", shell.Window, Drop());
+        await shell.Until(() => shell.Core("tool-excalidraw") is { } c && Handed(c), "the chosen tool to get the file");
+
+        // pickFileForTool: the file dialog's answer goes to the tool; cancelling opens nothing.
+        JToken picked;
+        using (Dialogs.Answer(shell, file)) picked = await shell.Ok("pickFileForTool", "translator");
+        Assert.Equal(file, (string)picked["path"]);
+        await shell.Until(() => shell.Core("tool-translator") is { } c && Handed(c), "the picked file to reach translator");
+        using (Dialogs.Answer(shell, new string[] { null })) Assert.True((bool)(await shell.Ok("pickFileForTool", "lab"))["canceled"]);
+        Assert.DoesNotContain(shell.Tabs(), t => t.Id == "tool-lab");
+    }
+
+    [Fact]
+    public async Task ReaderAndFindAreRefusedOnTheWrongTabsAndFollowTheScriptResult()
+    {
+        using var shell = TestShell.Start();
+        Assert.Equal("阅读模式只适用于在线工具", await shell.Error("toggleReader"));
+        var find = await shell.Ok("findInPage");
+        Assert.Equal((true, true), ((bool)find["ok"], (bool)find["home"]));
+        Assert.Contains(shell.Home.ExecutedScripts, s => s.Contains("getElementById('q')") && s.Contains("q.focus()"));
+
+        CoreWebView2 notes = await Open(shell, "notes");
+        Assert.Equal("阅读模式只适用于在线工具", (string)(await PageSide.CallAsync(notes, "toggleReader"))["error"]);
+
+        CoreWebView2 board = await Open(shell, "excalidraw");
+        Assert.Equal("阅读模式没有返回结果，请刷新页面后重试", (string)(await PageSide.CallAsync(board, "toggleReader"))["error"]);
+        Assert.Contains(board.ExecutedScripts, s => s.Contains("__tinyReaderOn") && s.Contains("function Readability"));
+        var state = await PageSide.CallAsync(board, "findInPage");
+        Assert.Equal("null", (string)state["result"]["state"]);
+        string findBar = File.ReadAllText(Path.Combine((string)(await shell.Ok("getConfig"))["webRoot"], "assets", "FindBar.js"));
+        Assert.Contains(findBar, board.ExecutedScripts);
+    }
+
+    // ----- helpers -----
+
+    /// <summary>Opens a card from the home page and waits until its tab's page has loaded.</summary>
+    private static async Task<CoreWebView2> Open(TestShell shell, string toolId)
+    {
+        await shell.Ok("openTool", toolId);
+        CoreWebView2 core = null;
+        await shell.Until(() => shell.Tabs().Any(t => t.Id == "tool-" + toolId) && (core = shell.Core("tool-" + toolId)) != null && core.Source != "about:blank", "the tab of " + toolId);
+        return core;
+    }
+
+    private static string Decode(JToken dataUri)
+    {
+        string uri = (string)dataUri;
+        using var bitmap = new Bitmap(new MemoryStream(Convert.FromBase64String(uri.Substring(uri.IndexOf(',') + 1))));
+        return new ZXing.BarcodeReader().Decode(bitmap)?.Text;
+    }
+
+    private static JToken Prop(JObject o, string name) => o.GetValue(name, StringComparison.OrdinalIgnoreCase);
+
+    private static void Click(Control root, string text)
+    {
+        Button button = All(root).OfType<Button>().First(b => b.Text == text);
+        button.PerformClick();
+    }
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+}
+
+/// <summary>An HTTP server on a free 127.0.0.1 port answering each path from Routes (404 otherwise).</summary>
+internal sealed class LocalServer : IDisposable
+{
+    private readonly HttpListener _listener = new HttpListener();
+    public readonly ConcurrentDictionary<string, (int Code, string Body)> Routes = new();
+    public string Url { get; }
+
+    public LocalServer()
+    {
+        Url = "http://127.0.0.1:" + FreePort() + "/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = Task.Run(Serve);
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private async Task Serve()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); } catch (Exception) { return; }
+            var (code, body) = Routes.TryGetValue(context.Request.Url.AbsolutePath, out var route) ? route : (404, "not found");
+            context.Response.StatusCode = code;
+            context.Response.ContentType = "text/html; charset=utf-8";
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            if (context.Request.HttpMethod != "HEAD")
+            {
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
