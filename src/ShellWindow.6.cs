@@ -50,6 +50,7 @@ namespace TinyShell
             {
                 var check = await UpdateChecker.CheckAsync(urls, Program.VersionText());
                 var info = check.Info;
+                _lab.RaiseEvent("update", "检查更新", check.SourceUrl ?? "", "本次 " + Program.VersionText() + " / 云端 " + (info?.Version ?? "-"));
                 // A null Info and an equal or older version both count as up to date.
                 if (info == null || !UpdateChecker.IsNewer(info.Version, Program.VersionText()))
                 {
@@ -146,6 +147,7 @@ namespace TinyShell
                 var msg = ex is UpdateChecker.UpdateCheckException p
                     ? (manual ? p.Message : p.ShortMessage)
                     : (ex is UpdateService.UpdateDownloadException d ? (manual ? d.Message : d.ShortMessage) : "更新失败：" + ex.Message);
+                _lab.RaiseEvent("update", "升级失败", "", msg);
                 if (manual) MessageBox.Show(this, msg, _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 else _tray?.ShowBalloonTip(2500, _config.DisplayTitle, "更新失败：" + msg, ToolTipIcon.Warning);
             }
