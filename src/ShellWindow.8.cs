@@ -250,7 +250,7 @@ namespace TinyShell
             LayoutViews();
             RefreshTabBar();
             UpdateWindowTitle();
-            SaveTabsState();
+            if (_started) SaveTabsState();
         }
 
         private void ShowSplit(Tab active, Tab partner)

@@ -62,6 +62,15 @@ internal sealed class TestShell : IDisposable
         var shell = new TestShell(name, configPath);
         shell.Home = PageSide.StartShell(new[] { "--config", configPath }.Concat(args).ToArray(), out Task<int> exited);
         shell.Exited = exited;
+        // Mono posts every WinForms await continuation to one static control, made by the first
+        // shell of the process and destroyed when that shell's message loop ends: each shell gets
+        // a live one, or awaits in later shells would never resume.
+        shell.OnUi(() =>
+        {
+            var control = new Control();
+            control.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, control);
+        });
         return shell;
     }
 
