@@ -15,7 +15,7 @@ export MONO_IOMAP=all
 # Each run keeps its data roots (ShellPaths.DataRoot) in a fresh folder.
 export XDG_DATA_HOME=$(mktemp -d)
 log=$(mktemp)
-xvfb-run -a dotnet test tests/TinyShell.Tests/TinyShell.Tests.csproj --no-build -nologo -v q "$@" 2>&1 | tee "$log"
+timeout 2400 xvfb-run -a dotnet test tests/TinyShell.Tests/TinyShell.Tests.csproj --no-build -nologo -v q "$@" 2>&1 | tee "$log"
 code=${PIPESTATUS[0]}
 # The plain closing line: N passed, N failed.
 line=$(grep -E "(Passed|Failed)!" "$log" | tail -1)

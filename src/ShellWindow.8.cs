@@ -138,6 +138,7 @@ namespace TinyShell
             _host = new Panel { BackColor = BackColor };
             Controls.Add(_host);
             Controls.Add(_tabBar);
+            if (config.AutoStart && !Startup.IsEnabled(appId)) Startup.Enable(appId, StartupCommand());
             if (config.Tray) BuildTray();
             EnableDragAndDrop();
 
@@ -152,7 +153,6 @@ namespace TinyShell
                 instance.OpenRequested += OnOpenRequested;
                 instance.OpenFileRequested += OnOpenFileRequested;
             }
-            if (config.AutoStart && !Startup.IsEnabled(appId)) Startup.Enable(appId, StartupCommand());
         }
 
         /// <summary>窗口第一次显示后启动网页内核、首页和上次的标签。</summary>

@@ -518,7 +518,11 @@ namespace TinyShell
             try
             {
                 if (!File.Exists(StatePath)) return new SyncState();
-                return JsonConvert.DeserializeObject<SyncState>(File.ReadAllText(StatePath), AppConfig.JsonSettings) ?? new SyncState();
+                SyncState state = JsonConvert.DeserializeObject<SyncState>(File.ReadAllText(StatePath), AppConfig.JsonSettings) ?? new SyncState();
+                // The camelCase settings write the ids as keys in camelCase ("SyncCard" → "syncCard"), and
+                // the loaded dictionary lost its comparer: ids match ignoring case again.
+                state.Tools = new Dictionary<string, ToolState>(state.Tools ?? new Dictionary<string, ToolState>(), StringComparer.OrdinalIgnoreCase);
+                return state;
             }
             catch (Exception ex)
             {

@@ -165,7 +165,7 @@ public class CardTests
         var targets = new Dictionary<string, string>
         {
             ["ok"] = server.Url + "ok", ["login"] = server.Url + "login", ["forbid"] = server.Url + "forbid",
-            ["gone"] = server.Url + "gone", ["closed"] = "http://127.0.0.1:" + LocalServer.FreePort() + "/"
+            ["gone"] = server.Url + "gone", ["closed"] = "http://127.0.0.1:" + TestShell.FreePort() + "/"
         };
         foreach (var t in targets)
             await shell.Ok("saveTool", new JObject { ["name"] = t.Key, ["kind"] = "online", ["location"] = t.Value });
@@ -511,19 +511,10 @@ internal sealed class LocalServer : IDisposable
 
     public LocalServer()
     {
-        Url = "http://127.0.0.1:" + FreePort() + "/";
+        Url = "http://127.0.0.1:" + TestShell.FreePort() + "/";
         _listener.Prefixes.Add(Url);
         _listener.Start();
         _ = Task.Run(Serve);
-    }
-
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private async Task Serve()

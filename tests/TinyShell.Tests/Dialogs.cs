@@ -21,10 +21,11 @@ internal static class Dialogs
         private readonly Timer _timer;
         private readonly TaskCompletionSource<bool> _done = new TaskCompletionSource<bool>();
 
-        /// <summary>The text of each message box (or the title of each form) answered, in order.</summary>
+        /// <summary>The text of each message box (the title of other forms) answered, in order; then
+        /// "unexpected: ..." for each dialog beyond the answers, which is cancelled.</summary>
         public List<string> Texts { get; } = new List<string>();
 
-        /// <summary>Completes when every answer has been given.</summary>
+        /// <summary>Completes once every answer has been given.</summary>
         public Task Done => _done.Task;
 
         public Session(TestShell shell, string[] answers)
@@ -32,17 +33,22 @@ internal static class Dialogs
             _shell = shell;
             _answers = new Queue<string>(answers);
             if (_answers.Count == 0) _done.TrySetResult(true);
-            _timer = shell.OnUi(() => new Timer { Interval = 100 });
+            _timer = shell.OnUi(() => new Timer { Interval = 100, Enabled = true });
             _timer.Tick += (_, _) => Tick();
-            shell.OnUi(() => _timer.Start());
         }
 
         private void Tick()
         {
-            if (_answers.Count == 0) return;
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired && !_seen.Contains(f));
             if (form == null) return;
             _seen.Add(form);
+            if (_answers.Count == 0)
+            {
+                // One more dialog than answers: cancelled, so the test fails instead of hanging.
+                Texts.Add("unexpected: " + (Get(form, form.GetType(), "msgbox_text") ?? form.Text));
+                form.DialogResult = DialogResult.Cancel;
+                return;
+            }
             string answer = _answers.Dequeue();
             try { Handle(form, answer); }
             finally { if (_answers.Count == 0) _done.TrySetResult(true); }
@@ -52,58 +58,50 @@ internal static class Dialogs
         {
             if (form.GetType().FullName == "System.Windows.Forms.MessageBox+MessageBoxForm")
             {
-                Texts.Add((string)form.GetType().GetField("msgbox_text", Any).GetValue(form));
-                var buttons = ((Button[])form.GetType().GetField("buttons", Any).GetValue(form)).Where(b => b != null).ToList();
-                string want = Norm(answer);
-                Button button = buttons.FirstOrDefault(b => Norm(b.Text) == want)
-                    ?? throw new InvalidOperationException("no button " + answer + " among " + string.Join(",", buttons.Select(b => b.Text)));
-                button.PerformClick();
+                Texts.Add((string)Get(form, form.GetType(), "msgbox_text"));
+                var buttons = ((Button[])Get(form, form.GetType(), "buttons")).Where(b => b != null).ToList();
+                (buttons.FirstOrDefault(b => Norm(b.Text) == Norm(answer))
+                    ?? throw new InvalidOperationException("no button " + answer + " among " + string.Join(",", buttons.Select(b => b.Text)))).PerformClick();
                 return;
             }
             Texts.Add(form.Text);
             object dialog = form.GetType().GetField("owner", Any)?.GetValue(form);
-            if (dialog is FileDialog)
+            if (dialog is FileDialog && answer != null)
             {
-                if (answer == null) { Field<Button>(dialog, "cancelButton").PerformClick(); return; }
-                Field<ComboBox>(dialog, "fileNameComboBox").Text = answer;
-                Field<Button>(dialog, "openSaveButton").PerformClick();
-                return;
+                // Mono refuses any name while the dialog shows a missing folder (a Desktop that does not exist).
+                string folder = Path.GetDirectoryName(Path.GetFullPath(answer));
+                while (!Directory.Exists(folder)) folder = Path.GetDirectoryName(folder);
+                object view = Get(dialog, typeof(FileDialog), "mwfFileView");
+                view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, folder });
+                ((ComboBox)Get(dialog, typeof(FileDialog), "fileNameComboBox")).Text = answer;
+                ((Button)Get(dialog, typeof(FileDialog), "openSaveButton")).PerformClick();
             }
-            if (dialog is FolderBrowserDialog folder)
+            else if (dialog is FolderBrowserDialog)
             {
-                if (answer != null) folder.GetType().GetField("selectedPath", Any).SetValue(folder, answer);
+                if (answer != null) typeof(FolderBrowserDialog).GetField("selectedPath", Any).SetValue(dialog, answer);
                 form.DialogResult = answer == null ? DialogResult.Cancel : DialogResult.OK;
-                return;
             }
-            if (answer == null || Norm(answer) == "cancel") { form.DialogResult = DialogResult.Cancel; return; }
-            if (Norm(answer) != "ok")
+            else if (answer == null || Norm(answer) == "cancel") form.DialogResult = DialogResult.Cancel;
+            else
             {
-                var box = form.GetType().GetField("_input", Any)?.GetValue(form) as TextBox
-                    ?? form.Controls.OfType<TextBox>().First();
-                box.Text = answer;
+                if (Norm(answer) != "ok")
+                    (Get(form, form.GetType(), "_input") as TextBox ?? form.Controls.OfType<TextBox>().First()).Text = answer;
+                if (form.AcceptButton is Button accept) accept.PerformClick();
+                else form.DialogResult = DialogResult.OK;
             }
-            if (form.AcceptButton is Button accept) accept.PerformClick();
-            else form.DialogResult = DialogResult.OK;
         }
 
-        private static T Field<T>(object o, string name) => (T)typeof(FileDialog).GetField(name, Any).GetValue(o);
+        private static object Get(object o, Type type, string field) => type.GetField(field, Any)?.GetValue(o);
 
         private static string Norm(string text)
         {
             string t = (text ?? "").Replace("&", "").Trim().ToLowerInvariant();
-            switch (t)
-            {
-                case "是": case "是(y)": return "yes";
-                case "否": case "否(n)": return "no";
-                case "确定": return "ok";
-                case "取消": return "cancel";
-                default: return t;
-            }
+            return t == "是" ? "yes" : t == "否" ? "no" : t == "确定" ? "ok" : t == "取消" ? "cancel" : t;
         }
 
         public void Dispose()
         {
-            try { _shell.OnUi(() => { _timer.Stop(); _timer.Dispose(); }); }
+            try { _shell.OnUi(() => _timer.Dispose()); }
             catch (Exception) { }
         }
     }

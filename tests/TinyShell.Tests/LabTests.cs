@@ -20,22 +20,6 @@ public class LabTests
 {
     private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(10) };
 
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "TinyShell.csproj"))) dir = dir.Parent;
-        return dir?.FullName ?? throw new InvalidOperationException("repo root not found");
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static async Task Eventually(Func<Task<bool>> condition, string what, int ms = 15000)
     {
         var watch = Stopwatch.StartNew();
@@ -51,7 +35,7 @@ public class LabTests
     {
         string folder = TestShell.Temp("lan");
         File.WriteAllText(Path.Combine(folder, "hello.txt"), "你好，手机");
-        int port = FreePort();
+        int port = TestShell.FreePort();
         using var shell = TestShell.Start();
 
         var started = await shell.Ok("labLanStart", folder, port);
@@ -104,7 +88,7 @@ public class LabTests
     [Fact]
     public async Task HttpSendsMethodHeadersAndBodyAndReturnsTheAnswer()
     {
-        int port = FreePort();
+        int port = TestShell.FreePort();
         string url = "http://127.0.0.1:" + port + "/echo/";
         using var server = new HttpListener();
         server.Prefixes.Add(url);
@@ -130,14 +114,14 @@ public class LabTests
         Assert.False((bool)result["truncated"]);
 
         Assert.Contains("只支持 http", await shell.Error("labHttp", "GET", "ftp://127.0.0.1/x", null, null));
-        Assert.Contains("请求失败", await shell.Error("labHttp", "GET", "http://127.0.0.1:" + FreePort() + "/", null, null));
+        Assert.Contains("请求失败", await shell.Error("labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/", null, null));
         Assert.Contains("填写请求地址", await shell.Error("labHttp", "GET", "", null, null));
     }
 
     [Fact]
     public async Task WhisperTranscribesSpeechFromAWav()
     {
-        string root = RepoRoot();
+        string root = TestShell.RepoRoot();
         string oldPath = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "whisper") + Path.PathSeparator + oldPath);
         try
@@ -162,9 +146,9 @@ public class LabTests
     [Fact]
     public async Task OllamaListsModelsAndChatsWithTheStandIn()
     {
-        int port = FreePort();
+        int port = TestShell.FreePort();
         string baseUrl = "http://127.0.0.1:" + port;
-        var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(RepoRoot(), "stubs", "ollama", "ollama_stub.py") + "\" " + port)
+        var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestShell.RepoRoot(), "stubs", "ollama", "ollama_stub.py") + "\" " + port)
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         try
         {
@@ -187,7 +171,7 @@ public class LabTests
             Assert.Contains("not found", await shell.Error("labOllamaChat", baseUrl, "no-such-model", "hi", null));
             Assert.Contains("先读取模型并选择一个", await shell.Error("labOllamaChat", baseUrl, "", "hi", null));
             Assert.Contains("输入对话内容", await shell.Error("labOllamaChat", baseUrl, "stub-echo", " ", null));
-            Assert.Contains("连不上 Ollama", await shell.Error("labOllamaModels", "http://127.0.0.1:" + FreePort()));
+            Assert.Contains("连不上 Ollama", await shell.Error("labOllamaModels", "http://127.0.0.1:" + TestShell.FreePort()));
         }
         finally
         {
@@ -315,7 +299,7 @@ public class LabTests
     public async Task InfoListsTheEventOfAnUpdateCheck()
     {
         // The update source refuses connections: the check at start fails and raises an event.
-        using var shell = TestShell.Start(new { updateUrl = "http://127.0.0.1:" + FreePort() + "/update.json" });
+        using var shell = TestShell.Start(new { updateUrl = "http://127.0.0.1:" + TestShell.FreePort() + "/update.json" });
         JToken info = null;
         await Eventually(async () => ((JArray)(info = await shell.Ok("labInfo"))["events"]).Count > 0, "an update event", 20000);
         var e = info["events"][0];

@@ -117,6 +117,24 @@ internal sealed class TestShell : IDisposable
         return ((Microsoft.Web.WebView2.WinForms.WebView2)Get(tab, "View"))?.CoreWebView2;
     });
 
+    /// <summary>The checkout's root folder (where TinyShell.csproj is), above the test assembly.</summary>
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "TinyShell.csproj"))) dir = dir.Parent;
+        return dir?.FullName ?? throw new InvalidOperationException("TinyShell.csproj not found above the test assembly");
+    }
+
+    /// <summary>A TCP port free on 127.0.0.1 right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public static object Get(object o, string field) => o?.GetType().GetField(field)?.GetValue(o);
 
     /// <summary>Waits until the condition holds (checked on the UI thread), or fails after the timeout.</summary>

@@ -8,13 +8,6 @@ using Xunit;
 
 public class WebAppTests
 {
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(WebAppTests).Assembly.Location));
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "TinyShell.csproj"))) dir = dir.Parent;
-        return dir?.FullName ?? throw new InvalidOperationException("TinyShell.csproj not found above the test assembly");
-    }
-
     private static string WebRoot() => ShellPaths.ResolveWebRoot(AppConfig.Load(null), LaunchOptions.Parse(new string[0])).Root;
 
     [Fact]
@@ -24,7 +17,7 @@ public class WebAppTests
         string root = (string)(await shell.Ok("getConfig"))["webRoot"];
         foreach (string page in new[] { "home.html", "lab.html", "intro.html", "store.json", "scenes.json", "assets/FindBar.js" })
             Assert.True(File.Exists(Path.Combine(root, page)), page);
-        Assert.Equal(File.ReadAllText(Path.Combine(RepoRoot(), "node_modules", "@mozilla", "readability", "Readability.js")),
+        Assert.Equal(File.ReadAllText(Path.Combine(TestShell.RepoRoot(), "node_modules", "@mozilla", "readability", "Readability.js")),
                      File.ReadAllText(Path.Combine(root, "assets", "Readability.js")));
     }
 
@@ -49,7 +42,7 @@ public class WebAppTests
     [Fact]
     public void EveryBridgeMethodThePagesCallIsInTheBridge()
     {
-        string repo = RepoRoot();
+        string repo = TestShell.RepoRoot();
         var cases = new HashSet<string>(Regex.Matches(File.ReadAllText(Path.Combine(repo, "src", "ShellWindow.7.cs")), "case \"(\\w+)\":").Cast<Match>().Select(m => m.Groups[1].Value));
         foreach (string page in new[] { "home.html", "lab.html" })
         {
