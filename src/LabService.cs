@@ -238,7 +238,7 @@ namespace TinyShell
             var model = new[] { programDir, Path.Combine(programDir, "models"), Path.Combine(tools, "whisper"), tools, Path.Combine(_dataDir, "whisper"), _dataDir }
                 .Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "ggml*.bin").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)).FirstOrDefault();
             var watch = Stopwatch.StartNew();
-            var (code, output, error) = await RunAsync(program, (model != null ? "-m " + Quote(model) + " " : "") + "-f " + Quote(path) + " -l auto -nt", programDir).ConfigureAwait(false);
+            var (code, output, error) = await RunAsync(program, (model != null ? "-m " + ShortcutService.Quote(model) + " " : "") + "-f " + ShortcutService.Quote(path) + " -l auto -nt", programDir).ConfigureAwait(false);
             if (code != 0)
                 throw new InvalidOperationException("whisper 转写失败（退出码 " + code + "）：" + string.Join("\n", error.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Reverse().Take(3).Reverse()));
             // Should -nt be ignored, a line reads "[00:00:00.000 --> 00:00:02.000]  text".
@@ -367,7 +367,7 @@ namespace TinyShell
             Directory.CreateDirectory(home);
             var gui = "http://127.0.0.1:" + FreePort(8384) + "/";
             var key = Guid.NewGuid().ToString("N");
-            var psi = new ProcessStartInfo(program, "serve --home " + Quote(home) + " --no-browser --gui-address=" + gui.TrimEnd('/') + " --gui-apikey=" + key)
+            var psi = new ProcessStartInfo(program, "serve --home " + ShortcutService.Quote(home) + " --no-browser --gui-address=" + gui.TrimEnd('/') + " --gui-apikey=" + key)
             {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = home,
             };
@@ -548,8 +548,6 @@ namespace TinyShell
                 .Where(d => d.Length > 0 && d.IndexOfAny(Path.GetInvalidPathChars()) < 0).Select(d => Path.Combine(d, pathName + ext));
             return beside.Concat(onPath).FirstOrDefault(File.Exists);
         }
-
-        private static string Quote(string arg) => "\"" + arg.Replace("\"", "\\\"") + "\"";
 
         private static Task<(int code, string output, string error)> RunAsync(string program, string args, string workDir) => Task.Run(() =>
         {

@@ -412,7 +412,8 @@ namespace TinyShell
             SelectTab(active ?? _tabs.First());
             // The split pair kept by an update restart comes back beside the active tab.
             string splitPath = Path.Combine(_dataDir, "split.txt");
-            Tab partner = File.Exists(splitPath) ? _tabs.FirstOrDefault(t => t.Id == File.ReadAllText(splitPath).Trim()) : null;
+            string partnerId = File.Exists(splitPath) ? File.ReadAllText(splitPath).Trim() : null;
+            Tab partner = partnerId == null ? null : _tabs.FirstOrDefault(t => t.Id == partnerId);
             if (partner != null && active != null && !ReferenceEquals(partner, active)) ShowSplit(active, partner);
             SaveSplitName(false);
             Log.Write("tabs restored: " + opened.Count(t => t != null));

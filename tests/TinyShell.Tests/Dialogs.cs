@@ -20,6 +20,9 @@ internal static class Dialogs
         private readonly HashSet<Form> _seen = new HashSet<Form>();
         private readonly Timer _timer;
         private readonly TaskCompletionSource<bool> _done = new TaskCompletionSource<bool>();
+        private const string MessageBoxForm = "System.Windows.Forms.MessageBox+MessageBoxForm";
+        private Form _current;
+        private string _currentAnswer;
 
         /// <summary>The text of each message box (the title of other forms) answered, in order; then
         /// "unexpected: ..." for each dialog beyond the answers, which is cancelled.</summary>
@@ -40,7 +43,14 @@ internal static class Dialogs
         private void Tick()
         {
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired && !_seen.Contains(f));
-            if (form == null) return;
+            if (form == null)
+            {
+                // A dialog still open after its answer (Mono's file view may not be ready on the first
+                // tick) is answered again.
+                if (_current != null && _current.Visible && !_current.IsDisposed && _current.GetType().FullName != MessageBoxForm)
+                    try { Handle(_current, _currentAnswer); } catch (Exception) { }
+                return;
+            }
             _seen.Add(form);
             if (_answers.Count == 0)
             {
@@ -49,22 +59,24 @@ internal static class Dialogs
                 form.DialogResult = DialogResult.Cancel;
                 return;
             }
-            string answer = _answers.Dequeue();
-            try { Handle(form, answer); }
+            _current = form;
+            _currentAnswer = _answers.Dequeue();
+            Texts.Add(form.GetType().FullName == MessageBoxForm ? (string)Get(form, form.GetType(), "msgbox_text") : form.Text);
+            try { Handle(form, _currentAnswer); }
+            // A message box without that button is cancelled, so the test fails instead of hanging.
+            catch (Exception) { if (form.GetType().FullName == MessageBoxForm) form.DialogResult = DialogResult.Cancel; }
             finally { if (_answers.Count == 0) _done.TrySetResult(true); }
         }
 
         private void Handle(Form form, string answer)
         {
-            if (form.GetType().FullName == "System.Windows.Forms.MessageBox+MessageBoxForm")
+            if (form.GetType().FullName == MessageBoxForm)
             {
-                Texts.Add((string)Get(form, form.GetType(), "msgbox_text"));
                 var buttons = ((Button[])Get(form, form.GetType(), "buttons")).Where(b => b != null).ToList();
                 (buttons.FirstOrDefault(b => Norm(b.Text) == Norm(answer))
                     ?? throw new InvalidOperationException("no button " + answer + " among " + string.Join(",", buttons.Select(b => b.Text)))).PerformClick();
                 return;
             }
-            Texts.Add(form.Text);
             object dialog = form.GetType().GetField("owner", Any)?.GetValue(form);
             if (dialog is FileDialog && answer != null)
             {

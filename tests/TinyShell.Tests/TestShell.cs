@@ -106,14 +106,12 @@ internal sealed class TestShell : IDisposable
 
     /// <summary>The open tabs as (Id, Kind, ToolId, Profile, Title).</summary>
     public List<(string Id, string Kind, string ToolId, string Profile, string Title)> Tabs() => OnUi(() =>
-        ((System.Collections.IEnumerable)typeof(ShellWindow).GetField("_tabs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window))
-            .Cast<object>().Select(t => ((string)Get(t, "Id"), Get(t, "Kind").ToString(), ((ToolDefinition)Get(t, "Tool"))?.Id, (string)Get(t, "Profile"), (string)Get(t, "Title"))).ToList());
+        Field<System.Collections.IEnumerable>("_tabs").Cast<object>().Select(t => ((string)Get(t, "Id"), Get(t, "Kind").ToString(), ((ToolDefinition)Get(t, "Tool"))?.Id, (string)Get(t, "Profile"), (string)Get(t, "Title"))).ToList());
 
     /// <summary>The core of the tab with this id.</summary>
     public CoreWebView2 Core(string tabId) => OnUi(() =>
     {
-        object tab = ((System.Collections.IEnumerable)typeof(ShellWindow).GetField("_tabs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window))
-            .Cast<object>().First(t => (string)Get(t, "Id") == tabId);
+        object tab = Field<System.Collections.IEnumerable>("_tabs").Cast<object>().First(t => (string)Get(t, "Id") == tabId);
         return ((Microsoft.Web.WebView2.WinForms.WebView2)Get(tab, "View"))?.CoreWebView2;
     });
 
