@@ -48,7 +48,7 @@ internal static class Dialogs
                 // A dialog still open after its answer (Mono's file view may not be ready on the first
                 // tick) is answered again.
                 if (_current != null && _current.Visible && !_current.IsDisposed && _current.GetType().FullName != MessageBoxForm)
-                    try { Handle(_current, _currentAnswer); } catch (Exception) { }
+                    try { Handle(_current, _currentAnswer, again: true); } catch (Exception) { }
                 return;
             }
             _seen.Add(form);
@@ -68,7 +68,7 @@ internal static class Dialogs
             finally { if (_answers.Count == 0) _done.TrySetResult(true); }
         }
 
-        private void Handle(Form form, string answer)
+        private void Handle(Form form, string answer, bool again = false)
         {
             if (form.GetType().FullName == MessageBoxForm)
             {
@@ -83,8 +83,9 @@ internal static class Dialogs
                 // Mono refuses any name while the dialog shows a missing folder (a Desktop that does not exist).
                 string folder = Path.GetDirectoryName(Path.GetFullPath(answer));
                 while (!Directory.Exists(folder)) folder = Path.GetDirectoryName(folder);
+                // Once only: changing the folder again would restart the view's listing.
                 object view = Get(dialog, typeof(FileDialog), "mwfFileView");
-                view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, folder });
+                if (!again) view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, folder });
                 ((ComboBox)Get(dialog, typeof(FileDialog), "fileNameComboBox")).Text = answer;
                 ((Button)Get(dialog, typeof(FileDialog), "openSaveButton")).PerformClick();
             }
