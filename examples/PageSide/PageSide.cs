@@ -77,13 +77,18 @@ public static class PageSide
         CoreWebView2 page = StartShell(args, out Task<int> exited);
         Console.WriteLine("home page ready: " + page.Source);
         string line;
+        bool quit = false;
         while (!exited.IsCompleted && (line = Console.ReadLine()) != null)
         {
             if (line.Trim().Length == 0) continue;
             var request = JObject.Parse(line);
+            quit |= (string)request["method"] == "quit";
             var call = CallAsync(page, (string)request["method"], ((JArray)request["args"] ?? new JArray()).ToObject<object[]>());
             Console.WriteLine(call.Result.ToString(Newtonsoft.Json.Formatting.None));
         }
-        return exited.IsCompleted ? exited.Result : 0;
+        // The input has ended: without a quit of its own the shell is ended as quit does; either
+        // way Main returns only once the shell's Main has.
+        if (!quit && !exited.IsCompleted) CallAsync(page, "quit").Wait();
+        return exited.Result;
     }
 }
