@@ -193,8 +193,6 @@ namespace TinyShell
 
             if (_config.RememberTabs) await RestoreTabsAsync();
             StartHotReload();
-            // The lab page ships inside the exe; cards saved before it existed get it added.
-            if (_catalog.AppendEmbeddedTools(new[] { "lab" }, _toolsSavePath)) _catalog = ToolCatalog.Load(_toolsSavePath);
             _started = true;
             Log.Write("shell started: " + _appId);
 
@@ -445,6 +443,7 @@ namespace TinyShell
         public Image Icon { get; set; }
         public bool Closable { get; set; }
         public Color Accent { get; set; }
+        public int Unread { get; set; }
     }
 
     /// <summary>顶部标签条：点标签切换，点 × 关闭。</summary>
@@ -498,7 +497,18 @@ namespace TinyShell
                     e.Graphics.DrawImage(item.Icon, new Rectangle(x, r.Top + (r.Height - 18) / 2, 18, 18));
                     x += 24;
                 }
-                var text = new Rectangle(x, r.Top, r.Right - x - (item.Closable ? 24 : 6), r.Height);
+                int right = r.Right - (item.Closable ? 24 : 6);
+                // 未读徽标：标题右侧的红底数字。
+                if (item.Unread > 0)
+                {
+                    string count = item.Unread.ToString();
+                    int w = TextRenderer.MeasureText(count, Font).Width + 4;
+                    var badge = new Rectangle(right - w, r.Top + (r.Height - 16) / 2, w, 16);
+                    using (var red = new SolidBrush(Color.FromArgb(229, 72, 77))) e.Graphics.FillRectangle(red, badge);
+                    TextRenderer.DrawText(e.Graphics, count, Font, badge, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    right = badge.Left - 4;
+                }
+                var text = new Rectangle(x, r.Top, right - x, r.Height);
                 TextRenderer.DrawText(e.Graphics, item.Title, Font, text, active ? ForeColor : Color.FromArgb(154, 164, 181),
                     TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 if (item.Closable)

@@ -104,7 +104,8 @@ namespace TinyShell
                 Title = t.Title,
                 Icon = t.Icon,
                 Closable = t.Closable,
-                Accent = t.Accent
+                Accent = t.Accent,
+                Unread = t.Unread
             }).ToList();
             _tabBar.SetTabs(items, _active?.Id);
             PerformLayout();
@@ -747,6 +748,7 @@ namespace TinyShell
                 if (tab.Kind != TabKind.Online) return;
                 bool visible = ReferenceEquals(_active, tab) || ReferenceEquals(_splitTab, tab);
                 tab.Unread = visible ? 0 : ParseUnread(title);
+                RefreshTabBar();
             };
             core.ProcessFailed += (_, e) =>
                 Log.Write($"process failed ({tab.Id}): {e.ProcessFailedKind}");
