@@ -116,7 +116,7 @@ namespace TinyShell
             copied++;
             // Missing settings files are skipped silently. copied counts tools.json plus each file
             // found, so if only window.json and ui.json exist the result is 3.
-            foreach (var f in new[] { "window.json", "tabs.json", "intro.json", "workspaces.json", "toolpackages.json", "sync.json", "sync-state.json", "ui.json" })
+            foreach (var f in new[] { "window.json", "tabs.json", "intro.json", "workspaces.json", "toolpackages.json", "sync-config.json", "sync-secret.bin", "sync-state.json", "ui.json" })
             {
                 var source = Path.Combine(_dataDir, f);
                 if (File.Exists(source)) { File.Copy(source, Path.Combine(target, f), true); copied++; }

@@ -61,7 +61,7 @@ namespace TinyShell
                 Url = config.Url ?? "",
                 UserName = string.IsNullOrWhiteSpace(config.UserName) ? secret?.UserName ?? "" : config.UserName,
                 HasPassword = !string.IsNullOrEmpty(secret?.Password),
-                LastSyncAt = config.LastSyncAt,
+                LastSyncAt = LoadState().LastSyncAt,
             };
         }
 
