@@ -1,8 +1,9 @@
 /*
  * Registers the shell as an "open with" choice for file extensions, per user under
- * HKCU\Software\Classes: a ProgId TinyShell.<tool id> named after the tool whose open command is
- * "<exe>" --open <tool id> "%1", and the ProgId listed under .<ext>\OpenWithProgids. Extensions
- * are lowercased with the dot added; ones with characters other than a-z and 0-9 are skipped.
+ * HKCU\Software\Classes: a ProgId TinyShell.<app id>.<tool id> named after the tool whose open
+ * command is "<exe>" <the shell's --app/--config/--tools> --open <tool id> "%1", and the ProgId
+ * listed under .<ext>\OpenWithProgids. Extensions are lowercased with the dot added; ones with
+ * characters other than a-z and 0-9 are skipped.
  */
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -11,16 +12,16 @@ namespace TinyShell;
 
 internal static class OpenWithService
 {
-    public static int Register(string toolId, string toolName, IEnumerable<string> extensions)
+    public static int Register(string appId, string toolId, string toolName, IEnumerable<string> extensions, string[] launchArguments)
     {
         var exe = Application.ExecutablePath;
-        var progId = "TinyShell." + toolId;
+        var progId = "TinyShell." + appId + "." + toolId;
         using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + progId))
         {
             key.SetValue("", toolName);
             using (var icon = key.CreateSubKey("DefaultIcon")) icon.SetValue("", exe + ",0");
             using (var command = key.CreateSubKey(@"shell\open\command"))
-                command.SetValue("", "\"" + exe + "\" --open " + ShortcutService.Quote(toolId) + " \"%1\"");
+                command.SetValue("", "\"" + exe + "\" " + string.Concat(launchArguments.Select(a => ShortcutService.Quote(a) + " ")) + "--open " + ShortcutService.Quote(toolId) + " \"%1\"");
         }
 
         var registered = extensions.Select(e => e.Trim().TrimStart('.').ToLowerInvariant())

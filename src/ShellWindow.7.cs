@@ -474,7 +474,7 @@ namespace TinyShell
                             if (string.IsNullOrWhiteSpace(openToolId) || string.IsNullOrWhiteSpace(exts)) throw new InvalidOperationException("需要工具 id 和扩展名");
                             var openTool = _catalog.Tools.FirstOrDefault(t => string.Equals(t.Id, openToolId, StringComparison.OrdinalIgnoreCase));
                             if (openTool == null) throw new InvalidOperationException("没有这个工具：" + openToolId);
-                            var count = OpenWithService.Register(openTool.Id, openTool.Name, exts.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries));
+                            var count = OpenWithService.Register(_appId, openTool.Id, openTool.Name, exts.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries), RelaunchArguments());
                             result = new Dictionary<string, object> { ["extensions"] = count };
                         }
                         break;
