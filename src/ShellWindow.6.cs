@@ -120,6 +120,13 @@ namespace TinyShell
                     }
                 }
 
+                // In no-restart mode or under a debugger the update is downloaded but never applied.
+                if (_options.NoRestart || System.Diagnostics.Debugger.IsAttached)
+                {
+                    MessageBox.Show(this, "已下载更新 " + Path.GetFileName(zipPath) + "，当前为调试/无重启模式。\n临时EXE：" + zipPath, _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+
                 var apply = MessageBox.Show(this,
                     "新版本 v" + info.Version + " 已下载并通过 SHA-256 校验。" + notes + "\n\n现在重启并安装吗？当前标签会关闭，网页里未保存的内容请先保存。",
                     "安装更新",
@@ -130,6 +137,8 @@ namespace TinyShell
                     // The zip path, the relaunch arguments and the data directory go to
                     // ApplyAndRestart, and _reallyExit is set before Close runs.
                     UpdateService.ApplyAndRestart(zipPath, RelaunchArguments(), _dataDir);
+                    // The split partner is kept so RestoreTabsAsync shows it again after the restart.
+                    SaveSplitName(true);
                     _reallyExit = true;
                     Close();
                 }
