@@ -258,7 +258,8 @@ namespace TinyShell
                 ? (Uri.TryCreate(t.Url.Trim(), UriKind.Absolute, out var u) ? u.AbsoluteUri : t.Url.Trim())
                 : (t.Path ?? "").Replace('\\', '/').TrimStart('/');
             var working = _catalog.Clone();
-            int added = 0, updated = 0;
+            var added = new List<ToolDefinition>();
+            int updated = 0;
             foreach (var tool in tools)
             {
                 // Icons copied by the package service are relative to the data folder; absolute
@@ -266,9 +267,12 @@ namespace TinyShell
                 if (tool.Icon != null && tool.Icon.StartsWith("toolpackages/", StringComparison.OrdinalIgnoreCase))
                     tool.Icon = Path.Combine(_dataDir, tool.Icon.Replace('/', Path.DirectorySeparatorChar));
                 var index = working.Tools.FindIndex(t => string.Equals(t.Id, tool.Id, StringComparison.OrdinalIgnoreCase));
+                // A card renamed on an id clash by an earlier import is found again by its address.
+                var renamed = working.Tools.FindIndex(t => t.Id.StartsWith(tool.Id, StringComparison.OrdinalIgnoreCase) && string.Equals(Address(t), Address(tool), StringComparison.OrdinalIgnoreCase));
+                if (renamed >= 0) index = renamed;
                 if (index >= 0 && string.Equals(Address(working.Tools[index]), Address(tool), StringComparison.OrdinalIgnoreCase))
                 {
-                    // Same id and address: the card is updated in place. Its id, session, group
+                    // Same id (or renamed from it) and address: the card is updated in place. Its id, session, group
                     // and pin stay as the user has them.
                     var old = working.Tools[index];
                     tool.Id = old.Id;
@@ -287,17 +291,19 @@ namespace TinyShell
                     tool.Partition = tool.Id;
                 }
                 working.Tools.Add(tool);
-                added++;
+                added.Add(tool);
             }
             working.Validate();
+            // Only the cards Validate keeps count as added.
+            var landed = added.Count(working.Tools.Contains);
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
-            Log.Write("tool package merged (" + label + "): " + manifest.Name + " +" + added + " ~" + updated);
+            Log.Write("tool package merged (" + label + "): " + manifest.Name + " +" + landed + " ~" + updated);
             return new JObject
             {
                 ["name"] = manifest.Name,
                 ["label"] = label,
-                ["added"] = added,
+                ["added"] = landed,
                 ["updated"] = updated,
                 ["tools"] = _catalog.ToClientArray(IconDataUri)
             };
