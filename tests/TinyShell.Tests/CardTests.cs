@@ -80,6 +80,7 @@ public class CardTests
         string tools = Path.Combine(TestShell.Temp("tools"), "tools.json");
         File.WriteAllText(tools, "{\"tools\":[{\"id\":\"one\",\"name\":\"One\",\"url\":\"https://one.example/\"}]}");
         using var shell = TestShell.Start(null, "--tools", tools);
+        Assert.DoesNotContain("lab", File.ReadAllText(tools));
         Assert.Equal("当前使用 --tools 指定的外部工具列表，不能在这里恢复默认", await shell.Error("resetTools"));
         await shell.Ok("setPinned", "one", true);
         Assert.Contains("\"pinned\": true", File.ReadAllText(tools));
@@ -257,6 +258,9 @@ public class CardTests
         JToken renamed;
         using (Dialogs.Answer(shell, package)) renamed = await shell.Ok("importToolPackage");
         Assert.Equal((1, 0), ((int)renamed["added"], (int)renamed["updated"]));
+        // Importing it again updates the renamed card instead of adding another copy.
+        using (Dialogs.Answer(shell, package)) renamed = await shell.Ok("importToolPackage");
+        Assert.Equal((0, 1), ((int)renamed["added"], (int)renamed["updated"]));
         JToken card = renamed["tools"].Single(t => (string)t["id"] == "Wiki2");
         Assert.Equal("https://wiki.example/", (string)card["location"]);
         Assert.StartsWith(Path.Combine(shell.DataDir, "toolpackages"), (string)card["iconRaw"]);
@@ -268,13 +272,15 @@ public class CardTests
     public async Task APackageFromAnAddressIsRememberedAndSyncedAgain()
     {
         using var server = new LocalServer();
-        string Pack(string name) => new JObject { ["name"] = "订阅包", ["tools"] = new JArray(new JObject { ["id"] = "ping", ["name"] = name, ["url"] = server.Url + "ping" }) }.ToString();
+        // The ftp card is dropped by the catalog's rules and is not counted as added.
+        string Pack(string name) => new JObject { ["name"] = "订阅包", ["tools"] = new JArray(new JObject { ["id"] = "ping", ["name"] = name, ["url"] = server.Url + "ping" },
+            new JObject { ["id"] = "files", ["name"] = "Files", ["url"] = "ftp://127.0.0.1/" }) }.ToString();
         server.Routes["/pack.json"] = (200, Pack("Ping"));
         using var shell = TestShell.Start();
         var imported = await shell.Ok("importToolPackageUrl", server.Url + "pack.json");
         Assert.Equal(("订阅包", 1), ((string)imported["name"], (int)imported["added"]));
         var source = (JObject)(await shell.Ok("listToolPackageSources")).Single();
-        Assert.Equal((server.Url + "pack.json", 1), ((string)Prop(source, "url"), (int)Prop(source, "lastCount")));
+        Assert.Equal((server.Url + "pack.json", 2), ((string)Prop(source, "url"), (int)Prop(source, "lastCount")));
 
         server.Routes["/pack.json"] = (200, Pack("Ping 2"));
         var synced = await shell.Ok("syncToolPackages");
@@ -347,6 +353,15 @@ public class CardTests
         var unread = await shell.Ok("getUnread");
         Assert.Equal(new[] { "tool-excalidraw:5", "tool-translator:99", "tool-regex:0" }, unread["tabs"].Select(t => t["id"] + ":" + t["unread"]));
         Assert.Equal(104, (int)unread["total"]);
+        // The tab bar draws each count as a red badge on its tab.
+        var bar = shell.Field<Control>("_tabBar");
+        using (var image = new Bitmap(bar.Width, bar.Height))
+        {
+            shell.OnUi(() => bar.DrawToBitmap(image, new Rectangle(0, 0, bar.Width, bar.Height)));
+            // Along a row through the badges' top, above their digits: one red run per badge.
+            var red = Enumerable.Range(0, image.Width).Select(x => image.GetPixel(x, bar.Height / 2 - 5) == Color.FromArgb(229, 72, 77)).ToList();
+            Assert.Equal(2, red.Where((r, x) => r && (x == 0 || !red[x - 1])).Count());
+        }
         await PageSide.CallAsync(board, "homeShortcut");
         board.SetTitleFromPage("Mail");
         Assert.Equal(99, (int)(await shell.Ok("getUnread"))["total"]);
