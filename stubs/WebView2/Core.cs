@@ -54,7 +54,7 @@ public class CoreWebView2Settings
     public bool IsStatusBarEnabled { get; set; } = true;
     public bool IsSwipeNavigationEnabled { get; set; } = true;
     public bool IsZoomControlEnabled { get; set; } = true;
-    public string UserAgent { get; set; } = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/128.0.0.0 Safari/537.36 Edg/128.0.0.0";
+    public string UserAgent { get; set; }
 }
 
 public partial class CoreWebView2
@@ -65,7 +65,6 @@ public partial class CoreWebView2
     internal CoreWebView2(WebView2 owner, string userDataFolder, string profileName)
     {
         Owner = owner;
-        UserDataFolder = userDataFolder;
         ProfileName = string.IsNullOrEmpty(profileName) ? "Default" : profileName;
         Directory.CreateDirectory(Path.Combine(userDataFolder, "EBWebView", ProfileName));
     }
@@ -101,17 +100,9 @@ public partial class CoreWebView2
 
     public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson) => Task.FromResult("{}");
 
-    public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-    {
-        Record(_documentScripts, javaScript);
-        return Task.FromResult((++_scriptId).ToString());
-    }
+    public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) => Task.FromResult((++_scriptId).ToString());
 
-    public void PostWebMessageAsJson(string webMessageAsJson)
-    {
-        Record(_posted, webMessageAsJson);
-        MessagePosted?.Invoke(webMessageAsJson);
-    }
+    public void PostWebMessageAsJson(string webMessageAsJson) => MessagePosted?.Invoke(webMessageAsJson);
 
     public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
         _hosts[hostName] = Path.GetFullPath(folderPath);
@@ -184,9 +175,6 @@ public class CoreWebView2DownloadOperation
     public event EventHandler<object> BytesReceivedChanged;
 
     public void Cancel() => Interrupt(CoreWebView2DownloadInterruptReason.UserCanceled);
-
-    /// <summary>The bytes are copied in one go, so there is never a transfer running to pause.</summary>
-    public void Pause() { }
 
     /// <summary>Copies the source file to ResultFilePath (an operation still in progress only).</summary>
     public void Resume()
