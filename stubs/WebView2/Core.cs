@@ -2,8 +2,9 @@
  * Stand-in for Microsoft.Web.WebView2.Core (the browser core of the NuGet package Microsoft.Web.WebView2,
  * whose runtime needs Windows and Edge). Only the members TinyShell calls, with the real names and
  * types. No browser and no page script: Navigate raises the navigation events and reads a local page's
- * <title>; scripts answer "null", DevTools calls "{}". Events reach the UI thread through the owning
- * control (BeginInvoke once its handle exists, else at once). The page's side is in PageSide.cs.
+ * <title>; a script answers what the page side's ScriptAnswer gives, else "null"; DevTools calls "{}".
+ * Events reach the UI thread through the owning control (BeginInvoke once its handle exists, else at
+ * once). The page's side is in PageSide.cs.
  */
 using System;
 using System.Collections.Generic;
@@ -95,7 +96,7 @@ public partial class CoreWebView2
     public Task<string> ExecuteScriptAsync(string javaScript)
     {
         Record(_executed, javaScript);
-        return Task.FromResult("null");
+        return Task.FromResult(ScriptAnswer?.Invoke(javaScript) ?? "null");
     }
 
     public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson) => Task.FromResult("{}");
