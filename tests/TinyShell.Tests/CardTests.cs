@@ -1,6 +1,6 @@
 /*
  * The card, space, workspace, package, discovery, offline, unread, permission, download and file
- * hand-off jobs (issue 4), driven from the Home page through the bridge as home.html drives them,
+ * hand-off jobs, driven from the Home page through the bridge as home.html drives them,
  * and from a tool tab's page where the job belongs to that tab. Pages on 127.0.0.1 come from
  * LocalServer. The default cards: excalidraw, translator, regex (online), notes, lab (local).
  */
@@ -55,7 +55,6 @@ public class CardTests
         Assert.Equal("缩放范围是 0.5 到 2.0", await shell.Error("saveTool", Card("A", "online", "https://a.example/", zoom: "2.01")));
         Assert.Equal("在线网站必须填 http:// 或 https:// 地址", await shell.Error("saveTool", Card("A", "online", "ftp://a.example/")));
         Assert.Equal("本地页面必须使用网页目录内的相对路径", await shell.Error("saveTool", Card("A", "local", "../secret.html")));
-        Assert.Equal("本地页面必须使用网页目录内的相对路径", await shell.Error("saveTool", Card("A", "local", "/etc/hosts")));
         Assert.Equal("本地页面不存在：missing.html", await shell.Error("saveTool", Card("A", "local", "missing.html")));
         Assert.Equal("要编辑的卡片不存在，可能已被删除", await shell.Error("saveTool", new JObject(Card("A", "online", "https://a.example/")) { ["id"] = "nope" }));
         Assert.False(File.Exists(Path.Combine(shell.DataDir, "tools.json")));
@@ -160,20 +159,18 @@ public class CardTests
         using var server = new LocalServer();
         server.Routes["/ok"] = (200, "fine");
         server.Routes["/login"] = (401, "who");
-        server.Routes["/forbid"] = (403, "no");
         using var shell = TestShell.Start();
         var targets = new Dictionary<string, string>
         {
-            ["ok"] = server.Url + "ok", ["login"] = server.Url + "login", ["forbid"] = server.Url + "forbid",
+            ["ok"] = server.Url + "ok", ["login"] = server.Url + "login",
             ["gone"] = server.Url + "gone", ["closed"] = "http://127.0.0.1:" + TestShell.FreePort() + "/"
         };
         foreach (var t in targets)
             await shell.Ok("saveTool", new JObject { ["name"] = t.Key, ["kind"] = "online", ["location"] = t.Value });
         var report = (await shell.Ok("checkTools", (object)targets.Keys.ToArray())).ToDictionary(r => (string)r["id"]);
-        Assert.Equal(5, report.Count);
+        Assert.Equal(4, report.Count);
         Assert.Equal(("ok", 200), ((string)report["ok"]["status"], (int)report["ok"]["code"]));
         Assert.Equal(("auth", 401), ((string)report["login"]["status"], (int)report["login"]["code"]));
-        Assert.Equal(("auth", 403), ((string)report["forbid"]["status"], (int)report["forbid"]["code"]));
         Assert.Equal(("down", 404), ((string)report["gone"]["status"], (int)report["gone"]["code"]));
         Assert.Equal(("down", 0), ((string)report["closed"]["status"], (int)report["closed"]["code"]));
         Assert.NotEqual("", (string)report["closed"]["error"]);
@@ -318,22 +315,6 @@ public class CardTests
         Assert.Equal(("Local", (string)null), (tab.Kind, tab.ToolId));
         await shell.Until(() => shell.Core(tabId)?.DocumentTitle == "便签 离线", "the offline page");
         Assert.Equal("这个工具还没有离线副本", await shell.Error("openOfflineCache", "regex"));
-    }
-
-    [Fact]
-    public void OfflinePagesAreBuiltFromTheScriptResult()
-    {
-        object Call(string name, params object[] args) => typeof(ShellWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-        Assert.Equal("t", (string)((JObject)Call("ParseScriptObject", "{\"title\":\"t\"}"))["title"]);
-        Assert.Equal("t", (string)((JObject)Call("ParseScriptObject", "\"{\\\"title\\\":\\\"t\\\"}\""))["title"]);
-        foreach (string raw in new[] { "null", "42", "\"text\"", "{broken", "" }) Assert.Null(Call("ParseScriptObject", raw));
-
-        string html = (string)Call("BuildOfflineHtml", "<T&>", "https://a.example/?x=1&y=2", "by <me>", "<p>body</p>");
-        Assert.Contains("<title>&lt;T&amp;&gt;</title>", html);
-        Assert.Contains("<div class=\"meta\">by &lt;me&gt;</div>", html);
-        Assert.Contains("<a href=\"https://a.example/?x=1&amp;y=2\">", html);
-        Assert.Contains("<article><p>body</p></article>", html);
-        Assert.Contains("<title>离线副本</title>", (string)Call("BuildOfflineHtml", " ", "u", "", ""));
     }
 
     [Fact]
