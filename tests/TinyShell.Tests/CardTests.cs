@@ -298,22 +298,32 @@ public class CardTests
     }
 
     [Fact]
-    public async Task SavedOfflineCopiesAreListedAndOpened()
+    public async Task OfflineCopiesAreSavedFromThePageListedAndOpened()
     {
         using var shell = TestShell.Start();
-        string root = Path.Combine(shell.DataDir, "offline");
-        Directory.CreateDirectory(Path.Combine(root, "notes"));
-        File.WriteAllText(Path.Combine(root, "notes", "index.html"), "<html><head><title>便签 离线</title></head><body>x</body></html>");
-        File.WriteAllText(Path.Combine(root, "notes", "meta.json"), new JObject { ["id"] = "notes", ["name"] = "便签", ["url"] = "https://n.example/" }.ToString());
+        CoreWebView2 board = await Open(shell, "excalidraw");
+        await shell.Until(() => board.ExecutedScripts.Any(s => s.Contains("charThreshold")), "the automatic offline copy");
+        // Now the page's Readability script answers an article; meta.json is what saveOffline returns.
+        string article = string.Concat(Enumerable.Repeat("<p>离线正文，一段可读的文字。</p>", 20));
+        board.ScriptAnswer = _ => new JObject { ["ok"] = true, ["title"] = "白板 <笔记>", ["byline"] = "Ann", ["content"] = article, ["url"] = "https://excalidraw.com/?a=1&b=2" }.ToString();
+        var meta = (await PageSide.CallAsync(board, "saveOffline"))["result"];
+        string root = Path.Combine(shell.DataDir, "offline"), page = Path.Combine(root, "excalidraw", "index.html");
+        Assert.Equal(("excalidraw", "白板 <笔记>", "https://excalidraw.com/?a=1&b=2", new FileInfo(page).Length), ((string)meta["id"], (string)meta["title"], (string)meta["url"], (long)meta["bytes"]));
+        string html = File.ReadAllText(page);
+        Assert.Contains("<title>白板 &lt;笔记&gt;</title>", html);
+        Assert.Contains("<div class=\"meta\">Ann</div>", html);
+        Assert.Contains("<a href=\"https://excalidraw.com/?a=1&amp;b=2\">", html);
+        Assert.Contains("<article>" + article + "</article>", html);
+
         Directory.CreateDirectory(Path.Combine(root, "broken"));
         File.WriteAllText(Path.Combine(root, "broken", "meta.json"), "{");
-        Assert.Equal(new[] { "notes" }, (await shell.Ok("listOfflineCache")).Select(m => (string)m["id"]));
+        Assert.Equal(new[] { "excalidraw" }, (await shell.Ok("listOfflineCache")).Select(m => (string)m["id"]));
 
-        var opened = await shell.Ok("openOfflineCache", "notes");
+        var opened = await shell.Ok("openOfflineCache", "excalidraw");
         string tabId = (string)opened["tab"];
         var tab = shell.Tabs().Single(t => t.Id == tabId);
         Assert.Equal(("Local", (string)null), (tab.Kind, tab.ToolId));
-        await shell.Until(() => shell.Core(tabId)?.DocumentTitle == "便签 离线", "the offline page");
+        await shell.Until(() => shell.Core(tabId)?.DocumentTitle == "白板 <笔记>", "the offline page");
         Assert.Equal("这个工具还没有离线副本", await shell.Error("openOfflineCache", "regex"));
     }
 
