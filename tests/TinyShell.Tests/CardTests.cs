@@ -441,6 +441,12 @@ public class CardTests
         await shell.Until(() => shell.Core("tool-translator") is { } c && Handed(c), "the picked file to reach translator");
         using (Dialogs.Answer(shell, new string[] { null })) Assert.True((bool)(await shell.Ok("pickFileForTool", "lab"))["canceled"]);
         Assert.DoesNotContain(shell.Tabs(), t => t.Id == "tool-lab");
+
+        // Dropped on the home page over a card: the page answers the id of the card under the cursor.
+        await shell.Ok("homeShortcut");
+        shell.Home.ScriptAnswer = _ => "\"lab\"";
+        shell.Invoke("OnFileDrop", shell.Window, Drop());
+        await shell.Until(() => shell.Core("tool-lab") is { } c && Handed(c), "the card under the cursor to get the file");
     }
 
     [Fact]
