@@ -462,10 +462,12 @@ public class CardTests
         Assert.Equal("阅读模式只适用于在线工具", (string)(await PageSide.CallAsync(notes, "toggleReader"))["error"]);
 
         CoreWebView2 board = await Open(shell, "excalidraw");
-        Assert.Equal("阅读模式没有返回结果，请刷新页面后重试", (string)(await PageSide.CallAsync(board, "toggleReader"))["error"]);
+        board.ScriptAnswer = _ => "{\"ok\":true,\"on\":true,\"title\":\"Board\",\"chars\":420}";
+        var reader = (await PageSide.CallAsync(board, "toggleReader"))["result"];
+        Assert.Equal((true, "Board", 420), ((bool)reader["on"], (string)reader["title"], (int)reader["chars"]));
         Assert.Contains(board.ExecutedScripts, s => s.Contains("__tinyReaderOn") && s.Contains("function Readability"));
-        var state = await PageSide.CallAsync(board, "findInPage");
-        Assert.Equal("null", (string)state["result"]["state"]);
+        board.ScriptAnswer = _ => "\"opened\"";
+        Assert.Equal("opened", (string)(await PageSide.CallAsync(board, "findInPage"))["result"]["state"]);
         string findBar = File.ReadAllText(Path.Combine((string)(await shell.Ok("getConfig"))["webRoot"], "assets", "FindBar.js"));
         Assert.Contains(findBar, board.ExecutedScripts);
     }
