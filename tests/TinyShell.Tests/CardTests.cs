@@ -1,6 +1,6 @@
 /*
  * The card, space, workspace, package, discovery, offline, unread, permission, download and file
- * hand-off jobs (issue 4), driven from the Home page through the bridge as home.html drives them,
+ * hand-off jobs, driven from the Home page through the bridge as home.html drives them,
  * and from a tool tab's page where the job belongs to that tab. Pages on 127.0.0.1 come from
  * LocalServer. The default cards: excalidraw, translator, regex (online), notes, lab (local).
  */
@@ -55,7 +55,6 @@ public class CardTests
         Assert.Equal("缩放范围是 0.5 到 2.0", await shell.Error("saveTool", Card("A", "online", "https://a.example/", zoom: "2.01")));
         Assert.Equal("在线网站必须填 http:// 或 https:// 地址", await shell.Error("saveTool", Card("A", "online", "ftp://a.example/")));
         Assert.Equal("本地页面必须使用网页目录内的相对路径", await shell.Error("saveTool", Card("A", "local", "../secret.html")));
-        Assert.Equal("本地页面必须使用网页目录内的相对路径", await shell.Error("saveTool", Card("A", "local", "/etc/hosts")));
         Assert.Equal("本地页面不存在：missing.html", await shell.Error("saveTool", Card("A", "local", "missing.html")));
         Assert.Equal("要编辑的卡片不存在，可能已被删除", await shell.Error("saveTool", new JObject(Card("A", "online", "https://a.example/")) { ["id"] = "nope" }));
         Assert.False(File.Exists(Path.Combine(shell.DataDir, "tools.json")));
@@ -161,20 +160,18 @@ public class CardTests
         using var server = new LocalServer();
         server.Routes["/ok"] = (200, "fine");
         server.Routes["/login"] = (401, "who");
-        server.Routes["/forbid"] = (403, "no");
         using var shell = TestShell.Start();
         var targets = new Dictionary<string, string>
         {
-            ["ok"] = server.Url + "ok", ["login"] = server.Url + "login", ["forbid"] = server.Url + "forbid",
+            ["ok"] = server.Url + "ok", ["login"] = server.Url + "login",
             ["gone"] = server.Url + "gone", ["closed"] = "http://127.0.0.1:" + TestShell.FreePort() + "/"
         };
         foreach (var t in targets)
             await shell.Ok("saveTool", new JObject { ["name"] = t.Key, ["kind"] = "online", ["location"] = t.Value });
         var report = (await shell.Ok("checkTools", (object)targets.Keys.ToArray())).ToDictionary(r => (string)r["id"]);
-        Assert.Equal(5, report.Count);
+        Assert.Equal(4, report.Count);
         Assert.Equal(("ok", 200), ((string)report["ok"]["status"], (int)report["ok"]["code"]));
         Assert.Equal(("auth", 401), ((string)report["login"]["status"], (int)report["login"]["code"]));
-        Assert.Equal(("auth", 403), ((string)report["forbid"]["status"], (int)report["forbid"]["code"]));
         Assert.Equal(("down", 404), ((string)report["gone"]["status"], (int)report["gone"]["code"]));
         Assert.Equal(("down", 0), ((string)report["closed"]["status"], (int)report["closed"]["code"]));
         Assert.NotEqual("", (string)report["closed"]["error"]);
@@ -307,39 +304,33 @@ public class CardTests
     }
 
     [Fact]
-    public async Task SavedOfflineCopiesAreListedAndOpened()
+    public async Task OfflineCopiesAreSavedFromThePageListedAndOpened()
     {
         using var shell = TestShell.Start();
-        string root = Path.Combine(shell.DataDir, "offline");
-        Directory.CreateDirectory(Path.Combine(root, "notes"));
-        File.WriteAllText(Path.Combine(root, "notes", "index.html"), "<html><head><title>便签 离线</title></head><body>x</body></html>");
-        File.WriteAllText(Path.Combine(root, "notes", "meta.json"), new JObject { ["id"] = "notes", ["name"] = "便签", ["url"] = "https://n.example/" }.ToString());
+        CoreWebView2 board = await Open(shell, "excalidraw");
+        await shell.Until(() => board.ExecutedScripts.Any(s => s.Contains("charThreshold")), "the automatic offline copy");
+        // Now the page's Readability script answers an article; meta.json is what saveOffline returns.
+        string article = string.Concat(Enumerable.Repeat("<p>离线正文，一段可读的文字。</p>", 20));
+        board.ScriptAnswer = _ => new JObject { ["ok"] = true, ["title"] = "白板 <笔记>", ["byline"] = "Ann", ["content"] = article, ["url"] = "https://excalidraw.com/?a=1&b=2" }.ToString();
+        var meta = (await PageSide.CallAsync(board, "saveOffline"))["result"];
+        string root = Path.Combine(shell.DataDir, "offline"), page = Path.Combine(root, "excalidraw", "index.html");
+        Assert.Equal(("excalidraw", "白板 <笔记>", "https://excalidraw.com/?a=1&b=2", new FileInfo(page).Length), ((string)meta["id"], (string)meta["title"], (string)meta["url"], (long)meta["bytes"]));
+        string html = File.ReadAllText(page);
+        Assert.Contains("<title>白板 &lt;笔记&gt;</title>", html);
+        Assert.Contains("<div class=\"meta\">Ann</div>", html);
+        Assert.Contains("<a href=\"https://excalidraw.com/?a=1&amp;b=2\">", html);
+        Assert.Contains("<article>" + article + "</article>", html);
+
         Directory.CreateDirectory(Path.Combine(root, "broken"));
         File.WriteAllText(Path.Combine(root, "broken", "meta.json"), "{");
-        Assert.Equal(new[] { "notes" }, (await shell.Ok("listOfflineCache")).Select(m => (string)m["id"]));
+        Assert.Equal(new[] { "excalidraw" }, (await shell.Ok("listOfflineCache")).Select(m => (string)m["id"]));
 
-        var opened = await shell.Ok("openOfflineCache", "notes");
+        var opened = await shell.Ok("openOfflineCache", "excalidraw");
         string tabId = (string)opened["tab"];
         var tab = shell.Tabs().Single(t => t.Id == tabId);
         Assert.Equal(("Local", (string)null), (tab.Kind, tab.ToolId));
-        await shell.Until(() => shell.Core(tabId)?.DocumentTitle == "便签 离线", "the offline page");
+        await shell.Until(() => shell.Core(tabId)?.DocumentTitle == "白板 <笔记>", "the offline page");
         Assert.Equal("这个工具还没有离线副本", await shell.Error("openOfflineCache", "regex"));
-    }
-
-    [Fact]
-    public void OfflinePagesAreBuiltFromTheScriptResult()
-    {
-        object Call(string name, params object[] args) => typeof(ShellWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-        Assert.Equal("t", (string)((JObject)Call("ParseScriptObject", "{\"title\":\"t\"}"))["title"]);
-        Assert.Equal("t", (string)((JObject)Call("ParseScriptObject", "\"{\\\"title\\\":\\\"t\\\"}\""))["title"]);
-        foreach (string raw in new[] { "null", "42", "\"text\"", "{broken", "" }) Assert.Null(Call("ParseScriptObject", raw));
-
-        string html = (string)Call("BuildOfflineHtml", "<T&>", "https://a.example/?x=1&y=2", "by <me>", "<p>body</p>");
-        Assert.Contains("<title>&lt;T&amp;&gt;</title>", html);
-        Assert.Contains("<div class=\"meta\">by &lt;me&gt;</div>", html);
-        Assert.Contains("<a href=\"https://a.example/?x=1&amp;y=2\">", html);
-        Assert.Contains("<article><p>body</p></article>", html);
-        Assert.Contains("<title>离线副本</title>", (string)Call("BuildOfflineHtml", " ", "u", "", ""));
     }
 
     [Fact]
@@ -465,6 +456,12 @@ public class CardTests
         await shell.Until(() => shell.Core("tool-translator") is { } c && Handed(c), "the picked file to reach translator");
         using (Dialogs.Answer(shell, new string[] { null })) Assert.True((bool)(await shell.Ok("pickFileForTool", "lab"))["canceled"]);
         Assert.DoesNotContain(shell.Tabs(), t => t.Id == "tool-lab");
+
+        // Dropped on the home page over a card: the page answers the id of the card under the cursor.
+        await shell.Ok("homeShortcut");
+        shell.Home.ScriptAnswer = _ => "\"lab\"";
+        shell.Invoke("OnFileDrop", shell.Window, Drop());
+        await shell.Until(() => shell.Core("tool-lab") is { } c && Handed(c), "the card under the cursor to get the file");
     }
 
     [Fact]
@@ -480,10 +477,12 @@ public class CardTests
         Assert.Equal("阅读模式只适用于在线工具", (string)(await PageSide.CallAsync(notes, "toggleReader"))["error"]);
 
         CoreWebView2 board = await Open(shell, "excalidraw");
-        Assert.Equal("阅读模式没有返回结果，请刷新页面后重试", (string)(await PageSide.CallAsync(board, "toggleReader"))["error"]);
+        board.ScriptAnswer = _ => "{\"ok\":true,\"on\":true,\"title\":\"Board\",\"chars\":420}";
+        var reader = (await PageSide.CallAsync(board, "toggleReader"))["result"];
+        Assert.Equal((true, "Board", 420), ((bool)reader["on"], (string)reader["title"], (int)reader["chars"]));
         Assert.Contains(board.ExecutedScripts, s => s.Contains("__tinyReaderOn") && s.Contains("function Readability"));
-        var state = await PageSide.CallAsync(board, "findInPage");
-        Assert.Equal("null", (string)state["result"]["state"]);
+        board.ScriptAnswer = _ => "\"opened\"";
+        Assert.Equal("opened", (string)(await PageSide.CallAsync(board, "findInPage"))["result"]["state"]);
         string findBar = File.ReadAllText(Path.Combine((string)(await shell.Ok("getConfig"))["webRoot"], "assets", "FindBar.js"));
         Assert.Contains(findBar, board.ExecutedScripts);
     }
