@@ -74,7 +74,7 @@ namespace TinyShell
                 _events.Insert(0, new JObject { ["time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["kind"] = kind, ["title"] = title, ["url"] = url, ["detail"] = detail });
                 if (_events.Count > MaxEvents) _events.RemoveRange(MaxEvents, _events.Count - MaxEvents);
             }
-            Log.Write("Lab event " + kind + ": " + title + " " + detail);
+            Log.Write("lab event " + kind + ": " + title + " " + detail);
         }
 
         // ---- LAN share ----
@@ -98,7 +98,7 @@ namespace TinyShell
                 try { listener.Start(); break; }
                 catch (Exception ex) when (ex is HttpListenerException || ex is SocketException)
                 {
-                    Log.Write("LAN share " + prefix + ": " + ex.Message);
+                    Log.Write("lan share " + prefix + ": " + ex.Message);
                     try { listener.Close(); } catch { }
                     if (localOnly) throw new InvalidOperationException("端口 " + port + " 无法使用：" + ex.Message);
                     localOnly = true;
@@ -114,7 +114,7 @@ namespace TinyShell
                 _lanUrls = urls;
             }
             _ = AcceptLoopAsync(listener, root);
-            Log.Write("LAN share started: " + root + " on " + string.Join(" ", urls));
+            Log.Write("lan share started: " + root + " on " + string.Join(" ", urls));
             var state = LanState();
             state["message"] = localOnly
                 ? "只有本机能打开。要让手机访问，请以管理员身份运行一次：netsh http add urlacl url=http://+:" + port + "/ user=Everyone"
@@ -133,8 +133,8 @@ namespace TinyShell
             }
             if (listener != null)
             {
-                try { listener.Stop(); listener.Close(); } catch (Exception ex) { Log.Write("LAN share stop: " + ex.Message); }
-                Log.Write("LAN share stopped");
+                try { listener.Stop(); listener.Close(); } catch (Exception ex) { Log.Write("lan share stop: " + ex.Message); }
+                Log.Write("lan share stopped");
             }
             lock (_gate) return LanState();
         }
@@ -150,7 +150,7 @@ namespace TinyShell
             }
             catch (Exception ex)
             {
-                Log.Write("LAN addresses: " + ex.Message);
+                Log.Write("lan addresses: " + ex.Message);
                 return new string[0];
             }
         }
@@ -196,7 +196,7 @@ namespace TinyShell
             }
             catch (Exception ex)
             {
-                Log.Write("LAN share request: " + ex.Message);
+                Log.Write("lan share request: " + ex.Message);
                 try { resp.Abort(); } catch { }
             }
         }
@@ -243,7 +243,7 @@ namespace TinyShell
                 throw new InvalidOperationException("whisper 转写失败（退出码 " + code + "）：" + string.Join("\n", error.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Reverse().Take(3).Reverse()));
             // Should -nt be ignored, a line reads "[00:00:00.000 --> 00:00:02.000]  text".
             var text = string.Join("\n", output.Split('\n').Select(l => Regex.Replace(l, @"^\s*\[[^\]]*-->[^\]]*\]", "").Trim()).Where(l => l.Length > 0));
-            Log.Write("Transcribed " + path + " with " + program + " in " + watch.ElapsedMilliseconds + " ms");
+            Log.Write("transcribed " + path + " with " + program + " in " + watch.ElapsedMilliseconds + " ms");
             return new JObject { ["text"] = text, ["ms"] = watch.ElapsedMilliseconds, ["program"] = program, ["model"] = model };
         }
 
@@ -259,7 +259,7 @@ namespace TinyShell
                     if (d.IsReady && d.TotalSize > 0 && (d.DriveType == DriveType.Fixed || d.DriveType == DriveType.Removable || d.DriveType == DriveType.Network))
                         disks.Add(new JObject { ["name"] = d.Name, ["type"] = d.DriveType.ToString(), ["format"] = d.DriveFormat, ["totalBytes"] = d.TotalSize, ["freeBytes"] = d.AvailableFreeSpace });
                 }
-                catch (Exception ex) { Log.Write("Drive " + d.Name + ": " + ex.Message); }
+                catch (Exception ex) { Log.Write("drive " + d.Name + ": " + ex.Message); }
             }
             return new JObject
             {
@@ -393,7 +393,7 @@ namespace TinyShell
             catch (Exception ex) { p.Dispose(); throw new InvalidOperationException("syncthing 启动失败：" + ex.Message); }
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            Log.Write("Syncthing started: pid " + p.Id + ", home " + home + ", GUI " + gui);
+            Log.Write("syncthing started: pid " + p.Id + ", home " + home + ", GUI " + gui);
             lock (_gate)
             {
                 (_syncthing, _syncthingProgram, _syncthingGui, _syncthingKey, _syncthingStarted) = (p, program, gui, key, DateTime.Now);
@@ -422,12 +422,12 @@ namespace TinyShell
                             req.Headers.Add("X-API-Key", _syncthingKey);
                             Task.Run(() => Http.SendAsync(req)).Wait(5000);
                         }
-                        catch (Exception ex) { Log.Write("Syncthing shutdown request: " + ex.GetBaseException().Message); }
+                        catch (Exception ex) { Log.Write("syncthing shutdown request: " + ex.GetBaseException().Message); }
                         if (!p.WaitForExit(10000)) { p.Kill(); p.WaitForExit(5000); }
                     }
-                    Log.Write("Syncthing stopped");
+                    Log.Write("syncthing stopped");
                 }
-                catch (Exception ex) { Log.Write("Syncthing stop: " + ex.Message); }
+                catch (Exception ex) { Log.Write("syncthing stop: " + ex.Message); }
                 p.Dispose();
             }
             lock (_gate) return SyncthingState();
@@ -574,7 +574,7 @@ namespace TinyShell
                 _speech?.SpeakAsyncCancelAll();
                 _speech?.Dispose();
             }
-            catch (Exception ex) { Log.Write("Speech dispose: " + ex.Message); }
+            catch (Exception ex) { Log.Write("speech dispose: " + ex.Message); }
             _speech = null;
         }
     }
