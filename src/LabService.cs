@@ -346,7 +346,7 @@ namespace TinyShell
                         return new JObject
                         {
                             ["status"] = (int)resp.StatusCode, ["reason"] = resp.ReasonPhrase, ["headers"] = head,
-                            ["body"] = text.Length > 1000000 ? text.Substring(0, 1000000) : text, ["truncated"] = text.Length > 1000000, ["ms"] = watch.ElapsedMilliseconds,
+                            ["body"] = text, ["ms"] = watch.ElapsedMilliseconds,
                         };
                     }
                 }

@@ -111,7 +111,6 @@ public class LabTests
         Assert.Equal(201, (int)result["status"]);
         Assert.Equal("yes", (string)result["headers"]["X-Reply"]);
         Assert.Equal("POST abc application/json {\"a\":\"中\"}", (string)result["body"]);
-        Assert.False((bool)result["truncated"]);
 
         Assert.Contains("只支持 http", await shell.Error("labHttp", "GET", "ftp://127.0.0.1/x", null, null));
         Assert.Contains("请求失败", await shell.Error("labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/", null, null));
