@@ -22,7 +22,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Speech.Synthesis;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -234,15 +233,12 @@ namespace TinyShell
             var program = FindProgram("whisper", new[] { "whisper-cli", "main", "whisper" }, "whisper-cli")
                 ?? throw new InvalidOperationException("没有找到 whisper.cpp 的命令行程序：请把 whisper-cli 放到程序目录的 tools/whisper 下，或放进 PATH");
             var programDir = Path.GetDirectoryName(program);
-            var tools = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools");
-            var model = new[] { programDir, Path.Combine(programDir, "models"), Path.Combine(tools, "whisper"), tools, Path.Combine(_dataDir, "whisper"), _dataDir }
-                .Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "ggml*.bin").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)).FirstOrDefault();
+            var model = Directory.GetFiles(_dataDir, "ggml*.bin").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
             var watch = Stopwatch.StartNew();
             var (code, output, error) = await RunAsync(program, (model != null ? "-m " + ShortcutService.Quote(model) + " " : "") + "-f " + ShortcutService.Quote(path) + " -l auto -nt", programDir).ConfigureAwait(false);
             if (code != 0)
                 throw new InvalidOperationException("whisper 转写失败（退出码 " + code + "）：" + string.Join("\n", error.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Reverse().Take(3).Reverse()));
-            // Should -nt be ignored, a line reads "[00:00:00.000 --> 00:00:02.000]  text".
-            var text = string.Join("\n", output.Split('\n').Select(l => Regex.Replace(l, @"^\s*\[[^\]]*-->[^\]]*\]", "").Trim()).Where(l => l.Length > 0));
+            var text = string.Join("\n", output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
             Log.Write("transcribed " + path + " with " + program + " in " + watch.ElapsedMilliseconds + " ms");
             return new JObject { ["text"] = text, ["ms"] = watch.ElapsedMilliseconds, ["program"] = program, ["model"] = model };
         }
