@@ -50,9 +50,7 @@ namespace TinyShell
         private int _lanPort;
         private JArray _lanUrls = new JArray();
         private Process _syncthing;
-        private string _syncthingProgram, _syncthingGui, _syncthingKey;
-        private DateTime _syncthingStarted;
-        private readonly Queue<string> _syncthingLog = new Queue<string>();
+        private string _syncthingGui;
         private SpeechSynthesizer _speech;
 
         public LabService(string dataDir)
@@ -361,9 +359,8 @@ namespace TinyShell
                 ?? throw new InvalidOperationException("没有找到 syncthing 程序：请把 syncthing 放到程序目录的 tools/syncthing 下，或放进 PATH");
             var home = Path.Combine(_dataDir, "syncthing");
             Directory.CreateDirectory(home);
-            var gui = "http://127.0.0.1:" + FreePort(8384) + "/";
-            var key = Guid.NewGuid().ToString("N");
-            var psi = new ProcessStartInfo(program, "serve --home " + ShortcutService.Quote(home) + " --no-browser --gui-address=" + gui.TrimEnd('/') + " --gui-apikey=" + key)
+            var gui = "http://127.0.0.1:" + FreePort() + "/";
+            var psi = new ProcessStartInfo(program, "serve --home " + ShortcutService.Quote(home) + " --no-browser --gui-address=" + gui.TrimEnd('/'))
             {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = home,
             };
@@ -373,26 +370,15 @@ namespace TinyShell
             psi.EnvironmentVariables["STNOUPGRADE"] = "1";
             psi.EnvironmentVariables["STNODEFAULTFOLDER"] = "1";
             var p = new Process { StartInfo = psi };
-            DataReceivedEventHandler keep = (s, e) =>
-            {
-                if (e.Data == null) return;
-                lock (_syncthingLog)
-                {
-                    _syncthingLog.Enqueue(e.Data);
-                    while (_syncthingLog.Count > 10) _syncthingLog.Dequeue();
-                }
-            };
-            p.OutputDataReceived += keep;
-            p.ErrorDataReceived += keep;
-            lock (_syncthingLog) _syncthingLog.Clear();
             try { p.Start(); }
             catch (Exception ex) { p.Dispose(); throw new InvalidOperationException("syncthing 启动失败：" + ex.Message); }
+            // Its output is read and dropped, so a full pipe never holds it up.
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             Log.Write("syncthing started: pid " + p.Id + ", home " + home + ", GUI " + gui);
             lock (_gate)
             {
-                (_syncthing, _syncthingProgram, _syncthingGui, _syncthingKey, _syncthingStarted) = (p, program, gui, key, DateTime.Now);
+                (_syncthing, _syncthingGui) = (p, gui);
                 return SyncthingState();
             }
         }
@@ -409,18 +395,7 @@ namespace TinyShell
             {
                 try
                 {
-                    // Asked through its REST API it shuts down cleanly; killed if it does not.
-                    if (!p.HasExited)
-                    {
-                        try
-                        {
-                            var req = new HttpRequestMessage(HttpMethod.Post, _syncthingGui + "rest/system/shutdown");
-                            req.Headers.Add("X-API-Key", _syncthingKey);
-                            Task.Run(() => Http.SendAsync(req)).Wait(5000);
-                        }
-                        catch (Exception ex) { Log.Write("syncthing shutdown request: " + ex.GetBaseException().Message); }
-                        if (!p.WaitForExit(10000)) { p.Kill(); p.WaitForExit(5000); }
-                    }
+                    if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); }
                     Log.Write("syncthing stopped");
                 }
                 catch (Exception ex) { Log.Write("syncthing stop: " + ex.Message); }
@@ -435,29 +410,19 @@ namespace TinyShell
             bool running = p != null && !p.HasExited;
             var state = new JObject
             {
-                ["running"] = running, ["pid"] = running ? p.Id : (int?)null, ["program"] = _syncthingProgram, ["home"] = Path.Combine(_dataDir, "syncthing"),
-                ["guiUrl"] = running ? _syncthingGui : null, ["startedAt"] = p != null ? _syncthingStarted.ToString("yyyy-MM-dd HH:mm:ss") : null,
+                ["running"] = running, ["pid"] = running ? p.Id : (int?)null, ["home"] = Path.Combine(_dataDir, "syncthing"), ["guiUrl"] = running ? _syncthingGui : null,
             };
             if (p != null && !running) state["exitCode"] = p.ExitCode;
-            lock (_syncthingLog) state["log"] = new JArray(_syncthingLog.ToArray());
             return state;
         }
 
-        private static int FreePort(int preferred)
+        private static int FreePort()
         {
-            foreach (var port in new[] { preferred, 0 })
-            {
-                try
-                {
-                    var l = new TcpListener(IPAddress.Loopback, port);
-                    l.Start();
-                    var chosen = ((IPEndPoint)l.LocalEndpoint).Port;
-                    l.Stop();
-                    return chosen;
-                }
-                catch (SocketException) { }
-            }
-            return preferred;
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         // ---- speech (System.Speech) ----
