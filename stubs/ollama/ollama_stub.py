@@ -6,7 +6,6 @@ answering the routes TinyShell's lab calls, in Ollama's JSON shapes.
   POST /api/chat  -> the reply is computed from the request: the last user message with its words
                      in reverse order, then the model name, the system prompt's length in characters
                      and the number of messages, e.g. "world hello (stub-echo, system 0 chars, 1 messages)".
-                     "stream": false answers one JSON object; otherwise NDJSON chunks as Ollama does.
                      An unknown model answers 404 {"error": "model 'x' not found"}, as Ollama does.
 
 Usage: python3 ollama_stub.py [port]   (default 11434)
@@ -35,17 +34,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         if self.path.rstrip("/") == "/api/tags":
-            self.send_json(200, {"models": [{
-                "name": m, "model": m, "modified_at": now(), "size": 0, "digest": "0" * 64,
-                "details": {"format": "gguf", "family": "stub", "parameter_size": "0B", "quantization_level": "none"},
-            } for m in MODELS]})
-        elif self.path == "/":
-            body = b"Ollama is running"
-            self.send_response(200)
-            self.send_header("Content-Type", "text/plain; charset=utf-8")
-            self.send_header("Content-Length", str(len(body)))
-            self.end_headers()
-            self.wfile.write(body)
+            self.send_json(200, {"models": [{"name": m, "model": m, "modified_at": now(), "size": 0} for m in MODELS]})
         else:
             self.send_json(404, {"error": "404 page not found"})
 
@@ -68,17 +57,7 @@ class Handler(BaseHTTPRequestHandler):
         done = {"model": model, "created_at": now(), "done": True, "done_reason": "stop",
                 "total_duration": time.monotonic_ns() - started, "prompt_eval_count": len(user.split()),
                 "eval_count": len(reply.split())}
-        if req.get("stream", True) is False:
-            return self.send_json(200, dict(done, message={"role": "assistant", "content": reply}))
-        lines = [{"model": model, "created_at": now(), "message": {"role": "assistant", "content": w + " "}, "done": False}
-                 for w in reply.split()]
-        lines.append(dict(done, message={"role": "assistant", "content": ""}))
-        data = "".join(json.dumps(l, ensure_ascii=False) + "\n" for l in lines).encode("utf-8")
-        self.send_response(200)
-        self.send_header("Content-Type", "application/x-ndjson")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+        self.send_json(200, dict(done, message={"role": "assistant", "content": reply}))
 
     def log_message(self, fmt, *args):
         sys.stderr.write("ollama-stub: " + (fmt % args) + "\n")

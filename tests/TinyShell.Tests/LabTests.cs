@@ -157,7 +157,7 @@ public class LabTests
             server.BeginErrorReadLine();
             await Eventually(async () =>
             {
-                try { return (await Client.GetStringAsync(baseUrl + "/")).Contains("Ollama"); }
+                try { return (await Client.GetStringAsync(baseUrl + "/api/tags")).Contains("stub-echo"); }
                 catch (HttpRequestException) { return false; }
             }, "the Ollama stand-in");
             using var shell = TestShell.Start();
