@@ -23,8 +23,6 @@ public enum SynthesizerState { Ready, Speaking, Paused }
 
 public enum VoiceGender { NotSet, Male, Female, Neutral }
 
-public enum VoiceAge { NotSet = 0, Child = 10, Teen = 15, Adult = 30, Senior = 65 }
-
 public class VoiceInfo
 {
     internal VoiceInfo(string name, string language, VoiceGender gender, string description)
@@ -42,7 +40,6 @@ public class VoiceInfo
     public string Id { get; }
     public CultureInfo Culture { get; }
     public VoiceGender Gender { get; }
-    public VoiceAge Age => VoiceAge.Adult;
     public string Description { get; }
 }
 
@@ -57,7 +54,6 @@ public class Prompt
 {
     public Prompt(string textToSpeak) { Text = textToSpeak; }
     internal string Text { get; }
-    public bool IsCompleted { get; internal set; }
 }
 
 public sealed class SpeechSynthesizer : IDisposable
@@ -110,11 +106,7 @@ public sealed class SpeechSynthesizer : IDisposable
             {
                 try { Run(args + " --stdin", prompt.Text, generation); }
                 catch (Exception) { }
-                finally
-                {
-                    lock (_gate) _pending--;
-                    prompt.IsCompleted = true;
-                }
+                finally { lock (_gate) _pending--; }
             }, TaskScheduler.Default);
         }
         return prompt;
