@@ -1,5 +1,5 @@
 /*
- * The web app the shell loads (issue 3): packed and embedded by the build, extracted by the
+ * The web app the shell loads: packed and embedded by the build, extracted by the
  * program, with its data files, and every bridge method its pages call present in the bridge.
  */
 using System.Text.RegularExpressions;
