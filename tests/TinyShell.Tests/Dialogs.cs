@@ -45,10 +45,10 @@ internal static class Dialogs
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired && !_seen.Contains(f));
             if (form == null)
             {
-                // A dialog still open after its answer (Mono's file view may not be ready on the first
-                // tick) is answered again.
+                // A file dialog is answered here, a tick after it showed; a dialog still open after its
+                // answer (Mono's file view may not be ready on the first tick) is answered again.
                 if (_current != null && _current.Visible && !_current.IsDisposed && _current.GetType().FullName != MessageBoxForm)
-                    try { Handle(_current, _currentAnswer, again: true); } catch (Exception) { }
+                    try { Handle(_current, _currentAnswer); } catch (Exception) { }
                 return;
             }
             _seen.Add(form);
@@ -62,13 +62,15 @@ internal static class Dialogs
             _current = form;
             _currentAnswer = _answers.Dequeue();
             Texts.Add(form.GetType().FullName == MessageBoxForm ? (string)Get(form, form.GetType(), "msgbox_text") : form.Text);
-            try { Handle(form, _currentAnswer); }
+            // Mono's file view makes thumbnails of the folder's images on a thread that holds a lock
+            // while it waits for this thread, and closing the dialog meanwhile waits for that lock.
+            try { if (!(Get(form, form.GetType(), "owner") is FileDialog)) Handle(form, _currentAnswer); }
             // A message box without that button is cancelled, so the test fails instead of hanging.
             catch (Exception) { if (form.GetType().FullName == MessageBoxForm) form.DialogResult = DialogResult.Cancel; }
             finally { if (_answers.Count == 0) _done.TrySetResult(true); }
         }
 
-        private void Handle(Form form, string answer, bool again = false)
+        private void Handle(Form form, string answer)
         {
             if (form.GetType().FullName == MessageBoxForm)
             {
@@ -80,13 +82,7 @@ internal static class Dialogs
             object dialog = form.GetType().GetField("owner", Any)?.GetValue(form);
             if (dialog is FileDialog && answer != null)
             {
-                // Mono refuses any name while the dialog shows a missing folder (a Desktop that does not exist).
-                string folder = Path.GetDirectoryName(Path.GetFullPath(answer));
-                while (!Directory.Exists(folder)) folder = Path.GetDirectoryName(folder);
-                // Once only: changing the folder again would restart the view's listing.
-                object view = Get(dialog, typeof(FileDialog), "mwfFileView");
-                if (!again) view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, folder });
-                ((ComboBox)Get(dialog, typeof(FileDialog), "fileNameComboBox")).Text = answer;
+                ((ComboBox)Get(dialog, typeof(FileDialog), "fileNameComboBox")).Text = Path.GetFullPath(answer);
                 ((Button)Get(dialog, typeof(FileDialog), "openSaveButton")).PerformClick();
             }
             else if (dialog is FolderBrowserDialog)
