@@ -6,6 +6,11 @@ need=()
 for p in mono-complete xvfb xauth libgdiplus espeak-ng sox pocketsphinx pocketsphinx-en-us rclone syncthing; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
+# The programs the build and tests run (gcc for the native stand-in, npm ci, python3 for the Ollama
+# stand-in), wherever they come from: a nodejs from elsewhere brings its own npm.
+for p in gcc node:nodejs npm python3; do
+  command -v "${p%%:*}" >/dev/null 2>&1 || need+=("${p#*:}")
+done
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}" || exit 1
 fi
