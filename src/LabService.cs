@@ -22,7 +22,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Speech.Synthesis;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -51,9 +50,7 @@ namespace TinyShell
         private int _lanPort;
         private JArray _lanUrls = new JArray();
         private Process _syncthing;
-        private string _syncthingProgram, _syncthingGui, _syncthingKey;
-        private DateTime _syncthingStarted;
-        private readonly Queue<string> _syncthingLog = new Queue<string>();
+        private string _syncthingGui;
         private SpeechSynthesizer _speech;
 
         public LabService(string dataDir)
@@ -74,7 +71,7 @@ namespace TinyShell
                 _events.Insert(0, new JObject { ["time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["kind"] = kind, ["title"] = title, ["url"] = url, ["detail"] = detail });
                 if (_events.Count > MaxEvents) _events.RemoveRange(MaxEvents, _events.Count - MaxEvents);
             }
-            Log.Write("Lab event " + kind + ": " + title + " " + detail);
+            Log.Write("lab event " + kind + ": " + title + " " + detail);
         }
 
         // ---- LAN share ----
@@ -98,7 +95,7 @@ namespace TinyShell
                 try { listener.Start(); break; }
                 catch (Exception ex) when (ex is HttpListenerException || ex is SocketException)
                 {
-                    Log.Write("LAN share " + prefix + ": " + ex.Message);
+                    Log.Write("lan share " + prefix + ": " + ex.Message);
                     try { listener.Close(); } catch { }
                     if (localOnly) throw new InvalidOperationException("端口 " + port + " 无法使用：" + ex.Message);
                     localOnly = true;
@@ -114,7 +111,7 @@ namespace TinyShell
                 _lanUrls = urls;
             }
             _ = AcceptLoopAsync(listener, root);
-            Log.Write("LAN share started: " + root + " on " + string.Join(" ", urls));
+            Log.Write("lan share started: " + root + " on " + string.Join(" ", urls));
             var state = LanState();
             state["message"] = localOnly
                 ? "只有本机能打开。要让手机访问，请以管理员身份运行一次：netsh http add urlacl url=http://+:" + port + "/ user=Everyone"
@@ -133,8 +130,8 @@ namespace TinyShell
             }
             if (listener != null)
             {
-                try { listener.Stop(); listener.Close(); } catch (Exception ex) { Log.Write("LAN share stop: " + ex.Message); }
-                Log.Write("LAN share stopped");
+                try { listener.Stop(); listener.Close(); } catch (Exception ex) { Log.Write("lan share stop: " + ex.Message); }
+                Log.Write("lan share stopped");
             }
             lock (_gate) return LanState();
         }
@@ -150,7 +147,7 @@ namespace TinyShell
             }
             catch (Exception ex)
             {
-                Log.Write("LAN addresses: " + ex.Message);
+                Log.Write("lan addresses: " + ex.Message);
                 return new string[0];
             }
         }
@@ -196,7 +193,7 @@ namespace TinyShell
             }
             catch (Exception ex)
             {
-                Log.Write("LAN share request: " + ex.Message);
+                Log.Write("lan share request: " + ex.Message);
                 try { resp.Abort(); } catch { }
             }
         }
@@ -234,16 +231,13 @@ namespace TinyShell
             var program = FindProgram("whisper", new[] { "whisper-cli", "main", "whisper" }, "whisper-cli")
                 ?? throw new InvalidOperationException("没有找到 whisper.cpp 的命令行程序：请把 whisper-cli 放到程序目录的 tools/whisper 下，或放进 PATH");
             var programDir = Path.GetDirectoryName(program);
-            var tools = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools");
-            var model = new[] { programDir, Path.Combine(programDir, "models"), Path.Combine(tools, "whisper"), tools, Path.Combine(_dataDir, "whisper"), _dataDir }
-                .Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "ggml*.bin").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)).FirstOrDefault();
+            var model = Directory.GetFiles(_dataDir, "ggml*.bin").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
             var watch = Stopwatch.StartNew();
             var (code, output, error) = await RunAsync(program, (model != null ? "-m " + ShortcutService.Quote(model) + " " : "") + "-f " + ShortcutService.Quote(path) + " -l auto -nt", programDir).ConfigureAwait(false);
             if (code != 0)
                 throw new InvalidOperationException("whisper 转写失败（退出码 " + code + "）：" + string.Join("\n", error.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Reverse().Take(3).Reverse()));
-            // Should -nt be ignored, a line reads "[00:00:00.000 --> 00:00:02.000]  text".
-            var text = string.Join("\n", output.Split('\n').Select(l => Regex.Replace(l, @"^\s*\[[^\]]*-->[^\]]*\]", "").Trim()).Where(l => l.Length > 0));
-            Log.Write("Transcribed " + path + " with " + program + " in " + watch.ElapsedMilliseconds + " ms");
+            var text = string.Join("\n", output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
+            Log.Write("transcribed " + path + " with " + program + " in " + watch.ElapsedMilliseconds + " ms");
             return new JObject { ["text"] = text, ["ms"] = watch.ElapsedMilliseconds, ["program"] = program, ["model"] = model };
         }
 
@@ -259,7 +253,7 @@ namespace TinyShell
                     if (d.IsReady && d.TotalSize > 0 && (d.DriveType == DriveType.Fixed || d.DriveType == DriveType.Removable || d.DriveType == DriveType.Network))
                         disks.Add(new JObject { ["name"] = d.Name, ["type"] = d.DriveType.ToString(), ["format"] = d.DriveFormat, ["totalBytes"] = d.TotalSize, ["freeBytes"] = d.AvailableFreeSpace });
                 }
-                catch (Exception ex) { Log.Write("Drive " + d.Name + ": " + ex.Message); }
+                catch (Exception ex) { Log.Write("drive " + d.Name + ": " + ex.Message); }
             }
             return new JObject
             {
@@ -346,7 +340,7 @@ namespace TinyShell
                         return new JObject
                         {
                             ["status"] = (int)resp.StatusCode, ["reason"] = resp.ReasonPhrase, ["headers"] = head,
-                            ["body"] = text.Length > 1000000 ? text.Substring(0, 1000000) : text, ["truncated"] = text.Length > 1000000, ["ms"] = watch.ElapsedMilliseconds,
+                            ["body"] = text, ["ms"] = watch.ElapsedMilliseconds,
                         };
                     }
                 }
@@ -365,9 +359,8 @@ namespace TinyShell
                 ?? throw new InvalidOperationException("没有找到 syncthing 程序：请把 syncthing 放到程序目录的 tools/syncthing 下，或放进 PATH");
             var home = Path.Combine(_dataDir, "syncthing");
             Directory.CreateDirectory(home);
-            var gui = "http://127.0.0.1:" + FreePort(8384) + "/";
-            var key = Guid.NewGuid().ToString("N");
-            var psi = new ProcessStartInfo(program, "serve --home " + ShortcutService.Quote(home) + " --no-browser --gui-address=" + gui.TrimEnd('/') + " --gui-apikey=" + key)
+            var gui = "http://127.0.0.1:" + FreePort() + "/";
+            var psi = new ProcessStartInfo(program, "serve --home " + ShortcutService.Quote(home) + " --no-browser --gui-address=" + gui.TrimEnd('/'))
             {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = home,
             };
@@ -377,26 +370,15 @@ namespace TinyShell
             psi.EnvironmentVariables["STNOUPGRADE"] = "1";
             psi.EnvironmentVariables["STNODEFAULTFOLDER"] = "1";
             var p = new Process { StartInfo = psi };
-            DataReceivedEventHandler keep = (s, e) =>
-            {
-                if (e.Data == null) return;
-                lock (_syncthingLog)
-                {
-                    _syncthingLog.Enqueue(e.Data);
-                    while (_syncthingLog.Count > 10) _syncthingLog.Dequeue();
-                }
-            };
-            p.OutputDataReceived += keep;
-            p.ErrorDataReceived += keep;
-            lock (_syncthingLog) _syncthingLog.Clear();
             try { p.Start(); }
             catch (Exception ex) { p.Dispose(); throw new InvalidOperationException("syncthing 启动失败：" + ex.Message); }
+            // Its output is read and dropped, so a full pipe never holds it up.
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            Log.Write("Syncthing started: pid " + p.Id + ", home " + home + ", GUI " + gui);
+            Log.Write("syncthing started: pid " + p.Id + ", home " + home + ", GUI " + gui);
             lock (_gate)
             {
-                (_syncthing, _syncthingProgram, _syncthingGui, _syncthingKey, _syncthingStarted) = (p, program, gui, key, DateTime.Now);
+                (_syncthing, _syncthingGui) = (p, gui);
                 return SyncthingState();
             }
         }
@@ -413,21 +395,10 @@ namespace TinyShell
             {
                 try
                 {
-                    // Asked through its REST API it shuts down cleanly; killed if it does not.
-                    if (!p.HasExited)
-                    {
-                        try
-                        {
-                            var req = new HttpRequestMessage(HttpMethod.Post, _syncthingGui + "rest/system/shutdown");
-                            req.Headers.Add("X-API-Key", _syncthingKey);
-                            Task.Run(() => Http.SendAsync(req)).Wait(5000);
-                        }
-                        catch (Exception ex) { Log.Write("Syncthing shutdown request: " + ex.GetBaseException().Message); }
-                        if (!p.WaitForExit(10000)) { p.Kill(); p.WaitForExit(5000); }
-                    }
-                    Log.Write("Syncthing stopped");
+                    if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); }
+                    Log.Write("syncthing stopped");
                 }
-                catch (Exception ex) { Log.Write("Syncthing stop: " + ex.Message); }
+                catch (Exception ex) { Log.Write("syncthing stop: " + ex.Message); }
                 p.Dispose();
             }
             lock (_gate) return SyncthingState();
@@ -439,29 +410,19 @@ namespace TinyShell
             bool running = p != null && !p.HasExited;
             var state = new JObject
             {
-                ["running"] = running, ["pid"] = running ? p.Id : (int?)null, ["program"] = _syncthingProgram, ["home"] = Path.Combine(_dataDir, "syncthing"),
-                ["guiUrl"] = running ? _syncthingGui : null, ["startedAt"] = p != null ? _syncthingStarted.ToString("yyyy-MM-dd HH:mm:ss") : null,
+                ["running"] = running, ["pid"] = running ? p.Id : (int?)null, ["home"] = Path.Combine(_dataDir, "syncthing"), ["guiUrl"] = running ? _syncthingGui : null,
             };
             if (p != null && !running) state["exitCode"] = p.ExitCode;
-            lock (_syncthingLog) state["log"] = new JArray(_syncthingLog.ToArray());
             return state;
         }
 
-        private static int FreePort(int preferred)
+        private static int FreePort()
         {
-            foreach (var port in new[] { preferred, 0 })
-            {
-                try
-                {
-                    var l = new TcpListener(IPAddress.Loopback, port);
-                    l.Start();
-                    var chosen = ((IPEndPoint)l.LocalEndpoint).Port;
-                    l.Stop();
-                    return chosen;
-                }
-                catch (SocketException) { }
-            }
-            return preferred;
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         // ---- speech (System.Speech) ----
@@ -574,7 +535,7 @@ namespace TinyShell
                 _speech?.SpeakAsyncCancelAll();
                 _speech?.Dispose();
             }
-            catch (Exception ex) { Log.Write("Speech dispose: " + ex.Message); }
+            catch (Exception ex) { Log.Write("speech dispose: " + ex.Message); }
             _speech = null;
         }
     }
