@@ -266,14 +266,12 @@ namespace TinyShell
                 // paths let ResolveIconPath find them wherever the tools file lives.
                 if (tool.Icon != null && tool.Icon.StartsWith("toolpackages/", StringComparison.OrdinalIgnoreCase))
                     tool.Icon = Path.Combine(_dataDir, tool.Icon.Replace('/', Path.DirectorySeparatorChar));
-                var index = working.Tools.FindIndex(t => string.Equals(t.Id, tool.Id, StringComparison.OrdinalIgnoreCase));
-                // A card renamed on an id clash by an earlier import is found again by its address.
-                var renamed = working.Tools.FindIndex(t => t.Id.StartsWith(tool.Id, StringComparison.OrdinalIgnoreCase) && string.Equals(Address(t), Address(tool), StringComparison.OrdinalIgnoreCase));
-                if (renamed >= 0) index = renamed;
-                if (index >= 0 && string.Equals(Address(working.Tools[index]), Address(tool), StringComparison.OrdinalIgnoreCase))
+                // The same id, or one renamed from it on an id clash by an earlier import, at the
+                // same address: the card is updated in place. Its id, session, group and pin stay as
+                // the user has them.
+                var index = working.Tools.FindIndex(t => t.Id.StartsWith(tool.Id, StringComparison.OrdinalIgnoreCase) && string.Equals(Address(t), Address(tool), StringComparison.OrdinalIgnoreCase));
+                if (index >= 0)
                 {
-                    // Same id (or renamed from it) and address: the card is updated in place. Its id, session, group
-                    // and pin stay as the user has them.
                     var old = working.Tools[index];
                     tool.Id = old.Id;
                     tool.Partition = old.Partition;
@@ -285,7 +283,7 @@ namespace TinyShell
                 }
                 // Same id but another address: the incoming card gets a new id and session, so
                 // the user's card is not overwritten.
-                if (index >= 0)
+                if (working.Tools.Any(t => string.Equals(t.Id, tool.Id, StringComparison.OrdinalIgnoreCase)))
                 {
                     tool.Id = NewToolId(tool.Id, working);
                     tool.Partition = tool.Id;

@@ -747,7 +747,9 @@ namespace TinyShell
                 // or the split partner, and otherwise come from the page title.
                 if (tab.Kind != TabKind.Online) return;
                 bool visible = ReferenceEquals(_active, tab) || ReferenceEquals(_splitTab, tab);
-                tab.Unread = visible ? 0 : ParseUnread(title);
+                int unread = visible ? 0 : ParseUnread(title);
+                if (unread == tab.Unread) return;
+                tab.Unread = unread;
                 RefreshTabBar();
             };
             core.ProcessFailed += (_, e) =>
