@@ -67,7 +67,7 @@ namespace TinyShell
                         break;
                     case "saveIntroSettings":
                         if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页修改开启动画设置");
-                        result = _introStore.Save(ArgString(args, 0) ?? "daily", args?[1]?.ToObject<bool>() ?? true);
+                        result = _introStore.Save(ArgString(args, 0) ?? "daily", (args?.Count > 1 ? args[1]?.ToObject<bool>() : null) ?? true);
                         break;
                     case "previewIntro":
                         if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页预览开启动画");
@@ -145,7 +145,7 @@ namespace TinyShell
                     case "checkTools":
                         {
                             if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页检查工具状态");
-                            var ids = args?[0]?.ToObject<string[]>() ?? Array.Empty<string>();
+                            var ids = (args?.Count > 0 ? args[0]?.ToObject<string[]>() : null) ?? Array.Empty<string>();
                             var wanted = new HashSet<string>(ids, StringComparer.OrdinalIgnoreCase);
                             var statusTargets = _catalog.Tools.Where(t => t.IsOnline && (wanted.Count == 0 || wanted.Contains(t.Id))).ToList();
                             result = await CheckToolStatusesAsync(statusTargets);
@@ -184,9 +184,10 @@ namespace TinyShell
                         break;
                     case "labLanStart":
                         {
+                            if (tab.Kind == TabKind.Online) throw new InvalidOperationException("只允许在首页或本地页面共享文件夹");
                             var folder = ArgString(args, 0);
                             if (string.IsNullOrWhiteSpace(folder)) throw new InvalidOperationException("先选择一个文件夹");
-                            result = _lab.StartLan(folder, args?[1]?.ToObject<int>() ?? 8765);
+                            result = _lab.StartLan(folder, (args?.Count > 1 ? args[1]?.ToObject<int>() : null) ?? 8765);
                         }
                         break;
                     case "labLanStop":
@@ -211,11 +212,12 @@ namespace TinyShell
                         break;
                     case "labHttp":
                         {
+                            if (tab.Kind == TabKind.Online) throw new InvalidOperationException("只允许在首页或本地页面发送调试请求");
                             var method2 = ArgString(args, 0) ?? "GET";
                             var url2 = ArgString(args, 1);
                             if (string.IsNullOrWhiteSpace(url2)) throw new InvalidOperationException("填写请求地址");
                             Dictionary<string, string> headers = null;
-                            if (args?[2] is JObject headersObj)
+                            if (ArgObject(args, 2) is JObject headersObj)
                             {
                                 headers = new Dictionary<string, string>();
                                 foreach (var h in headersObj.Properties()) headers[h.Name] = h.Value.ToString();
@@ -239,7 +241,7 @@ namespace TinyShell
                         {
                             var text = ArgString(args, 0);
                             if (string.IsNullOrWhiteSpace(text)) throw new InvalidOperationException("输入要朗读的文字");
-                            result = _lab.Speak(text, ArgString(args, 1), args?[2]?.ToObject<int>() ?? 0, args?[3]?.ToObject<int>() ?? 80);
+                            result = _lab.Speak(text, ArgString(args, 1), (args?.Count > 2 ? args[2]?.ToObject<int>() : null) ?? 0, (args?.Count > 3 ? args[3]?.ToObject<int>() : null) ?? 80);
                         }
                         break;
                     case "labStopSpeak":
@@ -298,7 +300,7 @@ namespace TinyShell
                         if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页置顶卡片");
                         var pinnedId = ArgString(args, 0);
                         if (string.IsNullOrWhiteSpace(pinnedId)) throw new InvalidOperationException("setPinned 需要一个工具 id");
-                        result = SetPinned(pinnedId, args?[1]?.ToObject<bool>() ?? false);
+                        result = SetPinned(pinnedId, (args?.Count > 1 ? args[1]?.ToObject<bool>() : null) ?? false);
                         break;
                     case "setToolGroup":
                         if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页设置分组");
@@ -322,16 +324,16 @@ namespace TinyShell
                         break;
                     case "reorderSpaces":
                         if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页调整空间顺序");
-                        result = ReorderSpaces(args?[0]?.ToObject<string[]>() ?? Array.Empty<string>());
+                        result = ReorderSpaces((args?.Count > 0 ? args[0]?.ToObject<string[]>() : null) ?? Array.Empty<string>());
                         break;
                     case "reorderTools":
                         if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页调整卡片顺序");
-                        var order = args?[0]?.ToObject<string[]>() ?? Array.Empty<string>();
+                        var order = (args?.Count > 0 ? args[0]?.ToObject<string[]>() : null) ?? Array.Empty<string>();
                         result = ReorderTools(order);
                         break;
                     case "toolShortcut":
                         {
-                            var idx = args?[0]?.ToObject<int>() ?? 0;
+                            var idx = (args?.Count > 0 ? args[0]?.ToObject<int>() : null) ?? 0;
                             if (idx < 1 || idx > 9 || idx > _catalog.Tools.Count) throw new InvalidOperationException("没有第 " + idx + " 个工具");
                             OpenTool(_catalog.Tools[idx - 1]);
                             result = true;
@@ -469,6 +471,7 @@ namespace TinyShell
                         break;
                     case "registerOpenWith":
                         {
+                            if (tab.Kind != TabKind.Home) throw new InvalidOperationException("只允许在首页注册打开方式");
                             var openToolId = ArgString(args, 0);
                             var exts = ArgString(args, 1);
                             if (string.IsNullOrWhiteSpace(openToolId) || string.IsNullOrWhiteSpace(exts)) throw new InvalidOperationException("需要工具 id 和扩展名");

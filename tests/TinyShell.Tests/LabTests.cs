@@ -30,6 +30,14 @@ public class LabTests
         }
     }
 
+    /// <summary>Opens a card and answers its tab's page once loaded.</summary>
+    private static async Task<CoreWebView2> Page(TestShell shell, string toolId)
+    {
+        await shell.Ok("openTool", toolId);
+        await shell.Until(() => shell.Core("tool-" + toolId) is { } c && c.Source != "about:blank", "the tab of " + toolId);
+        return shell.Core("tool-" + toolId);
+    }
+
     [Fact]
     public async Task LanShareServesTheFolderOverHttpUntilStopped()
     {
@@ -51,6 +59,12 @@ public class LabTests
 
         Assert.False((bool)(await shell.Ok("labLanStop"))["running"]);
         await Assert.ThrowsAnyAsync<Exception>(() => Client.GetStringAsync("http://127.0.0.1:" + port + "/hello.txt"));
+
+        // The lab's own page may share with the folder alone (the default port); an online tool's page may not share at all.
+        JObject fromLab = await PageSide.CallAsync(await Page(shell, "lab"), "labLanStart", folder);
+        Assert.Equal(8765, (int)fromLab["result"]["port"]);
+        await shell.Ok("labLanStop");
+        Assert.Contains("只允许在首页或本地页面", (string)(await PageSide.CallAsync(await Page(shell, "excalidraw"), "labLanStart", folder, port))["error"]);
 
         Assert.Contains("文件夹不存在", await shell.Error("labLanStart", Path.Combine(folder, "missing"), port));
         Assert.Contains("先选择一个文件夹", await shell.Error("labLanStart", "", port));
@@ -95,18 +109,23 @@ public class LabTests
         server.Start();
         var served = Task.Run(async () =>
         {
-            var ctx = await server.GetContextAsync();
-            string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            byte[] reply = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + " " + ctx.Request.Headers["X-Test"] + " " + ctx.Request.ContentType + " " + body);
-            ctx.Response.StatusCode = 201;
-            ctx.Response.Headers["X-Reply"] = "yes";
-            ctx.Response.ContentType = "text/plain; charset=utf-8";
-            ctx.Response.OutputStream.Write(reply, 0, reply.Length);
-            ctx.Response.Close();
+            for (int i = 0; i < 2; i++)
+            {
+                var ctx = await server.GetContextAsync();
+                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                byte[] reply = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + " " + ctx.Request.Headers["X-Test"] + " " + ctx.Request.ContentType + " " + body);
+                ctx.Response.StatusCode = 201;
+                ctx.Response.Headers["X-Reply"] = "yes";
+                ctx.Response.ContentType = "text/plain; charset=utf-8";
+                ctx.Response.OutputStream.Write(reply, 0, reply.Length);
+                ctx.Response.Close();
+            }
         });
         using var shell = TestShell.Start();
 
         var result = await shell.Ok("labHttp", "post", url, new JObject { ["X-Test"] = "abc", ["Content-Type"] = "application/json" }, "{\"a\":\"中\"}");
+        // The lab's page sends a plain request with the method and address alone.
+        Assert.Equal("GET   ", (string)(await PageSide.CallAsync(await Page(shell, "lab"), "labHttp", "GET", url))["result"]["body"]);
         await served;
         Assert.Equal(201, (int)result["status"]);
         Assert.Equal("yes", (string)result["headers"]["X-Reply"]);
@@ -115,6 +134,7 @@ public class LabTests
         Assert.Contains("只支持 http", await shell.Error("labHttp", "GET", "ftp://127.0.0.1/x", null, null));
         Assert.Contains("请求失败", await shell.Error("labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/", null, null));
         Assert.Contains("填写请求地址", await shell.Error("labHttp", "GET", "", null, null));
+        Assert.Contains("只允许在首页或本地页面", (string)(await PageSide.CallAsync(await Page(shell, "excalidraw"), "labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/"))["error"]);
     }
 
     [Fact]
@@ -265,7 +285,9 @@ public class LabTests
             }, "espeak-ng to write the speech");
 
             string longText = string.Concat(Enumerable.Repeat("The quick brown fox jumps over the lazy dog. ", 200));
-            await shell.Ok("labSpeak", longText, null, 0, 80);
+            // Without rate and volume the speech takes 0 and 80.
+            var plain = await shell.Ok("labSpeak", longText, null);
+            Assert.Equal((0, 80), ((int)plain["rate"], (int)plain["volume"]));
             var stopped = await shell.Ok("labStopSpeak");
             Assert.True((bool)stopped["stopped"]);
             Assert.True((bool)stopped["wasSpeaking"]);
