@@ -105,8 +105,10 @@ namespace TinyShell
                             // expects; for example webview\Default\Cookies becomes
                             // data/webview/Default/Cookies.
                             var entryName = "data/" + rel.Replace('\\', '/');
-                            using (var dst = zip.CreateEntry(entryName, CompressionLevel.Optimal).Open())
+                            // The file is opened before its entry is made, so a locked file leaves
+                            // no empty entry for Restore to write over the real one.
                             using (var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                            using (var dst = zip.CreateEntry(entryName, CompressionLevel.Optimal).Open())
                             {
                                 src.CopyTo(dst);
                                 result.Files++;
