@@ -194,7 +194,12 @@ internal static class UpdateService
             progress?.Report(new DownloadProgress("download", sourceIndex, sourceCount, 0, effectiveTotal, url, "正在下载"));
             while (true)
             {
-                var read = await input.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
+                // The client's timeout ends at the headers, so each read gets it again: a mirror
+                // that stalls mid-body fails as a timeout and the next source is tried.
+                var reading = input.ReadAsync(buffer, 0, buffer.Length);
+                if (await Task.WhenAny(reading, Task.Delay(Http.Timeout)).ConfigureAwait(false) != reading)
+                    throw new TaskCanceledException("下载停滞超时");
+                var read = await reading.ConfigureAwait(false);
                 if (read <= 0) break;
                 await output.WriteAsync(buffer, 0, read).ConfigureAwait(false);
                 received += read;
