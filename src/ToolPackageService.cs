@@ -166,8 +166,12 @@ namespace TinyShell
             string full = Path.GetFullPath(path);
             if (!File.Exists(full)) throw new InvalidOperationException("工具包不存在：" + full);
 
-            string tempDir;
-            var manifest = ReadManifest(full, out tempDir);
+            string tempDir = null;
+            ToolPackageManifest manifest;
+            // A read that fails after extracting leaves its folder in tempDir; it is removed here,
+            // since the finally below is not reached.
+            try { manifest = ReadManifest(full, out tempDir); }
+            catch { if (!string.IsNullOrEmpty(tempDir)) TryDeleteDir(tempDir); throw; }
             // The hash covers the path string, not the file contents, so re-importing the same
             // path reuses one icon folder: name "My Tools" gives a folder like My-Tools- followed
             // by 8 hex characters.
@@ -183,9 +187,11 @@ namespace TinyShell
                     if (tool.Name.Length == 0) tool.Name = "未命名工具";
                     if (tool.Name.Length > 40) tool.Name = tool.Name.Substring(0, 40);
                     // The Id falls back to the cleaned name when the given id has no usable
-                    // characters: id "!!!" with name "Notes" becomes Notes.
+                    // characters: id "!!!" with name "Notes" becomes Notes. A name with none
+                    // either, such as 计算器, gives tool, which the merge renames on a clash.
                     tool.Id = SafeId(tool.Id);
                     if (string.IsNullOrWhiteSpace(tool.Id)) tool.Id = SafeId(tool.Name);
+                    if (tool.Id.Length == 0) tool.Id = "tool";
                     // Partition always follows the final Id and ignores any partition in the
                     // package.
                     tool.Partition = tool.Id;
@@ -193,8 +199,9 @@ namespace TinyShell
                     // tempDir is null, and an icons/ value is left as it is.
                     if (tool.Icon != null && tool.Icon.StartsWith("icons/", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(tempDir))
                     {
-                        string src = Path.Combine(tempDir, tool.Icon.Replace('/', Path.DirectorySeparatorChar));
-                        if (File.Exists(src))
+                        // The icon must stay inside the extraction folder: icons/../x counts as missing.
+                        string src = Path.GetFullPath(Path.Combine(tempDir, tool.Icon.Replace('/', Path.DirectorySeparatorChar)));
+                        if (src.StartsWith(Path.GetFullPath(tempDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && File.Exists(src))
                         {
                             string iconDir = Path.Combine(_packageRoot, packageDir, "icons");
                             Directory.CreateDirectory(iconDir);

@@ -263,6 +263,29 @@ public class CardTests
         Assert.StartsWith(Path.Combine(shell.DataDir, "toolpackages"), (string)card["iconRaw"]);
         Assert.True(File.Exists((string)card["iconRaw"]));
         Assert.StartsWith("data:image/png;base64,", (string)card["icon"]);
+
+        // An icon path that leads out of the package is not copied; cards whose names give no id
+        // get ids and sessions of their own.
+        string outside = TestShell.Temp("outside"), hand = Path.Combine(dir, "hand.tinytools");
+        File.Copy(icon, Path.Combine(outside, "secret.png"));
+        using (var zip = ZipFile.Open(hand, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("package.json").Open()))
+            writer.Write(new JObject { ["name"] = "手工包", ["tools"] = new JArray(
+                new JObject { ["name"] = "计算器", ["url"] = "https://calc.example/" },
+                new JObject { ["name"] = "翻译器", ["url"] = "https://fanyi.example/" },
+                new JObject { ["id"] = "out", ["name"] = "Out", ["url"] = "https://out.example/", ["icon"] = "icons/../../" + Path.GetFileName(outside) + "/secret.png" }) }.ToString());
+        JToken handMade;
+        using (Dialogs.Answer(shell, hand)) handMade = await shell.Ok("importToolPackage");
+        Assert.Equal(3, (int)handMade["added"]);
+        Assert.Equal("", (string)handMade["tools"].Single(t => (string)t["id"] == "out")["iconRaw"]);
+        Assert.Empty(Directory.GetFiles(shell.DataDir, "secret.png", SearchOption.AllDirectories));
+        foreach (string name in new[] { "计算器", "翻译器" })
+        {
+            string id = (string)handMade["tools"].Single(t => (string)t["name"] == name)["id"];
+            await shell.Ok("openTool", id);
+            await shell.Until(() => shell.Tabs().Any(t => t.ToolId == id), "the tab of " + name);
+            Assert.Equal(id, shell.Tabs().Single(t => t.ToolId == id).Profile);
+        }
     }
 
     [Fact]
