@@ -205,6 +205,8 @@ namespace TinyShell
             // does not flicker on every tick. The finally keeps EndUpdate running even if a
             // delegate throws.
             _list.BeginUpdate();
+            // The first visible row is kept too, so a scrolled list stays where the user left it.
+            var topIndex = _list.TopItem?.Index ?? 0;
             try
             {
                 _list.Items.Clear();
@@ -219,6 +221,7 @@ namespace TinyShell
                     _list.Items.Add(item);
                     if (selectedId != null && entry.Id == selectedId) item.Selected = true;
                 }
+                if (topIndex > 0 && topIndex < _list.Items.Count) _list.TopItem = _list.Items[topIndex];
             }
             finally
             {

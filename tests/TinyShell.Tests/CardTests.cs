@@ -445,6 +445,14 @@ public class CardTests
         await shell.Until(() => Rows()[0] == "big.zip|已中断：UserCanceled", "the cancelled row");
         shell.OnUi(() => Click(form, "清除已完成"));
         Assert.Empty(Rows());
+
+        // A list scrolled down stays scrolled through the timer's refreshes.
+        for (int i = 0; i < 40; i++) shell.Home.StartDownloadFromPage("http://127.0.0.1:9/files/f" + i + ".txt", source);
+        await shell.Until(() => list.Items.Count == 40, "the new rows");
+        shell.OnUi(() => list.TopItem = list.Items[10]);
+        Assert.Equal(10, shell.OnUi(() => list.TopItem.Index));
+        await Task.Delay(1600);
+        Assert.Equal(10, shell.OnUi(() => list.TopItem.Index));
         Assert.True(File.Exists(done.ResultFilePath));
     }
 
