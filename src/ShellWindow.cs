@@ -308,13 +308,13 @@ namespace TinyShell
 
         /// <summary>
         /// Delivers a file to a tab's page in two ways: it fills file inputs through DevTools
-        /// protocol calls and raises a page event. It does nothing when the tab has no initialized
-        /// core or the file no longer exists.
+        /// protocol calls and raises a page event. A tab whose core is still being made keeps the
+        /// file as pending for its first navigation; a file that no longer exists is skipped.
         /// </summary>
         private async Task AttachFileToTabAsync(Tab tab, string filePath)
         {
             CoreWebView2 core = tab.View?.CoreWebView2;
-            if (core == null) return;
+            if (core == null) { tab.PendingFile = filePath; return; }
             string full = Path.GetFullPath(filePath);
             if (!File.Exists(full))
             {
@@ -471,7 +471,8 @@ namespace TinyShell
                     ChooseToolForFile(file);
                     return;
                 }
-                OpenTool(tool, null, file);
+                // The active tab's own tool keeps its session, so the file goes to that tab.
+                OpenTool(tool, ReferenceEquals(tool, _active?.Tool) ? _active.Profile : null, file);
             }
             catch (Exception ex) { Log.Write("file drop failed: " + ex.Message); }
         }

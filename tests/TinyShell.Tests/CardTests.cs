@@ -474,6 +474,11 @@ public class CardTests
         DragEventArgs Drop() => new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
         shell.Invoke("OnFileDrop", shell.Window, Drop());
         await shell.Until(() => Handed(regex), "the dropped file to reach regex");
+        // Dropped on the tool's tab of another session: the file stays in that session.
+        await shell.Ok("openTool", "regex", "work");
+        await shell.Until(() => shell.Core("tool-regex-work") is { } c && c.Source != "about:blank", "the session tab");
+        shell.Invoke("OnFileDrop", shell.Window, Drop());
+        await shell.Until(() => Handed(shell.Core("tool-regex-work")), "the dropped file to reach the session tab");
 
         // Dropped on the home page away from any card: the chooser offers the tools, the first is taken.
         await shell.Ok("homeShortcut");
