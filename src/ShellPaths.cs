@@ -104,9 +104,11 @@ namespace TinyShell
             {
                 Directory.CreateDirectory(cacheDir);
                 // The zip is written to a temp file because ExtractToDirectory takes a file path,
-                // while work sits inside cacheDir so the later Move stays on one volume.
-                string temp = Path.Combine(Path.GetTempPath(), "tinyshell-" + hash + ".zip");
-                string work = Path.Combine(cacheDir, hash + ".tmp");
+                // while work sits inside cacheDir so the later Move stays on one volume. Both carry
+                // the process id, so two launches extracting at once never share them.
+                int pid = System.Diagnostics.Process.GetCurrentProcess().Id;
+                string temp = Path.Combine(Path.GetTempPath(), "tinyshell-" + hash + "-" + pid + ".zip");
+                string work = Path.Combine(cacheDir, hash + "-" + pid + ".tmp");
                 File.WriteAllBytes(temp, payload);
                 // Clears a work folder left by an interrupted run, since ExtractToDirectory throws
                 // when a file it would write already exists.
