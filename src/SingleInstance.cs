@@ -30,9 +30,10 @@ namespace TinyShell
         public SingleInstance(string appId)
         {
             // The "Local\" prefix puts the mutex in the current session's namespace, so each
-            // logged-on session gets its own single copy per app id.
+            // logged-on session gets its own single copy per app id. Pipe names are machine-wide,
+            // so the pipe carries the session id to stay with its session's copy.
             _mutexName = "Local\\TinyShell." + appId;
-            _pipeName = "TinyShell." + appId;
+            _pipeName = "TinyShell." + appId + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
             _mutex = new Mutex(false, _mutexName);
             Log.Write("instance name: " + _mutexName);
         }
