@@ -254,7 +254,7 @@ namespace TinyShell
                 if (string.IsNullOrWhiteSpace(tool.Icon)
                     || tool.Icon.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                     || Path.IsPathRooted(tool.Icon)) continue;
-                var resolved = ResolveIconPath(tool, _catalog);
+                var resolved = ResolveIconPath(tool, catalog);
                 // When resolution yields null, the original relative value is kept rather than
                 // cleared.
                 if (resolved != null) tool.Icon = resolved;
