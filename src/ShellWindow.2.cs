@@ -340,7 +340,7 @@ namespace TinyShell
         {
             if (icon == null) return null;
             // Scales the icon's bitmap to 36x36, or gives null for a null icon or any failure.
-            try { return new Bitmap(icon.ToBitmap(), new Size(36, 36)); }
+            try { using (var bitmap = icon.ToBitmap()) return new Bitmap(bitmap, new Size(36, 36)); }
             catch { return null; }
         }
 

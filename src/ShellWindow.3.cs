@@ -460,6 +460,8 @@ namespace TinyShell
 
         Newtonsoft.Json.Linq.JObject SavePermissions(Newtonsoft.Json.Linq.JObject input)
         {
+            // Every policy is checked before any is applied, so a bad one changes nothing.
+            var policies = new Dictionary<string, string>();
             foreach (var key in KnownPermissions)
             {
                 // A key that is absent or JSON null keeps its current global policy. Any other
@@ -469,8 +471,9 @@ namespace TinyShell
                 var policy = token.ToString().Trim().ToLowerInvariant();
                 if (policy != "ask" && policy != "allow" && policy != "deny")
                     throw new InvalidOperationException("权限策略只能是 ask、allow 或 deny");
-                _ui.Permissions[key] = policy;
+                policies[key] = policy;
             }
+            foreach (var pair in policies) _ui.Permissions[pair.Key] = pair.Value;
             // The audit list is emptied only when `clearAudit` is present and true.
             if (input["clearAudit"]?.ToObject<bool>() ?? false) _ui.PermissionAudit.Clear();
             // When a sites array is sent, it replaces the whole site map. Entries that are not

@@ -82,7 +82,7 @@ namespace TinyShell {
                 // quietly.
                 if (obj == null || !(obj["ok"]?.ToObject<bool>() ?? false)) return;
                 string html = obj["content"]?.ToString() ?? "";
-                if (html.Length < DwmwaUseImmersiveDarkMode) return;
+                if (html.Length < 20) return;
 
                 // One folder per tool, so each save overwrites that tool's previous files.
                 string dir = Path.Combine(OfflineCacheRoot, SafeFileName(tool.Id));

@@ -78,7 +78,7 @@ namespace TinyShell
                 // page.
                 if (string.IsNullOrWhiteSpace(info.Sha256))
                 {
-                    if (manual) MessageBox.Show(this, "发现新版本 v" + info.Version + "，但清单没有 sha256 校验值，已停止自动安装。\n\n可以手动打开下载页。", _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(this, "发现新版本 v" + info.Version + "，但清单没有 sha256 校验值，已停止自动安装。\n\n可以手动打开下载页。", _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     var openDownload = MessageBox.Show(this, "现在打开下载页吗？", _config.DisplayTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (openDownload == DialogResult.Yes) Shell.OpenExternal(info.Url);
                     return;
@@ -155,7 +155,7 @@ namespace TinyShell
                 // runs ShortMessage; any other exception falls back to ex.Message.
                 var msg = ex is UpdateChecker.UpdateCheckException p
                     ? (manual ? p.Message : p.ShortMessage)
-                    : (ex is UpdateService.UpdateDownloadException d ? (manual ? d.Message : d.ShortMessage) : "更新失败：" + ex.Message);
+                    : (ex is UpdateService.UpdateDownloadException d ? (manual ? d.Message : d.ShortMessage) : ex.Message);
                 _lab.RaiseEvent("update", "升级失败", "", msg);
                 if (manual) MessageBox.Show(this, msg, _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 else _tray?.ShowBalloonTip(2500, _config.DisplayTitle, "更新失败：" + msg, ToolTipIcon.Warning);

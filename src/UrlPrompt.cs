@@ -5,6 +5,7 @@
  * stays open. Url stays empty unless Accept succeeds.
  */
 using System.Drawing;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace TinyShell;
@@ -95,7 +96,8 @@ internal sealed class UrlPrompt : Form
             return;
         }
 
-        if (value.IndexOf("://", StringComparison.Ordinal) < 0)
+        // Only a scheme at the start counts, so an address carried in the query still gets https.
+        if (!Regex.IsMatch(value, "^[A-Za-z][A-Za-z0-9+.-]*://"))
             value = "https://" + value;
 
         // Only http and https pass. Otherwise a warning is shown and the dialog stays open with
