@@ -13,6 +13,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace TinyShell;
@@ -192,12 +193,16 @@ internal static class UpdateService
             // both are missing it is null, which makes Percent -1.
             var effectiveTotal = total ?? info.Size;
             progress?.Report(new DownloadProgress("download", sourceIndex, sourceCount, 0, effectiveTotal, url, "正在下载"));
+            // The client's timeout ends at the headers, so each read gets it again: one timer,
+            // restarted before every read, ends a mirror that stalls mid-body as a timeout and the
+            // next source is tried.
+            using var stall = new CancellationTokenSource();
+            var stalled = Task.Delay(Timeout.Infinite, stall.Token);
             while (true)
             {
-                // The client's timeout ends at the headers, so each read gets it again: a mirror
-                // that stalls mid-body fails as a timeout and the next source is tried.
+                stall.CancelAfter(Http.Timeout);
                 var reading = input.ReadAsync(buffer, 0, buffer.Length);
-                if (await Task.WhenAny(reading, Task.Delay(Http.Timeout)).ConfigureAwait(false) != reading)
+                if (await Task.WhenAny(reading, stalled).ConfigureAwait(false) != reading)
                     throw new TaskCanceledException("下载停滞超时");
                 var read = await reading.ConfigureAwait(false);
                 if (read <= 0) break;
