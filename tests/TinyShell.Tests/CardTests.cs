@@ -65,7 +65,7 @@ public class CardTests
     public async Task DeletingACardClosesItsTabs()
     {
         using var shell = TestShell.Start();
-        CoreWebView2 core = await Open(shell, "notes");
+        CoreWebView2 core = await shell.Open("notes");
         var result = await shell.Ok("deleteTool", "notes");
         Assert.DoesNotContain("notes", result["tools"].Select(t => (string)t["id"]));
         Assert.Equal(new[] { "home" }, shell.Tabs().Select(t => t.Id));
@@ -215,7 +215,7 @@ public class CardTests
     {
         using var shell = TestShell.Start();
         Assert.Equal("没有打开的工具标签，不能保存工作区", await shell.Error("saveWorkspace", "空"));
-        CoreWebView2 notes = await Open(shell, "notes"), board = await Open(shell, "excalidraw");
+        CoreWebView2 notes = await shell.Open("notes"), board = await shell.Open("excalidraw");
         var saved = await shell.Ok("saveWorkspace", " 上午 ");
         JToken ws = saved.Single();
         Assert.Equal(("上午", 2), ((string)ws["name"], (int)ws["tabCount"]));
@@ -318,7 +318,7 @@ public class CardTests
     public async Task WithoutAPageScriptEngineOfflineCopiesEndInTheirErrorPath()
     {
         using var shell = TestShell.Start();
-        CoreWebView2 board = await Open(shell, "excalidraw");
+        CoreWebView2 board = await shell.Open("excalidraw");
         // The automatic copy after navigation runs Readability in the page; "null" comes back, so nothing is written.
         await shell.Until(() => board.ExecutedScripts.Any(s => s.Contains("charThreshold") && s.Contains("function Readability")), "the automatic offline copy");
         Assert.Equal("页面没有返回可读正文，请刷新页面后重试", (string)(await PageSide.CallAsync(board, "saveOffline"))["error"]);
@@ -330,7 +330,7 @@ public class CardTests
     public async Task OfflineCopiesAreSavedFromThePageListedAndOpened()
     {
         using var shell = TestShell.Start();
-        CoreWebView2 board = await Open(shell, "excalidraw");
+        CoreWebView2 board = await shell.Open("excalidraw");
         await shell.Until(() => board.ExecutedScripts.Any(s => s.Contains("charThreshold")), "the automatic offline copy");
         // Now the page's Readability script answers an article; meta.json is what saveOffline returns.
         string article = string.Concat(Enumerable.Repeat("<p>离线正文，一段可读的文字。</p>", 20));
@@ -360,7 +360,7 @@ public class CardTests
     public async Task UnreadCountsComeFromTheTitlesOfBackgroundTabs()
     {
         using var shell = TestShell.Start();
-        CoreWebView2 board = await Open(shell, "excalidraw"), translator = await Open(shell, "translator"), regex = await Open(shell, "regex");
+        CoreWebView2 board = await shell.Open("excalidraw"), translator = await shell.Open("translator"), regex = await shell.Open("regex");
         board.SetTitleFromPage("Mail (5)");
         translator.SetTitleFromPage("[99+] Inbox");
         regex.SetTitleFromPage("(3) Chat");
@@ -470,7 +470,7 @@ public class CardTests
         Assert.Contains("pending file for notes: " + file, shell.LogText());
 
         // Dropped on the active tool tab.
-        CoreWebView2 regex = await Open(shell, "regex");
+        CoreWebView2 regex = await shell.Open("regex");
         DragEventArgs Drop() => new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
         shell.Invoke("OnFileDrop", shell.Window, Drop());
         await shell.Until(() => Handed(regex), "the dropped file to reach regex");
@@ -509,10 +509,10 @@ public class CardTests
         Assert.Equal((true, true), ((bool)find["ok"], (bool)find["home"]));
         Assert.Contains(shell.Home.ExecutedScripts, s => s.Contains("getElementById('q')") && s.Contains("q.focus()"));
 
-        CoreWebView2 notes = await Open(shell, "notes");
+        CoreWebView2 notes = await shell.Open("notes");
         Assert.Equal("阅读模式只适用于在线工具", (string)(await PageSide.CallAsync(notes, "toggleReader"))["error"]);
 
-        CoreWebView2 board = await Open(shell, "excalidraw");
+        CoreWebView2 board = await shell.Open("excalidraw");
         board.ScriptAnswer = _ => "{\"ok\":true,\"on\":true,\"title\":\"Board\",\"chars\":420}";
         var reader = (await PageSide.CallAsync(board, "toggleReader"))["result"];
         Assert.Equal((true, "Board", 420), ((bool)reader["on"], (string)reader["title"], (int)reader["chars"]));
@@ -526,14 +526,6 @@ public class CardTests
     // ----- helpers -----
 
     /// <summary>Opens a card from the home page and waits until its tab's page has loaded.</summary>
-    private static async Task<CoreWebView2> Open(TestShell shell, string toolId)
-    {
-        await shell.Ok("openTool", toolId);
-        CoreWebView2 core = null;
-        await shell.Until(() => shell.Tabs().Any(t => t.Id == "tool-" + toolId) && (core = shell.Core("tool-" + toolId)) != null && core.Source != "about:blank", "the tab of " + toolId);
-        return core;
-    }
-
     private static string Decode(JToken dataUri)
     {
         string uri = (string)dataUri;

@@ -30,14 +30,6 @@ public class LabTests
         }
     }
 
-    /// <summary>Opens a card and answers its tab's page once loaded.</summary>
-    private static async Task<CoreWebView2> Page(TestShell shell, string toolId)
-    {
-        await shell.Ok("openTool", toolId);
-        await shell.Until(() => shell.Core("tool-" + toolId) is { } c && c.Source != "about:blank", "the tab of " + toolId);
-        return shell.Core("tool-" + toolId);
-    }
-
     [Fact]
     public async Task LanShareServesTheFolderOverHttpUntilStopped()
     {
@@ -61,10 +53,10 @@ public class LabTests
         await Assert.ThrowsAnyAsync<Exception>(() => Client.GetStringAsync("http://127.0.0.1:" + port + "/hello.txt"));
 
         // The lab's own page may share with the folder alone (the default port); an online tool's page may not share at all.
-        JObject fromLab = await PageSide.CallAsync(await Page(shell, "lab"), "labLanStart", folder);
+        JObject fromLab = await PageSide.CallAsync(await shell.Open("lab"), "labLanStart", folder);
         Assert.Equal(8765, (int)fromLab["result"]["port"]);
         await shell.Ok("labLanStop");
-        Assert.Contains("只允许在首页或本地页面", (string)(await PageSide.CallAsync(await Page(shell, "excalidraw"), "labLanStart", folder, port))["error"]);
+        Assert.Contains("只允许在首页或本地页面", (string)(await PageSide.CallAsync(await shell.Open("excalidraw"), "labLanStart", folder, port))["error"]);
 
         Assert.Contains("文件夹不存在", await shell.Error("labLanStart", Path.Combine(folder, "missing"), port));
         Assert.Contains("先选择一个文件夹", await shell.Error("labLanStart", "", port));
@@ -125,7 +117,7 @@ public class LabTests
 
         var result = await shell.Ok("labHttp", "post", url, new JObject { ["X-Test"] = "abc", ["Content-Type"] = "application/json" }, "{\"a\":\"中\"}");
         // The lab's page sends a plain request with the method and address alone.
-        Assert.Equal("GET   ", (string)(await PageSide.CallAsync(await Page(shell, "lab"), "labHttp", "GET", url))["result"]["body"]);
+        Assert.Equal("GET   ", (string)(await PageSide.CallAsync(await shell.Open("lab"), "labHttp", "GET", url))["result"]["body"]);
         await served;
         Assert.Equal(201, (int)result["status"]);
         Assert.Equal("yes", (string)result["headers"]["X-Reply"]);
@@ -134,7 +126,7 @@ public class LabTests
         Assert.Contains("只支持 http", await shell.Error("labHttp", "GET", "ftp://127.0.0.1/x", null, null));
         Assert.Contains("请求失败", await shell.Error("labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/", null, null));
         Assert.Contains("填写请求地址", await shell.Error("labHttp", "GET", "", null, null));
-        Assert.Contains("只允许在首页或本地页面", (string)(await PageSide.CallAsync(await Page(shell, "excalidraw"), "labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/"))["error"]);
+        Assert.Contains("只允许在首页或本地页面", (string)(await PageSide.CallAsync(await shell.Open("excalidraw"), "labHttp", "GET", "http://127.0.0.1:" + TestShell.FreePort() + "/"))["error"]);
     }
 
     [Fact]

@@ -115,6 +115,15 @@ internal sealed class TestShell : IDisposable
         return ((Microsoft.Web.WebView2.WinForms.WebView2)Get(tab, "View"))?.CoreWebView2;
     });
 
+    /// <summary>Opens a card from the Home page and answers its tab's page once it has loaded.</summary>
+    public async Task<CoreWebView2> Open(string toolId)
+    {
+        await Ok("openTool", toolId);
+        CoreWebView2 core = null;
+        await Until(() => Tabs().Any(t => t.Id == "tool-" + toolId) && (core = Core("tool-" + toolId)) != null && core.Source != "about:blank", "the tab of " + toolId);
+        return core;
+    }
+
     /// <summary>The checkout's root folder (where TinyShell.csproj is), above the test assembly.</summary>
     public static string RepoRoot()
     {
