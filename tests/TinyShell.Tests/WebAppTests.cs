@@ -43,7 +43,7 @@ public class WebAppTests
     public void EveryBridgeMethodThePagesCallIsInTheBridge()
     {
         string repo = TestShell.RepoRoot();
-        var cases = new HashSet<string>(Regex.Matches(File.ReadAllText(Path.Combine(repo, "src", "ShellWindow.7.cs")), "case \"(\\w+)\":").Cast<Match>().Select(m => m.Groups[1].Value));
+        var cases = new HashSet<string>(Regex.Matches(File.ReadAllText(Path.Combine(repo, "src", "ShellWindow.Bridge.cs")), "case \"(\\w+)\":").Cast<Match>().Select(m => m.Groups[1].Value));
         foreach (string page in new[] { "home.html", "lab.html" })
         {
             var called = Regex.Matches(File.ReadAllText(Path.Combine(repo, "web", page)), "tiny\\.call\\(\\s*['\"](\\w+)['\"]").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
