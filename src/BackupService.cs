@@ -143,10 +143,10 @@ namespace TinyShell
             using (var zip = ZipFile.OpenRead(archive))
             {
                 BackupManifest manifest = null;
-                var mEntry = zip.GetEntry("manifest.json");
+                var manifestEntry = zip.GetEntry("manifest.json");
                 // A missing manifest entry leaves manifest null, and the restore stops at the next
                 // check.
-                if (mEntry != null) using (var reader = new StreamReader(mEntry.Open(), System.Text.Encoding.UTF8))
+                if (manifestEntry != null) using (var reader = new StreamReader(manifestEntry.Open(), System.Text.Encoding.UTF8))
                     manifest = JsonConvert.DeserializeObject<BackupManifest>(reader.ReadToEnd(), AppConfig.JsonSettings);
                 if (manifest == null) throw new InvalidOperationException("备份包里缺少 manifest.json");
                 // A blank AppId in the manifest matches any app; otherwise the two ids are

@@ -28,7 +28,7 @@ namespace TinyShell
         private readonly string _profile;
         private readonly string _bridgeScript;
         private readonly string _injection;
-        private bool _ready;
+        private bool _initStarted;
 
         public DetachedToolWindow(CoreWebView2Environment environment, ToolDefinition tool,
             string webRoot, string profile, string bridgeScript)
@@ -67,8 +67,8 @@ namespace TinyShell
         {
             // The flag is set before the first await, so a second Shown event during
             // initialization does not start another one.
-            if (_ready) return;
-            _ready = true;
+            if (_initStarted) return;
+            _initStarted = true;
             try
             {
                 var options = _environment.CreateCoreWebView2ControllerOptions();

@@ -31,7 +31,7 @@ namespace TinyShell
         /// </summary>
         private readonly Func<string> _downloadDir;
         private readonly ListView _list;
-        private readonly Label _dir;
+        private readonly Label _dirLabel;
         private readonly System.Windows.Forms.Timer _timer;
 
         public DownloadCenterForm(
@@ -67,8 +67,8 @@ namespace TinyShell
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
             Controls.Add(root);
 
-            _dir = new Label { Dock = DockStyle.Fill, Padding = new Padding(12, 10, 12, 0), AutoEllipsis = true, ForeColor = Color.FromArgb(138, 151, 160) };
-            root.Controls.Add(_dir, 0, 0);
+            _dirLabel = new Label { Dock = DockStyle.Fill, Padding = new Padding(12, 10, 12, 0), AutoEllipsis = true, ForeColor = Color.FromArgb(138, 151, 160) };
+            root.Controls.Add(_dirLabel, 0, 0);
 
             // The list hides its own header, so this panel draws one instead. Its first three
             // widths match the list's columns so the labels line up, and the last column takes
@@ -120,8 +120,8 @@ namespace TinyShell
             root.Controls.Add(_list, 0, 2);
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 8, 8), FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = Color.FromArgb(16, 19, 24) };
-            bar.Controls.Add(Button("打开文件", () => { if (Selected() is { } item && File.Exists(item.FilePath)) _openFile(item.FilePath); }));
-            bar.Controls.Add(Button("打开目录", () =>
+            bar.Controls.Add(MakeButton("打开文件", () => { if (Selected() is { } item && File.Exists(item.FilePath)) _openFile(item.FilePath); }));
+            bar.Controls.Add(MakeButton("打开目录", () =>
             {
                 var entry = Selected();
                 // Falls back to the download directory when nothing is selected or the selected
@@ -131,8 +131,8 @@ namespace TinyShell
             }));
             // Forwarded by Id without checking the file, so this also reaches entries whose file
             // does not exist yet.
-            bar.Controls.Add(Button("取消下载", () => { if (Selected() is { } item) _cancel(item.Id); }));
-            bar.Controls.Add(Button("清除已完成", _clear));
+            bar.Controls.Add(MakeButton("取消下载", () => { if (Selected() is { } item) _cancel(item.Id); }));
+            bar.Controls.Add(MakeButton("清除已完成", _clear));
             root.Controls.Add(bar, 0, 3);
 
             root.Controls.Add(new Label
@@ -163,7 +163,7 @@ namespace TinyShell
             Margin = new Padding(4, 0, 0, 0)
         };
 
-        private Button Button(string text, Action action)
+        private Button MakeButton(string text, Action action)
         {
             var button = new Button
             {
@@ -199,7 +199,7 @@ namespace TinyShell
             // new entries to reselect the same download. If that entry has vanished, nothing stays
             // selected.
             var selectedId = Selected()?.Id;
-            _dir.Text = "保存到：" + _downloadDir();
+            _dirLabel.Text = "保存到：" + _downloadDir();
             var entries = _snapshot();
             // BeginUpdate and EndUpdate hold repainting while all items are rebuilt, so the list
             // does not flicker on every tick. The finally keeps EndUpdate running even if a

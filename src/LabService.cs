@@ -418,10 +418,10 @@ namespace TinyShell
 
         private static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
             return port;
         }
 
@@ -436,24 +436,24 @@ namespace TinyShell
 
         public JObject Speak(string text, string voice, int rate, int volume)
         {
-            var s = Synth();
-            s.SpeakAsyncCancelAll();
+            var synth = Synth();
+            synth.SpeakAsyncCancelAll();
             if (!string.IsNullOrWhiteSpace(voice))
             {
-                try { s.SelectVoice(voice); }
+                try { synth.SelectVoice(voice); }
                 catch (ArgumentException) { throw new InvalidOperationException("没有这个语音：" + voice); }
             }
-            s.Rate = Math.Max(-10, Math.Min(10, rate));
-            s.Volume = Math.Max(0, Math.Min(100, volume));
-            s.SpeakAsync(text);
-            return new JObject { ["speaking"] = true, ["voice"] = s.Voice?.Name, ["rate"] = s.Rate, ["volume"] = s.Volume, ["chars"] = text.Length };
+            synth.Rate = Math.Max(-10, Math.Min(10, rate));
+            synth.Volume = Math.Max(0, Math.Min(100, volume));
+            synth.SpeakAsync(text);
+            return new JObject { ["speaking"] = true, ["voice"] = synth.Voice?.Name, ["rate"] = synth.Rate, ["volume"] = synth.Volume, ["chars"] = text.Length };
         }
 
         public JObject StopSpeak()
         {
-            bool was = _speech != null && _speech.State == SynthesizerState.Speaking;
+            bool wasSpeaking = _speech != null && _speech.State == SynthesizerState.Speaking;
             _speech?.SpeakAsyncCancelAll();
-            return new JObject { ["stopped"] = true, ["wasSpeaking"] = was };
+            return new JObject { ["stopped"] = true, ["wasSpeaking"] = wasSpeaking };
         }
 
         // ---- Ollama ----
@@ -519,10 +519,10 @@ namespace TinyShell
             };
             using (var p = Process.Start(psi))
             {
-                var error = p.StandardError.ReadToEndAsync();
+                var errorTask = p.StandardError.ReadToEndAsync();
                 var output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return (p.ExitCode, output, error.Result);
+                return (p.ExitCode, output, errorTask.Result);
             }
         });
 

@@ -17,9 +17,9 @@ namespace TinyShell
             if (String.IsNullOrWhiteSpace(url)) return false;
             Uri uri;
             if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out uri)) return false;
-            string s = uri.Scheme;
+            string scheme = uri.Scheme;
             // An exact comparison suffices because Uri.Scheme comes back lowercase.
-            if (s != "http" && s != "https" && s != "mailto") return false;
+            if (scheme != "http" && scheme != "https" && scheme != "mailto") return false;
             try
             {
                 Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });

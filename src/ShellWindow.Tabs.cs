@@ -233,15 +233,14 @@ namespace TinyShell
                                                    string filePath = null,
                                                    bool split = false)
         {
-            // isolationKey is the tool's default profile; only a different profile adds a suffix,
-            // so a tool "notes" opened with profile "work" gets the id tool-notes-work and a
-            // session title.
+            // Only a profile other than the tool's default adds a suffix, so a tool "notes" opened
+            // with profile "work" gets the id tool-notes-work and a session title.
             string effectiveProfile = SafeProfile(profile ?? tool.Partition ?? tool.Id);
-            string isolationKey = SafeProfile(tool.Partition ?? tool.Id);
+            string defaultProfile = SafeProfile(tool.Partition ?? tool.Id);
             var tab = new Tab
             {
-                Id = "tool-" + tool.Id + (effectiveProfile == isolationKey ? "" : "-" + effectiveProfile),
-                Title = effectiveProfile == isolationKey ? tool.Name : tool.Name + " · 会话",
+                Id = "tool-" + tool.Id + (effectiveProfile == defaultProfile ? "" : "-" + effectiveProfile),
+                Title = effectiveProfile == defaultProfile ? tool.Name : tool.Name + " · 会话",
                 Kind = tool.IsOnline ? TabKind.Online : TabKind.Local,
                 Tool = tool,
                 Closable = true,

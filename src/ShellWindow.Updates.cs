@@ -153,9 +153,9 @@ namespace TinyShell
                 Log.Write("update failed: " + ex);
                 // The two known exception types give manual runs the full Message and background
                 // runs ShortMessage; any other exception falls back to ex.Message.
-                var msg = ex is UpdateChecker.UpdateCheckException p
-                    ? (manual ? p.Message : p.ShortMessage)
-                    : (ex is UpdateService.UpdateDownloadException d ? (manual ? d.Message : d.ShortMessage) : ex.Message);
+                var msg = ex is UpdateChecker.UpdateCheckException checkError
+                    ? (manual ? checkError.Message : checkError.ShortMessage)
+                    : (ex is UpdateService.UpdateDownloadException downloadError ? (manual ? downloadError.Message : downloadError.ShortMessage) : ex.Message);
                 _lab.RaiseEvent("update", "升级失败", "", msg);
                 if (manual) MessageBox.Show(this, msg, _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 else _tray?.ShowBalloonTip(2500, _config.DisplayTitle, "更新失败：" + msg, ToolTipIcon.Warning);

@@ -797,10 +797,10 @@ namespace TinyShell
                 }
                 // Writes format version 1. The folder is created first and the whole file is
                 // replaced. Any failure is logged and the previous file may remain.
-                var workspace = new SavedTabs(1, tabs, active);
+                var state = new SavedTabs(1, tabs, active);
                 Directory.CreateDirectory(Path.GetDirectoryName(_tabsStatePath));
                 File.WriteAllText(_tabsStatePath, Newtonsoft.Json.JsonConvert.SerializeObject(
-                    workspace, AppConfig.JsonSettings));
+                    state, AppConfig.JsonSettings));
             }
             catch (Exception ex) { Log.Write("save tabs failed: " + ex.Message); }
         }

@@ -53,14 +53,14 @@ namespace TinyShell
             // A blank path means the default file beside the exe; any other path is made absolute
             // first, so SourcePath always holds a full path.
             var explicitPath = !string.IsNullOrWhiteSpace(path) ? Path.GetFullPath(path) : null;
-            var p = explicitPath ?? Path.Combine(ShellPaths.ExeDir, "tools.json");
+            var filePath = explicitPath ?? Path.Combine(ShellPaths.ExeDir, "tools.json");
 
             string json;
             string source;
-            if (File.Exists(p))
+            if (File.Exists(filePath))
             {
-                json = File.ReadAllText(p);
-                source = p;
+                json = File.ReadAllText(filePath);
+                source = filePath;
             }
             else
             {
@@ -73,31 +73,31 @@ namespace TinyShell
                 {
                     json    = r.ReadToEnd();
                     source  = "(内置)";
-                    Log.Write("tools.json 不存在，使用内置列表：" + p);
+                    Log.Write("tools.json 不存在，使用内置列表：" + filePath);
                 }
             }
 
-            ToolCatalog c;
+            ToolCatalog catalog;
             try
             {
                 // A JSON body of "null" deserializes to null and is reported as an empty list.
-                // Parse errors are rewrapped with the file name of p, even when the text came from
-                // the embedded resource.
-                c = JsonConvert.DeserializeObject<ToolCatalog>(json, AppConfig.JsonSettings)
+                // Parse errors are rewrapped with the file name of filePath, even when the text came
+                // from the embedded resource.
+                catalog = JsonConvert.DeserializeObject<ToolCatalog>(json, AppConfig.JsonSettings)
                     ?? throw new InvalidOperationException("工具列表是空的");
             }
             catch (JsonException e)
             {
-                throw new InvalidOperationException(Path.GetFileName(p) + " 格式有误：" + e.Message, e);
+                throw new InvalidOperationException(Path.GetFileName(filePath) + " 格式有误：" + e.Message, e);
             }
 
-            c.SourcePath = source;
+            catalog.SourcePath = source;
             // Validate runs before the icon fill, so whitespace-only icons are already null and
             // tool ids are already cleaned when they are matched against the embedded ids.
-            c.Validate();
-            c.ApplyEmbeddedIconDefaults();
-            Log.Write($"tools loaded: {c.Tools.Count} 个，来源 {source}");
-            return c;
+            catalog.Validate();
+            catalog.ApplyEmbeddedIconDefaults();
+            Log.Write($"tools loaded: {catalog.Tools.Count} 个，来源 {source}");
+            return catalog;
         }
 
         /// <summary>
@@ -175,11 +175,11 @@ namespace TinyShell
                         // Only wanted ids that are not already present are added. Each one is
                         // copied by a JSON round trip with the same settings, and existing is
                         // updated after every add so an id is never appended twice.
-                        foreach (var b in built.Tools.Where(t => wanted.Contains(t.Id)))
+                        foreach (var tool in built.Tools.Where(t => wanted.Contains(t.Id)))
                         {
-                            if (existing.Contains(b.Id)) continue;
+                            if (existing.Contains(tool.Id)) continue;
                             var clone = JsonConvert.DeserializeObject<ToolDefinition>(
-                                JsonConvert.SerializeObject(b, AppConfig.JsonSettings), AppConfig.JsonSettings);
+                                JsonConvert.SerializeObject(tool, AppConfig.JsonSettings), AppConfig.JsonSettings);
                             if (clone == null) continue;
                             Tools.Add(clone);
                             existing.Add(clone.Id);
@@ -289,14 +289,14 @@ namespace TinyShell
                     // in Uri's normalized AbsoluteUri form, and clears any path. A bad url drops
                     // the whole tool instead of falling back to the path.
                     if (
-                        !Uri.TryCreate(t.Url, UriKind.Absolute, out var u)
-                        || (u.Scheme != "http" && u.Scheme != "https")
+                        !Uri.TryCreate(t.Url, UriKind.Absolute, out var uri)
+                        || (uri.Scheme != "http" && uri.Scheme != "https")
                     )
                     {
                         Log.Write("工具 " + t.Id + " 的 url 不合法，已跳过");
                         continue;
                     }
-                    t.Url = u.AbsoluteUri;
+                    t.Url = uri.AbsoluteUri;
                     t.Path = null;
                 }
                 else if (!string.IsNullOrWhiteSpace(t.Path))
@@ -432,13 +432,13 @@ namespace TinyShell
         /// <summary>按名字算出固定的颜色。</summary>
         public static string ColorFor(string name)
         {
-            var P = new[] { "#4F9BFF", "#3DBE8B", "#E8A33D", "#B07CFF", "#E46A6A", "#3FB6C8", "#C98A4B", "#7C8AA5" };
-            int h = 0;
+            var palette = new[] { "#4F9BFF", "#3DBE8B", "#E8A33D", "#B07CFF", "#E46A6A", "#3FB6C8", "#C98A4B", "#7C8AA5" };
+            int hash = 0;
             // This is a 31-multiplier string hash kept non-negative by the mask. For example, "ab"
             // gives 97, then 97*31+98 = 3105, and 3105 % 8 = 1, which picks "#3DBE8B". The same
             // name always gets the same color.
-            foreach (char ch in name) h = (h * 31 + ch) & 0x7fffffff;
-            return P[h % P.Length];
+            foreach (char ch in name) hash = (hash * 31 + ch) & 0x7fffffff;
+            return palette[hash % palette.Length];
         }
 
         static void TryDelete(string path)

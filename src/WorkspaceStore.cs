@@ -71,13 +71,13 @@ internal sealed class WorkspaceStore
             if (!File.Exists(_path)) return [];
             var items = JsonConvert.DeserializeObject<List<WorkspaceSnapshot>>(File.ReadAllText(_path), AppConfig.JsonSettings);
             if (items == null) return [];
-            foreach (var x in items)
+            foreach (var workspace in items)
             {
                 // Ids generated here exist only in memory until the caller saves.
-                x.Id = string.IsNullOrWhiteSpace(x.Id) ? NewId() : x.Id;
-                x.Name = string.IsNullOrWhiteSpace(x.Name) ? "未命名工作区" : x.Name.Trim();
+                workspace.Id = string.IsNullOrWhiteSpace(workspace.Id) ? NewId() : workspace.Id;
+                workspace.Name = string.IsNullOrWhiteSpace(workspace.Name) ? "未命名工作区" : workspace.Name.Trim();
                 // A tab list stored as null is replaced so the filter below cannot throw.
-                x.Tabs ??= [];
+                workspace.Tabs ??= [];
             }
             // 一个空标签都没有的工作区恢复会得到一个空的标签条，没有任何意义，直接丢掉。
             return items.Where(x => x.Tabs.Count > 0).ToList();
