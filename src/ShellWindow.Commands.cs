@@ -25,7 +25,7 @@ namespace TinyShell
 {
     sealed partial class ShellWindow : Form
     {
-        sealed partial record SavedTab(string Kind, string ToolId, string Url, string Title, string Profile = null);
+        sealed record SavedTab(string Kind, string ToolId, string Url, string Title, string Profile = null);
 
         JObject BackupNow()
         {
@@ -430,7 +430,7 @@ namespace TinyShell
         {
             // Only WM_HOTKEY messages carrying hotkey id 1 toggle the window; everything else
             // falls through to the base handler.
-            if (m.Msg == WmHotkey && m.WParam.ToInt32() == 1)
+            if (m.Msg == WmHotkey && m.WParam.ToInt32() == Hotkey.Id)
             {
                 ToggleVisibility();
                 return;
@@ -681,13 +681,13 @@ namespace TinyShell
             try
             {
                 var info = (await UpdateChecker.CheckAsync(urls, local)).Info;
-                // defined is true only when the remote version is newer than the local one.
-                var defined = UpdateChecker.IsNewer(info.Version, local);
+                // newer is true only when the remote version is newer than the local one.
+                var newer = UpdateChecker.IsNewer(info.Version, local);
                 // A package is downloaded only with AutoUpdate on and a package named in the
                 // update info; otherwise the user is sent to the download page.
                 var hasPackage = _config.AutoUpdate && !string.IsNullOrWhiteSpace(info.Sha256);
-                _lab.RaiseEvent("update", "检查更新", "", "本次 " + Program.VersionText() + " / 云端 " + (info.Version ?? "-") + (defined ? "（发现新版本）" : "（已是最新）"));
-                if (!defined)
+                _lab.RaiseEvent("update", "检查更新", "", "本次 " + Program.VersionText() + " / 云端 " + (info.Version ?? "-") + (newer ? "（发现新版本）" : "（已是最新）"));
+                if (!newer)
                 {
                     if (manual)
                         MessageBox.Show(this, "已是最新版本。\n本次 " + Program.VersionText() + "　云端 " + (info.Version ?? "-"), _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -742,12 +742,12 @@ namespace TinyShell
             }
             catch (Exception exception)
             {
-                var hint = exception is System.Net.Http.HttpRequestException ? "\n\n通常因网络问题，稍后重试检查更新即可。" : "";
+                var hint = exception is HttpRequestException ? "\n\n通常因网络问题，稍后重试检查更新即可。" : "";
                 Log.Write("update failed: " + exception);
                 _lab.RaiseEvent("update", "升级失败", "", exception.Message);
                 // Network errors on automatic checks are only logged and raised as an event;
                 // manual checks and all other errors also show a dialog.
-                if (manual || exception is not System.Net.Http.HttpRequestException)
+                if (manual || exception is not HttpRequestException)
                     MessageBox.Show(this, "升级失败：" + exception.Message + hint, _config.DisplayTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }

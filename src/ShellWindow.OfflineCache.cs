@@ -17,7 +17,6 @@ using Newtonsoft.Json.Linq;
 
 namespace TinyShell {
     internal sealed partial class ShellWindow : Form {
-        private sealed partial record SavedTab { }
         private sealed record SavedTabs(int Schema, List<SavedTab> Tabs, int ActiveIndex);
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace TinyShell
     {
         private const string BridgeResourceName = "TinyShell.bridge.js";
         private const int WmHotkey = 0x0312;
-        private const int DwmwaUseImmersiveDarkMode = 20;
+        internal const int DwmwaUseImmersiveDarkMode = 20;
         private const int DwmwaUseImmersiveDarkModeLegacy = 19;
 
         [DllImport("dwmapi.dll")]

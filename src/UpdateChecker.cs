@@ -116,8 +116,7 @@ namespace TinyShell
                     }
                     catch (Exception ex)
                     {
-                        string message = DisplayUrl(url) + "：" + Friendly(ex);
-                        attempts.Add(message);
+                        attempts.Add(DisplayUrl(url) + "：" + Friendly(ex));
                         Log.Write("update check source failed: " + url + ": " + ex.GetType().Name + ": " + ex.Message);
                     }
                 }

@@ -79,15 +79,15 @@ namespace TinyShell
         }
 
         /// <summary>
-        /// Applies a DWM window attribute to the frame only on Windows 10 or later. Any failure
-        /// calling into dwmapi is swallowed, so the dialog still opens with the default frame.
+        /// Turns on the dark title bar only on Windows 10 or later. Any failure calling into
+        /// dwmapi is swallowed, so the dialog still opens with the default frame.
         /// </summary>
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
             if (Environment.OSVersion.Version.Major < 10) return;
-            int useWindowBorder = 1;
-            try { DwmSetWindowAttribute(Handle, 20, ref useWindowBorder, sizeof(int)); }
+            int dark = 1;
+            try { DwmSetWindowAttribute(Handle, ShellWindow.DwmwaUseImmersiveDarkMode, ref dark, sizeof(int)); }
             catch { }
         }
 
@@ -108,11 +108,9 @@ namespace TinyShell
 
             _title.Text = progress.Phase == "done" ? "v" + _version + " 下载完成" : "正在下载 v" + _version;
             _detail.Text = progress.Message ?? "正在下载";
-            // Source numbering is appended only when there is more than one source. The format's
-            // closing parenthesis is swapped for a full-width one to match the full-width opening
-            // bracket.
+            // Source numbering is appended only when there is more than one source.
             if (progress.SourceCount > 1)
-                _detail.Text += string.Format("（来源 {0}/{1})".Replace(")", "）"), progress.SourceIndex, progress.SourceCount);
+                _detail.Text += string.Format("（来源 {0}/{1}）", progress.SourceIndex, progress.SourceCount);
 
             int percent = progress.Percent;
             // A download snapshot with a negative percent falls through to the last branch and

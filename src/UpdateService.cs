@@ -138,8 +138,7 @@ internal static class UpdateService
             }
             catch (Exception ex)
             {
-                var message = $"{DisplayUrl(url)}：{Friendly(ex)}";
-                attempts.Add(message);
+                attempts.Add($"{DisplayUrl(url)}：{Friendly(ex)}");
                 Log.Write($"update download source failed: {url}: {ex.GetType().Name}: {ex.Message}");
                 // Removes the partial file left by the failed source before the next source is
                 // tried.
@@ -348,13 +347,13 @@ internal static class UpdateService
         // Stop turns cmdlet errors into terminating errors, so the catch block and its rollback
         // actually run.
         sb.AppendLine("$ErrorActionPreference = 'Stop'");
-        sb.AppendLine($"$target = '{Ps(target)}'");
-        sb.AppendLine($"$new = '{Ps(newExe)}'");
-        sb.AppendLine($"$backup = '{Ps(backup)}'");
-        sb.AppendLine($"$log = '{Ps(logFile)}'");
-        sb.AppendLine($"$wd = '{Ps(dir)}'");
+        sb.AppendLine($"$target = '{EscapeSingleQuotes(target)}'");
+        sb.AppendLine($"$new = '{EscapeSingleQuotes(newExe)}'");
+        sb.AppendLine($"$backup = '{EscapeSingleQuotes(backup)}'");
+        sb.AppendLine($"$log = '{EscapeSingleQuotes(logFile)}'");
+        sb.AppendLine($"$wd = '{EscapeSingleQuotes(dir)}'");
         sb.AppendLine($"$pidToWait = {pid}");
-        sb.AppendLine($"$argLine = '{Ps(argLine)}'");
+        sb.AppendLine($"$argLine = '{EscapeSingleQuotes(argLine)}'");
         sb.AppendLine("try {");
         sb.AppendLine("    while (Get-Process -Id $pidToWait -ErrorAction SilentlyContinue) {");
         sb.AppendLine("        Start-Sleep -Milliseconds 500");
@@ -415,7 +414,7 @@ internal static class UpdateService
     /// Doubles single quotes, which is how a quote is written inside a PowerShell single-quoted
     /// string; for example, it's becomes it''s.
     /// </summary>
-    private static string Ps(string value) => value.Replace("'", "''");
+    private static string EscapeSingleQuotes(string value) => value.Replace("'", "''");
 
     private static string Sha256File(string path)
     {
