@@ -65,8 +65,8 @@ namespace TinyShell
                 var c = char.ToUpperInvariant(key[0]);
                 // Letters and digits map onto contiguous code ranges after upper-casing: 'k' gives
                 // 0x41 + 10 = 0x4B, and '7' gives 0x30 + 7 = 0x37.
-                if (c is >= 'A' and <= 'Z') return (uint)0x41 + (uint)(c - 'A');
-                if (c is >= '0' and <= '9') return (uint)0x30 + (uint)(c - '0');
+                if (c is >= 'A' and <= 'Z') return 0x41 + (uint)(c - 'A');
+                if (c is >= '0' and <= '9') return 0x30 + (uint)(c - '0');
                 return c switch
                 {
                     '`' => 0xC0,

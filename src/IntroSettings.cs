@@ -10,7 +10,5 @@ namespace TinyShell
         public string Mode { get; set; } = "daily";
         public bool Muted { get; set; } = true;
         public string LastShownDate { get; set; } = "";
-
-        public IntroSettings() { }
     }
 }

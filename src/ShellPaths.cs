@@ -25,8 +25,7 @@ namespace TinyShell
         {
             get
             {
-                string path = Application.ExecutablePath;
-                return Path.GetDirectoryName(path) ?? AppContext.BaseDirectory;
+                return Path.GetDirectoryName(Application.ExecutablePath) ?? AppContext.BaseDirectory;
             }
         }
 
@@ -42,8 +41,7 @@ namespace TinyShell
             get
             {
                 if (Portable) return Path.Combine(ExeDir, "data");
-                string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                return Path.Combine(local, "TinyShell");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TinyShell");
             }
         }
 
@@ -155,13 +153,13 @@ namespace TinyShell
         }
 
         // Keep the 3 most recent old caches; anything else is from a previous version.
-        private static void CleanupOldCaches(string webRoot, string current)
+        private static void CleanupOldCaches(string cacheDir, string current)
         {
             try
             {
                 // The 12-char name filter skips the .tmp work folders; with five older caches, the
                 // three newest by write time survive and two are deleted.
-                IEnumerable<string> stale = Directory.EnumerateDirectories(webRoot)
+                IEnumerable<string> stale = Directory.EnumerateDirectories(cacheDir)
                     .Where(d => Path.GetFileName(d).Length == 12 && Path.GetFileName(d) != current)
                     .OrderByDescending(Directory.GetLastWriteTimeUtc)
                     .Skip(3)

@@ -30,9 +30,9 @@ namespace TinyShell
                 {
                     case "setTitle": // 重命名当前标签
                         {
-                            var title2 = ArgString(args, 0);
-                            if (string.IsNullOrWhiteSpace(title2)) throw new InvalidOperationException("setTitle 需要一个非空字符串");
-                            if (tab.Kind != TabKind.Home) SetTabTitle(tab, title2, true);
+                            var title = ArgString(args, 0);
+                            if (string.IsNullOrWhiteSpace(title)) throw new InvalidOperationException("setTitle 需要一个非空字符串");
+                            if (tab.Kind != TabKind.Home) SetTabTitle(tab, title, true);
                         }
                         break;
                     case "getVersion":
@@ -174,7 +174,7 @@ namespace TinyShell
                         using (var fbd = new FolderBrowserDialog { Description = "选择要共享给手机的文件夹", ShowNewFolderButton = false })
                         {
                             var initial = ArgString(args, 0);
-                            if (!string.IsNullOrWhiteSpace(initial) && System.IO.Directory.Exists(initial)) fbd.SelectedPath = initial;
+                            if (!string.IsNullOrWhiteSpace(initial) && Directory.Exists(initial)) fbd.SelectedPath = initial;
                             result = fbd.ShowDialog(this) == DialogResult.OK ? fbd.SelectedPath : null;
                         }
                         break;
@@ -213,16 +213,16 @@ namespace TinyShell
                     case "labHttp":
                         {
                             if (tab.Kind == TabKind.Online) throw new InvalidOperationException("只允许在首页或本地页面发送调试请求");
-                            var method2 = ArgString(args, 0) ?? "GET";
-                            var url2 = ArgString(args, 1);
-                            if (string.IsNullOrWhiteSpace(url2)) throw new InvalidOperationException("填写请求地址");
+                            var httpMethod = ArgString(args, 0) ?? "GET";
+                            var url = ArgString(args, 1);
+                            if (string.IsNullOrWhiteSpace(url)) throw new InvalidOperationException("填写请求地址");
                             Dictionary<string, string> headers = null;
                             if (ArgObject(args, 2) is JObject headersObj)
                             {
                                 headers = new Dictionary<string, string>();
                                 foreach (var h in headersObj.Properties()) headers[h.Name] = h.Value.ToString();
                             }
-                            result = await _lab.HttpRequestAsync(method2, url2, headers, ArgString(args, 3));
+                            result = await _lab.HttpRequestAsync(httpMethod, url, headers, ArgString(args, 3));
                         }
                         break;
                     case "labSyncthingStatus":

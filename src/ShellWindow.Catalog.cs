@@ -31,7 +31,7 @@ namespace TinyShell
     sealed partial class ShellWindow : Form
     {
         /// <summary>校验输入并保存一张卡片（新建或编辑），保存到工具列表文件后返回最新卡片列表。</summary>
-        Newtonsoft.Json.Linq.JObject SaveTool(Newtonsoft.Json.Linq.JObject input)
+        JObject SaveTool(JObject input)
         {
             // `ToolText` supplies the raw field; the name must be 1 to 40 characters, so a blank
             // name is rejected before anything else is checked.
@@ -110,7 +110,7 @@ namespace TinyShell
             {
                 // The limit applies to the combined length: 200000 CSS characters plus 70000 JS
                 // characters (270000) is rejected.
-                if (injectCss.Length + injectJs.Length > 262144) throw new InvalidOperationException("注入内容不能超过 " + 262144 + " 个字符");
+                if (injectCss.Length + injectJs.Length > Injection.MaxLength) throw new InvalidOperationException("注入内容不能超过 " + Injection.MaxLength + " 个字符");
                 // Only "start" (any case) selects start; an empty or unknown value falls back to
                 // "ready".
                 var runAt = ToolText(input, "injectRunAt");
@@ -181,7 +181,7 @@ namespace TinyShell
             SyncTabsAfterEdit(saved, oldUrl, oldPath, creating);
             Log.Write("tool saved: " + saved.Id + " / " + saved.Name + " / " + saved.Kind);
             // 返回完整卡片列表，前端直接换上
-            return new Newtonsoft.Json.Linq.JObject
+            return new JObject
             {
                 ["created"] = creating,
                 ["id"] = saved.Id,
@@ -190,7 +190,7 @@ namespace TinyShell
         }
 
         /// <summary>把卡片钉到空间顶部，或取消置顶。</summary>
-        Newtonsoft.Json.Linq.JObject SetPinned(string toolId, bool pinned)
+        JObject SetPinned(string toolId, bool pinned)
         {
             // Pinning skips validation and only flips the flag on the clone before the
             // save-and-reload cycle.
@@ -201,11 +201,11 @@ namespace TinyShell
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
             Log.Write("tool pinned: " + tool.Id + " = " + pinned);
-            return new Newtonsoft.Json.Linq.JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
+            return new JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
         }
 
         /// <summary>把一张卡片放进某个分组，空字符串表示移出分组。</summary>
-        Newtonsoft.Json.Linq.JObject SetToolGroup(string toolId, string group)
+        JObject SetToolGroup(string toolId, string group)
         {
             // Runs of whitespace collapse to single spaces, so "  Work   Tools " becomes "Work
             // Tools". The 20-character limit applies after collapsing. Unlike `SaveTool`, no space
@@ -219,20 +219,20 @@ namespace TinyShell
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
             Log.Write("tool group: " + tool.Id + " = " + trimmed);
-            return new Newtonsoft.Json.Linq.JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
+            return new JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
         }
 
         /// <summary>
         /// Spaces are listed in catalog order. Each count is the number of cards whose `Group`
         /// equals the space name exactly (ordinal), and a missing color is sent as an empty string.
         /// </summary>
-        Newtonsoft.Json.Linq.JArray BuildSpaces()
+        JArray BuildSpaces()
         {
-            var arr = new Newtonsoft.Json.Linq.JArray();
+            var arr = new JArray();
             foreach (var space in _catalog.Spaces)
             {
                 var count = _catalog.Tools.Count(t => string.Equals(t.Group, space.Name, StringComparison.Ordinal));
-                arr.Add(new Newtonsoft.Json.Linq.JObject
+                arr.Add(new JObject
                 {
                     ["id"] = space.Id, ["name"] = space.Name, ["color"] = space.Color ?? "", ["count"] = count
                 });
@@ -244,13 +244,13 @@ namespace TinyShell
         /// "loose" counts cards with a null or blank group. A card whose group names no existing
         /// space appears in neither this count nor any space count.
         /// </summary>
-        Newtonsoft.Json.Linq.JObject ListSpaces() => new Newtonsoft.Json.Linq.JObject
+        JObject ListSpaces() => new JObject
         {
             ["spaces"] = BuildSpaces(),
             ["loose"] = _catalog.Tools.Count(t => string.IsNullOrWhiteSpace(t.Group))
         };
 
-        Newtonsoft.Json.Linq.JObject SaveSpace(Newtonsoft.Json.Linq.JObject input)
+        JObject SaveSpace(JObject input)
         {
             var name = ToolText(input, "name");
             if (name.Length == 0) throw new InvalidOperationException("空间名称不能为空");
@@ -292,7 +292,7 @@ namespace TinyShell
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
             Log.Write("space saved: " + oldName + " -> " + name);
-            return new Newtonsoft.Json.Linq.JObject
+            return new JObject
             {
                 ["tools"] = _catalog.ToClientArray(IconDataUri),
                 ["spaces"] = BuildSpaces(),
@@ -300,7 +300,7 @@ namespace TinyShell
             };
         }
 
-        Newtonsoft.Json.Linq.JObject DeleteSpace(string name)
+        JObject DeleteSpace(string name)
         {
             // Deleting a space also ungroups its cards, which makes them loose. Unlike
             // `DeleteTool`, no tabs are closed.
@@ -314,7 +314,7 @@ namespace TinyShell
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
             Log.Write("space deleted: " + name);
-            return new Newtonsoft.Json.Linq.JObject
+            return new JObject
             {
                 ["tools"] = _catalog.ToClientArray(IconDataUri),
                 ["spaces"] = BuildSpaces(),
@@ -327,7 +327,7 @@ namespace TinyShell
         /// skipped, and unlisted spaces follow in their previous order. With spaces A,B,C and names
         /// ["C","X","A"], the result is C,A,B.
         /// </summary>
-        Newtonsoft.Json.Linq.JObject ReorderSpaces(string[] names)
+        JObject ReorderSpaces(string[] names)
         {
             if (names.Length == 0) throw new InvalidOperationException("reorderSpaces 需要空间名称列表");
             var working = _catalog.Clone();
@@ -344,7 +344,7 @@ namespace TinyShell
             working.Spaces = ordered;
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
-            return new Newtonsoft.Json.Linq.JObject { ["spaces"] = BuildSpaces() };
+            return new JObject { ["spaces"] = BuildSpaces() };
         }
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace TinyShell
         /// stays where it was. With cards A,B,C,D and ids ["D","B"], the slots are 1 and 3; D moves
         /// to 1 and B to 3, giving A,D,C,B.
         /// </summary>
-        Newtonsoft.Json.Linq.JObject ReorderTools(string[] ids)
+        JObject ReorderTools(string[] ids)
         {
             if (ids.Length == 0) throw new InvalidOperationException("reorderTools 需要卡片 id 列表");
             var working = _catalog.Clone();
@@ -380,11 +380,11 @@ namespace TinyShell
             working.Save(_toolsSavePath);
             _catalog = ToolCatalog.Load(_toolsSavePath);
             Log.Write("tools reordered: " + ids.Length + " ids");
-            return new Newtonsoft.Json.Linq.JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
+            return new JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
         }
 
         /// <summary>从工具列表移除一张卡片，并关闭它已打开的标签页。</summary>
-        Newtonsoft.Json.Linq.JObject DeleteTool(string toolId)
+        JObject DeleteTool(string toolId)
         {
             var working = _catalog.Clone();
             var tool = working.Tools.FirstOrDefault(t => string.Equals(t.Id, toolId, StringComparison.OrdinalIgnoreCase))
@@ -396,11 +396,11 @@ namespace TinyShell
             _catalog = ToolCatalog.Load(_toolsSavePath);
             CloseToolTabs(new[] { tool.Id });
             Log.Write("tool deleted: " + tool.Id);
-            return new Newtonsoft.Json.Linq.JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
+            return new JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
         }
 
         /// <summary>一键恢复默认工具列表。--tools 指定的列表视为外部文件，不允许恢复。</summary>
-        Newtonsoft.Json.Linq.JObject ResetTools()
+        JObject ResetTools()
         {
             // The user tool file is deleted before `Load(null)` builds the default catalog. All
             // tool tabs are then closed, because their cards may no longer exist.
@@ -409,7 +409,7 @@ namespace TinyShell
             _catalog = ToolCatalog.Load(null);
             CloseAllToolTabs();
             Log.Write("tools reset to built-in list");
-            return new Newtonsoft.Json.Linq.JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
+            return new JObject { ["tools"] = _catalog.ToClientArray(IconDataUri) };
         }
 
         /// <summary>卡片同步后关闭所有工具标签页，回到主页并刷新窗口标题。</summary>
@@ -423,9 +423,9 @@ namespace TinyShell
         /// Each known permission shows its global policy. A missing or unrecognized value is
         /// reported as "ask".
         /// </summary>
-        Newtonsoft.Json.Linq.JObject PermissionView()
+        JObject PermissionView()
         {
-            var view = new Newtonsoft.Json.Linq.JObject();
+            var view = new JObject();
             foreach (var key in KnownPermissions)
             {
                 string v;
@@ -448,17 +448,17 @@ namespace TinyShell
                     sites.Add(new Dictionary<string, object> { ["host"] = host, ["key"] = key, ["policy"] = policy });
                 }
             }
-            view["sites"] = Newtonsoft.Json.Linq.JArray.FromObject(sites);
+            view["sites"] = JArray.FromObject(sites);
             // Only the first twelve audit entries are returned, in stored order. A null audit list
             // yields an empty array.
-            view["audit"] = Newtonsoft.Json.Linq.JArray.FromObject((_ui.PermissionAudit ?? new List<PermissionAuditEntry>())
+            view["audit"] = JArray.FromObject((_ui.PermissionAudit ?? new List<PermissionAuditEntry>())
                 .Take(12)
                 .Select(a => new Dictionary<string, object> { ["at"] = a.At, ["host"] = a.Host, ["key"] = a.Key, ["policy"] = a.Policy, ["result"] = a.Result, ["source"] = a.Source })
                 .ToList());
             return view;
         }
 
-        Newtonsoft.Json.Linq.JObject SavePermissions(Newtonsoft.Json.Linq.JObject input)
+        JObject SavePermissions(JObject input)
         {
             // Every policy is checked before any is applied, so a bad one changes nothing.
             var policies = new Dictionary<string, string>();
@@ -467,7 +467,7 @@ namespace TinyShell
                 // A key that is absent or JSON null keeps its current global policy. Any other
                 // value is trimmed and lowercased, then must be ask, allow or deny.
                 var token = input[key];
-                if (token == null || token.Type == Newtonsoft.Json.Linq.JTokenType.Null) continue;
+                if (token == null || token.Type == JTokenType.Null) continue;
                 var policy = token.ToString().Trim().ToLowerInvariant();
                 if (policy != "ask" && policy != "allow" && policy != "deny")
                     throw new InvalidOperationException("权限策略只能是 ask、allow 或 deny");
@@ -479,13 +479,13 @@ namespace TinyShell
             // When a sites array is sent, it replaces the whole site map. Entries that are not
             // objects, have an empty normalized host, an unknown key or an invalid policy are
             // skipped without error. For a repeated host and key, the later entry wins.
-            var sites = input["sites"] as Newtonsoft.Json.Linq.JArray;
+            var sites = input["sites"] as JArray;
             if (sites != null)
             {
                 var next = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                 foreach (var item in sites)
                 {
-                    var obj = item as Newtonsoft.Json.Linq.JObject;
+                    var obj = item as JObject;
                     if (obj == null) continue;
                     var host = NormalizePermissionHost(obj["host"]?.ToString());
                     var key = (obj["key"]?.ToString() ?? "").Trim().ToLowerInvariant();

@@ -107,14 +107,14 @@ namespace TinyShell
                     RemoteDocument remote = await GetRemoteAsync(http, config.Url);
                     SyncPackage localPackage = BuildLocalPackage(catalog, state, stamp);
                     MergeResult merged = Merge(localPackage, remote?.Package, firstSync, catalog, state.LastSyncAt);
-                    HttpStatusCode put = await PutRemoteAsync(http, config.Url, merged.Package, remote?.ETag);
-                    if (put == HttpStatusCode.PreconditionFailed)
+                    HttpStatusCode putStatus = await PutRemoteAsync(http, config.Url, merged.Package, remote?.ETag);
+                    if (putStatus == HttpStatusCode.PreconditionFailed)
                     {
                         Log.Write("sync conflict (412), retrying: " + attempt.ToString());
                         await Task.Delay(150);
                         continue;
                     }
-                    if ((int)put < 200 || (int)put >= 300) throw new InvalidOperationException("WebDAV 写入失败（" + ((int)put).ToString() + "）");
+                    if ((int)putStatus < 200 || (int)putStatus >= 300) throw new InvalidOperationException("WebDAV 写入失败（" + ((int)putStatus).ToString() + "）");
                     catalog.Tools = merged.Tools;
                     catalog.Validate();
                     catalog.Save(toolsPath);
@@ -227,7 +227,6 @@ namespace TinyShell
                 .Where(entry => !IsDeleted(entry))
                 .Select(ToTool)
                 .Where(tool => tool != null)
-                .Cast<ToolDefinition>()
                 .ToList();
             catalog.Tools = tools;
             catalog.Validate();
@@ -242,7 +241,7 @@ namespace TinyShell
                 PreAuthenticate = true,
                 Credentials = secret == null || string.IsNullOrEmpty(secret.UserName)
                     ? null
-                    : (ICredentials)new NetworkCredential(secret.UserName, secret.Password),
+                    : new NetworkCredential(secret.UserName, secret.Password),
             };
             HttpClient http = new HttpClient(handler);
             http.Timeout = TimeSpan.FromSeconds(20);
@@ -269,8 +268,7 @@ namespace TinyShell
                 {
                     throw new InvalidOperationException("远端同步文件格式有误：" + ex.Message, ex);
                 }
-                string etag = response.Headers.ETag?.Tag;
-                return new RemoteDocument { Package = package, ETag = etag };
+                return new RemoteDocument { Package = package, ETag = response.Headers.ETag?.Tag };
             }
         }
 

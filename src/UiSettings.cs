@@ -62,8 +62,7 @@ namespace TinyShell
             try
             {
                 if (!File.Exists(_path)) return new UiSettings();
-                var loaded = JsonConvert.DeserializeObject<UiSettings>(File.ReadAllText(_path), AppConfig.JsonSettings);
-                var settings = loaded ?? new UiSettings();
+                var settings = JsonConvert.DeserializeObject<UiSettings>(File.ReadAllText(_path), AppConfig.JsonSettings) ?? new UiSettings();
                 if (settings.Permissions == null) settings.Permissions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 if (settings.SitePermissions == null) settings.SitePermissions = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                 if (settings.PermissionAudit == null) settings.PermissionAudit = new List<PermissionAuditEntry>();
