@@ -443,8 +443,8 @@ namespace TinyShell
                 try { synth.SelectVoice(voice); }
                 catch (ArgumentException) { throw new InvalidOperationException("没有这个语音：" + voice); }
             }
-            synth.Rate = Math.Max(-10, Math.Min(10, rate));
-            synth.Volume = Math.Max(0, Math.Min(100, volume));
+            synth.Rate = Compat.Clamp(rate, -10, 10);
+            synth.Volume = Compat.Clamp(volume, 0, 100);
             synth.SpeakAsync(text);
             return new JObject { ["speaking"] = true, ["voice"] = synth.Voice?.Name, ["rate"] = synth.Rate, ["volume"] = synth.Volume, ["chars"] = text.Length };
         }

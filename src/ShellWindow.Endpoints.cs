@@ -1,9 +1,9 @@
 /*
  * Bridge endpoints for offline copies, workspaces, tool packages, the discovery store and scenes,
  * page probing for the card editor, QR images and unread counts. Catalog changes follow the
- * clone-save-reload pattern of ShellWindow.Catalog.cs. Offline copies live in one folder per tool under
- * OfflineCacheRoot (index.html plus meta.json), workspaces in WorkspaceStore, package sources in
- * ToolPackageService. Methods return JObject or JArray values for the page; refusals throw
+ * clone-save-reload pattern of ShellWindow.Catalog.cs. Offline copies live in one folder per tool
+ * under OfflineCacheRoot (index.html plus meta.json), workspaces in WorkspaceStore, package sources
+ * in ToolPackageService. Methods return JObject or JArray values for the page; refusals throw
  * InvalidOperationException with a message for the user.
  */
 using System;
